@@ -19,7 +19,7 @@ namespace LorroFen.Core.AutoDimension
         /// </summary>
         public MeasureMode ModeOf(SceneCurve c)
         {
-            if (c.Shape == CurveShape.Circular) return MeasureMode.Axis;
+            if (c.Shape == CurveShape.Round) return MeasureMode.Axis;
             switch (c.Kind)
             {
                 case CurveKind.Pipe: return MeasureMode.Axis;

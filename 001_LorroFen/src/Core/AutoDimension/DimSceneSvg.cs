@@ -49,7 +49,7 @@ namespace LorroFen.Core.AutoDimension
             {
                 // clip to the drawing area
                 var (a, b) = Clip(r, minX, minY, maxX, maxY);
-                string style = r.Kind == RefKind.GridAxis
+                string style = r.Kind == RefKind.Grid
                     ? "stroke=\"#999\" stroke-dasharray=\"12 3 2 3\" stroke-width=\"0.6\"" : "stroke=\"#777\" stroke-width=\"1\"";
                 sb.Append($"<line x1=\"{X(a.X)}\" y1=\"{Y(a.Y)}\" x2=\"{X(b.X)}\" y2=\"{Y(b.Y)}\" {style}/>");
             }

@@ -55,7 +55,7 @@ namespace LorroFen.Core.AutoTag
             Vec2 axis;
             // A linear target with near-zero length falls through and is handled as a point
             // target.
-            if (target.Kind == AnnoKind.Linear)
+            if (target.Kind == TargetKind.Linear)
             {
                 axis = target.End - target.Start;
                 if (axis.Length > 1e-6)

@@ -91,7 +91,7 @@ namespace LorroFen.Core.Specification
                 if (target < 0)
                 {
                     target = s;
-                    if (mode == PieceMode.MinimumWaste)
+                    if (mode == PieceMode.LeastWaste)
                     {
                         break;                   // минимальный остаток — первый же достижимый s
                     }

@@ -229,7 +229,7 @@ namespace LorroFen.Core.Specification
             // Any problem wins over Changed, even when values would change.
             plan.Status = plan.Problems.Count > 0
                 ? PlanStatus.Problem
-                : (plan.NameChanged || plan.QuantityChanged || plan.ExtrasChanged ? PlanStatus.Changed : PlanStatus.Same);
+                : (plan.NameChanged || plan.QuantityChanged || plan.ExtrasChanged ? PlanStatus.Change : PlanStatus.Same);
             return plan;
         }
 

@@ -39,13 +39,13 @@ namespace LorroFen.Core.Worksets
             // Instances take the file name from Name, CAD links from CategoryName; CAD links count
             // only when IncludeCad is set.
             return elements
-                .Where(e => e.Kind == WorksetContentKind.Instance
+                .Where(e => e.Kind == WorksetContentKind.RevitLink
                     || (naming.IncludeCad && e.Kind == WorksetContentKind.CadLink))
                 .Select(e => new
                 {
                     Element = e,
                     FileStem = LinkWorksetNaming.FileStem(
-                        e.Kind == WorksetContentKind.Instance ? e.Name : e.CategoryName),
+                        e.Kind == WorksetContentKind.RevitLink ? e.Name : e.CategoryName),
                 })
                 .Where(x => x.FileStem.Length > 0)
                 .GroupBy(x => x.FileStem, StringComparer.CurrentCultureIgnoreCase)

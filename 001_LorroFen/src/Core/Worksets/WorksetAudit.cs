@@ -25,7 +25,7 @@ namespace LorroFen.Core.Worksets
     public sealed class AuditFinding
     {
         public AuditFinding(AuditCode code, AuditSeverity severity, WorksetRef workset, string message,
-            IReadOnlyList<long> elementIds, WorksetRef suggestedTarget)
+            IReadOnlyList<long> elementIds = null, WorksetRef suggestedTarget = null)
         {
             Code = code;
             Severity = severity;

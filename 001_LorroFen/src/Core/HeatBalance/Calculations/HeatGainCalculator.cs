@@ -127,7 +127,7 @@ namespace LorroFen.Core.HeatBalance.Calculations
                 // Солнечный приток учитывается только у наружного остекления
                 // (окна, витражи). Двери не учитываются.
                 var isGlazing = surface.Kind == EnvelopeKind.Window || surface.Kind == EnvelopeKind.CurtainWall;
-                if (!isGlazing || surface.Adjacency != Adjacency.Exterior)
+                if (!isGlazing || surface.Adjacency != Adjacency.Outdoor)
                 {
                     continue;
                 }

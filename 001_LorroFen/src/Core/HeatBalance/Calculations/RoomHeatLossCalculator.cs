@@ -169,7 +169,7 @@ namespace LorroFen.Core.HeatBalance.Calculations
             double surcharge = 0.0;
             // A surface with no direction gets neither the orientation surcharge nor the room
             // surcharge.
-            if (surface.Adjacency == Adjacency.Exterior && surface.Direction != CardinalDirection.None)
+            if (surface.Adjacency == Adjacency.Outdoor && surface.Direction != CardinalDirection.None)
             {
                 surcharge = SurchargeCalculator.Orientation(surface.Direction, input) + roomSurcharge;
             }

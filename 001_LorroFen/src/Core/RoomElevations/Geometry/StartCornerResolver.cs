@@ -64,7 +64,7 @@ public static class StartCornerResolver
             // short walls like every other source.
             return new StartCornerResult(SkipShort(segments, idx), StartCornerSource.Manual);
         }
-        if (rule == StartCornerRule.EntranceWall)
+        if (rule == StartCornerRule.Entrance)
         {
             int door = EntranceWall(segments, doors);
             // Entrance is reported only when a door lies within DoorToContourMaxFt of some wall.
@@ -157,7 +157,7 @@ public static class StartCornerResolver
         {
             // Walks forward in chain order, wrapping, to the first segment with Skip None.
             int i = (index + k) % segments.Count;
-            if (segments[i].Skip == SegmentSide.None) return i;
+            if (segments[i].Skip == SkipReason.None) return i;
         }
         return index;
     }

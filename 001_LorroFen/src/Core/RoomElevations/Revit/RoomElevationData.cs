@@ -61,7 +61,7 @@ namespace LorroFen.Core.RoomElevations.Revit
                 int n = 0;
                 // Only faces whose Skip is SkipReason.None are counted, so every skipped face
                 // drops out whatever its reason; the result is 0 for an empty Faces list.
-                foreach (RoomFace f in Faces) if (f.Skip == RoomFace.SkipReason.None) n++;
+                foreach (RoomFace f in Faces) if (f.Skip == Models.SkipReason.None) n++;
                 return n;
             }
         }

@@ -339,7 +339,6 @@ namespace LorroFen.Core.Worksets
     public enum AuditCode { ModelInLinksWorkset, LinksInModelWorkset, DatumOutsideSharedWorkset, DefaultWorksetUsed, EmptyWorkset }
     public enum AuditSeverity { Warning, Info }
     public enum ParameterCondition { Contains, NotContains, Equals, NotEquals, StartsWith, Greater, GreaterOrEqual, Less, LessOrEqual, IsEmpty, IsNotEmpty }
-    public enum WorksetContentKind { RevitLink, CadLink, CadImport, PointCloud, Datum, Model }
     public enum WorksetRole { Unknown, Links, Model, SharedLevelsGrids }
 }
 namespace LorroFen.Models.BIM.ClashResolver

@@ -1,0 +1,52 @@
+// Stand-in for the Revit API (RevitAPI.dll): element and workset ids.
+namespace Autodesk.Revit.DB;
+
+public class ElementId : IEquatable<ElementId>, IComparable<ElementId>
+{
+    public static readonly ElementId InvalidElementId = new(-1L);
+
+    public ElementId(long id) => Value = id;
+
+    public ElementId(BuiltInCategory category) => Value = (long)category;
+
+    public ElementId(BuiltInParameter parameter) => Value = (long)parameter;
+
+    public long Value { get; }
+
+    public int IntegerValue => (int)Value;
+
+    public bool Equals(ElementId other) => other is not null && other.Value == Value;
+
+    public override bool Equals(object obj) => Equals(obj as ElementId);
+
+    public override int GetHashCode() => Value.GetHashCode();
+
+    public int CompareTo(ElementId other) => Value.CompareTo(other?.Value ?? long.MinValue);
+
+    public override string ToString() => Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+
+    public static bool operator ==(ElementId a, ElementId b) => a is null ? b is null : a.Equals(b);
+
+    public static bool operator !=(ElementId a, ElementId b) => !(a == b);
+}
+
+public class WorksetId : IEquatable<WorksetId>
+{
+    public static readonly WorksetId InvalidWorksetId = new(-1);
+
+    public WorksetId(int id) => IntegerValue = id;
+
+    public int IntegerValue { get; }
+
+    public bool Equals(WorksetId other) => other is not null && other.IntegerValue == IntegerValue;
+
+    public override bool Equals(object obj) => Equals(obj as WorksetId);
+
+    public override int GetHashCode() => IntegerValue;
+
+    public override string ToString() => IntegerValue.ToString(System.Globalization.CultureInfo.InvariantCulture);
+
+    public static bool operator ==(WorksetId a, WorksetId b) => a is null ? b is null : a.Equals(b);
+
+    public static bool operator !=(WorksetId a, WorksetId b) => !(a == b);
+}
