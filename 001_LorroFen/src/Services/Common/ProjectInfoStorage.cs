@@ -66,7 +66,7 @@ namespace LorroFen.Services.Common
             if (!doc.IsWorkshared) return;
             var id = doc.ProjectInformation.Id;
             var status = WorksharingUtils.GetCheckoutStatus(doc, id, out var owner);
-            if (status == CheckoutStatus.OwnedByOtherUsers)
+            if (status == CheckoutStatus.OwnedByOtherUser)
                 throw new InvalidOperationException($"Не удалось сохранить в проекте {what}: «Сведения о проекте» заняты пользователем {owner}. Попросите его синхронизироваться с освобождением элементов и повторите.");
             // Editing an element that is stale against central would fail at sync, so the user is
             // asked to sync first.

@@ -1,4 +1,5 @@
 #region Namespaces
+using Autodesk.Revit.DB;
 #endregion
 
 namespace LorroFen.Models.GALVODOR.Grouping
@@ -41,5 +42,19 @@ namespace LorroFen.Models.GALVODOR.Grouping
         /// A preview outcome where the parameter could not be written because it is locked.
         /// </summary>
         PreviewLocked
+    }
+
+    /// <summary>
+    /// What a run did to one element. For ElementOwned, ErrorMessage holds the owner's name.
+    /// </summary>
+    public class ElementProcessingResult
+    {
+        public ElementId ElementId { get; set; }
+        public string CategoryName { get; set; }
+        public string FamilyName { get; set; }
+        public string TypeName { get; set; }
+        public string NewValue { get; set; }
+        public ProcessingStatus Status { get; set; }
+        public string ErrorMessage { get; set; }
     }
 }

@@ -283,7 +283,7 @@ namespace LorroFen.ViewModels.BIM.Worksets
             string changes = _owner.HasPlan
                 ? "Подготовленные переносы (" + _owner.PlanCount + ") будут потеряны: после удаления модель перечитывается."
                 : "Удаление можно отменить в Revit (Ctrl+Z), пока модель не синхронизирована.";
-            if (!MessageDialog.Ask(CommandTitle, question, changes, "Удалить", "Отмена", isDanger: true)) return;
+            if (!MessageDialog.Ask(CommandTitle, question, changes, "Удалить", "Отмена", defaultNo: true)) return;
 
             // The nullable target is copied into a plain int before the lambda, because the Value
             // check happened above.
