@@ -18,8 +18,6 @@ public class Document
 
     public string Title { get; set; } = "Project";
 
-    public string PathName { get; set; } = string.Empty;
-
     public bool IsWorkshared { get; private set; }
 
     /// <summary>True while a transaction is open: only then may the model change.</summary>

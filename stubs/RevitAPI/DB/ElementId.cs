@@ -1,27 +1,19 @@
 // Stand-in for the Revit API (RevitAPI.dll): element and workset ids.
 namespace Autodesk.Revit.DB;
 
-public class ElementId : IEquatable<ElementId>, IComparable<ElementId>
+public class ElementId : IEquatable<ElementId>
 {
     public static readonly ElementId InvalidElementId = new(-1L);
 
     public ElementId(long id) => Value = id;
 
-    public ElementId(BuiltInCategory category) => Value = (long)category;
-
-    public ElementId(BuiltInParameter parameter) => Value = (long)parameter;
-
     public long Value { get; }
-
-    public int IntegerValue => (int)Value;
 
     public bool Equals(ElementId other) => other is not null && other.Value == Value;
 
     public override bool Equals(object obj) => Equals(obj as ElementId);
 
     public override int GetHashCode() => Value.GetHashCode();
-
-    public int CompareTo(ElementId other) => Value.CompareTo(other?.Value ?? long.MinValue);
 
     public override string ToString() => Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
 

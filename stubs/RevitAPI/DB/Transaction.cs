@@ -24,25 +24,11 @@ public class Transaction : IDisposable
         Name = name;
     }
 
-    private string Name { get; set; }
-
-    public string GetName() => Name;
-
-    public TransactionStatus GetStatus() => _status;
-
-    public bool HasStarted() => _status != TransactionStatus.Uninitialized;
-
-    public bool HasEnded() => _status is TransactionStatus.Committed or TransactionStatus.RolledBack;
-
-    public TransactionStatus Start(string name)
-    {
-        Name = name;
-        return Start();
-    }
+    private string Name { get; }
 
     public TransactionStatus Start()
     {
-        if (HasStarted())
+        if (_status != TransactionStatus.Uninitialized)
             throw new Exceptions.InvalidOperationException("The transaction has already been started.");
         if (_document.OpenTransaction != null)
             throw new Exceptions.InvalidOperationException("Starting a new transaction is not permitted: another transaction is open in this document.");

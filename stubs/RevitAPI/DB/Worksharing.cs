@@ -36,25 +36,9 @@ public class Workset
 
     public WorksetId Id { get; }
 
-    public string Name { get; internal set; }
+    public string Name { get; }
 
     public WorksetKind Kind { get; }
-
-    public string Owner { get; internal set; } = string.Empty;
-
-    public bool IsOpen { get; internal set; } = true;
-
-    public bool IsEditable { get; internal set; }
-
-    public static Workset Create(Document document, string name)
-    {
-        if (!document.IsWorkshared) throw new Exceptions.InvalidOperationException("The document is not workshared.");
-        document.EnsureModifiable();
-        var workset = new Workset(new WorksetId(document.Worksets.Max(w => w.Id.IntegerValue) + 1), name, WorksetKind.UserWorkset);
-        document.Worksets.Add(workset);
-        document.Changed(() => document.Worksets.Remove(workset));
-        return workset;
-    }
 }
 
 public class FilteredWorksetCollector

@@ -27,8 +27,6 @@ public class ExternalEvent : IDisposable
 
     private ExternalEvent(IExternalEventHandler handler) => _handler = handler;
 
-    public bool IsPending => _pending;
-
     public static ExternalEvent Create(IExternalEventHandler handler) =>
         new(handler ?? throw new ArgumentNullException(nameof(handler)));
 

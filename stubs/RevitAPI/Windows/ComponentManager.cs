@@ -9,8 +9,6 @@ namespace Autodesk.Windows
         public string Id { get; set; }
 
         public string Name { get; set; }
-
-        public string Text { get; set; }
     }
 
     public class RibbonCommandItem : RibbonItem
@@ -37,11 +35,7 @@ namespace Autodesk.Windows
 
     public class RibbonTab
     {
-        public string Id { get; set; }
-
         public string Title { get; set; }
-
-        public bool IsVisible { get; set; } = true;
 
         public ObservableCollection<RibbonPanel> Panels { get; } = new();
     }

@@ -86,6 +86,7 @@ public class SharedPiecesTests
         Assert.Empty(app.ActiveUIDocument.Selection.GetElementIds());
         vm.ShowElementCommand.Execute(vm.Rows[1]);
         Assert.Equal([info], app.ActiveUIDocument.Selection.GetElementIds());
+        Assert.Equal([info], app.ActiveUIDocument.Shown);
     }
 
     [Fact]

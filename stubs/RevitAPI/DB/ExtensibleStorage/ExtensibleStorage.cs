@@ -26,22 +26,17 @@ public class Schema
 {
     private static readonly Dictionary<Guid, Schema> Registered = new();
 
-    internal Schema(Guid guid, string name, IReadOnlyList<Field> fields)
+    internal Schema(Guid guid, IReadOnlyList<Field> fields)
     {
         GUID = guid;
-        SchemaName = name;
         Fields = fields;
     }
 
     public Guid GUID { get; }
 
-    public string SchemaName { get; }
-
     internal IReadOnlyList<Field> Fields { get; }
 
     public Field GetField(string name) => Fields.FirstOrDefault(f => f.FieldName == name);
-
-    public IList<Field> ListFields() => Fields.ToList();
 
     public static Schema Lookup(Guid guid)
     {
@@ -68,15 +63,10 @@ public class SchemaBuilder
 {
     private readonly Guid _guid;
     private readonly List<Field> _fields = new();
-    private string _name = string.Empty;
 
     public SchemaBuilder(Guid guid) => _guid = guid;
 
-    public SchemaBuilder SetSchemaName(string name)
-    {
-        _name = name;
-        return this;
-    }
+    public SchemaBuilder SetSchemaName(string name) => this;
 
     public SchemaBuilder SetDocumentation(string documentation) => this;
 
@@ -90,7 +80,7 @@ public class SchemaBuilder
         return new FieldBuilder();
     }
 
-    public Schema Finish() => Schema.Register(new Schema(_guid, _name, _fields.ToList()));
+    public Schema Finish() => Schema.Register(new Schema(_guid, _fields.ToList()));
 }
 
 public class Entity
