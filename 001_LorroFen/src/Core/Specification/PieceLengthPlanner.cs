@@ -79,7 +79,7 @@ namespace LorroFen.Core.Specification
                     }
                 }
             }
-            // Any sum from cap to limit covers the segment. MinimumWaste takes the smallest
+            // Any sum from cap to limit covers the segment. LeastWaste takes the smallest
             // reachable sum; other modes take the fewest pieces, with the smaller sum on a tie.
             var target = -1;
             for (var s = cap; s <= limit; s++)
