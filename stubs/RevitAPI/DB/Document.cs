@@ -1,6 +1,5 @@
 // Stand-in for the Revit API (RevitAPI.dll): a model held in memory. It keeps its elements by id,
-// hands out new ids and refuses changes outside an open transaction, as the host does. What the
-// host would load from a project file, a test builds through the same creation calls the add-in uses.
+// hands out new ids and refuses changes outside an open transaction, as the host does.
 using Autodesk.Revit.Exceptions;
 
 namespace Autodesk.Revit.DB;
@@ -13,10 +12,8 @@ public class Document
 
     public Document()
     {
-        ProjectInformation = AddUntracked(new ProjectInfo());
+        ProjectInformation = Add(new ProjectInfo());
     }
-
-    public string Title { get; set; } = "Project";
 
     public bool IsWorkshared { get; private set; }
 
@@ -51,24 +48,6 @@ public class Document
     /// <summary>Elements changed in the central model since this copy last synchronised.</summary>
     internal HashSet<long> UpdatedInCentral { get; } = new();
 
-    internal IEnumerable<Element> Elements => _elements.Values;
-
-    /// <summary>Adds an element to the model and gives it a new id (the creation calls end here).</summary>
-    internal T Add<T>(T element) where T : Element
-    {
-        EnsureModifiable();
-        AddUntracked(element);
-        Changed(() => _elements.Remove(element.Id.Value));
-        return element;
-    }
-
-    internal void Remove(Element element)
-    {
-        EnsureModifiable();
-        _elements.Remove(element.Id.Value);
-        Changed(() => _elements[element.Id.Value] = element);
-    }
-
     /// <summary>Refuses a change outside an open transaction, as the host does.</summary>
     internal void EnsureModifiable()
     {
@@ -89,7 +68,7 @@ public class Document
 
     internal void Accept() => _undo.Clear();
 
-    private T AddUntracked<T>(T element) where T : Element
+    private T Add<T>(T element) where T : Element
     {
         element.Id = new ElementId(_nextId++);
         element.Document = this;
