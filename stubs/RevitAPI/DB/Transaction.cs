@@ -21,10 +21,7 @@ public class Transaction : IDisposable
     public Transaction(Document document, string name)
     {
         _document = document ?? throw new ArgumentNullException(nameof(document));
-        Name = name;
     }
-
-    private string Name { get; }
 
     public TransactionStatus Start()
     {
