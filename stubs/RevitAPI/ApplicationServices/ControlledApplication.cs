@@ -1,7 +1,7 @@
 // Stand-in for the Revit API (RevitAPI.dll): the host application at start-up, as the add-in reads it.
 namespace Autodesk.Revit.ApplicationServices;
 
-public class ControlledApplication
+public partial class ControlledApplication
 {
     public string VersionNumber { get; internal set; } = "2025";
 

@@ -4,7 +4,7 @@ using Autodesk.Revit.Exceptions;
 
 namespace Autodesk.Revit.DB;
 
-public class Document
+public partial class Document
 {
     private readonly Dictionary<long, Element> _elements = new();
     private readonly List<Action> _undo = new();
@@ -14,6 +14,78 @@ public class Document
     {
         ProjectInformation = Add(new ProjectInfo());
     }
+
+    public string Title { get; internal set; } = "Project";
+
+    public string PathName { get; internal set; } = string.Empty;
+
+    public bool IsFamilyDocument { get; internal set; }
+
+    public View ActiveView { get; internal set; }
+
+    public Settings Settings { get; } = new();
+
+    public ApplicationServices.Application Application { get; internal set; } = new();
+
+    public Creation.Document Create => new(this);
+
+    public Element GetElement(string uniqueId) => _elements.Values.FirstOrDefault(e => e.UniqueId == uniqueId);
+
+    public Element GetElement(Reference reference) => reference == null ? null : GetElement(reference.ElementId);
+
+    public ICollection<ElementId> Delete(ElementId elementId) => Delete(new List<ElementId> { elementId });
+
+    /// <summary>Deletes the elements and what depends on them (elements hosted by or nested in them).</summary>
+    public ICollection<ElementId> Delete(ICollection<ElementId> elementIds)
+    {
+        EnsureModifiable();
+        var gone = new List<Element>();
+        var queue = new Queue<Element>(elementIds.Select(GetElement).Where(e => e != null));
+        while (queue.Count > 0)
+        {
+            var e = queue.Dequeue();
+            if (gone.Contains(e)) continue;
+            if (e is ProjectInfo) throw new Exceptions.ArgumentException("The project information cannot be deleted.");
+            gone.Add(e);
+            foreach (var d in _elements.Values.Where(x => x.DependsOn(e))) queue.Enqueue(d);
+        }
+        foreach (var e in gone)
+        {
+            _elements.Remove(e.Id.Value);
+            e.OnDeleted();
+        }
+        Changed(() => { foreach (var e in gone) { _elements[e.Id.Value] = e; e.OnRestored(); } });
+        return gone.Select(e => e.Id).ToList();
+    }
+
+    public void Regenerate() { }
+
+    public WorksetTable GetWorksetTable() => new(this);
+
+    internal Guid Guid { get; } = Guid.NewGuid();
+
+    internal IEnumerable<Element> Elements => _elements.Values.ToList();
+
+    /// <summary>Adds an element made by a creation member; refused outside a transaction.</summary>
+    internal T AddElement<T>(T element, BuiltInCategory category = BuiltInCategory.INVALID) where T : Element
+    {
+        EnsureModifiable();
+        if (category != BuiltInCategory.INVALID) element.Category = Settings.Categories.get_Item(category);
+        if (IsWorkshared && element.WorksetId == WorksetId.InvalidWorksetId) element.WorksetId = ActiveWorksetId;
+        Add(element);
+        Changed(() => _elements.Remove(element.Id.Value));
+        return element;
+    }
+
+    /// <summary>A name of the prefix followed by the first number no element of the document carries.</summary>
+    internal string UniqueName(string prefix)
+    {
+        var n = 1;
+        while (_elements.Values.Any(e => e.Name == prefix + n)) n++;
+        return prefix + n;
+    }
+
+    internal WorksetId ActiveWorksetId { get; set; } = WorksetId.InvalidWorksetId;
 
     public bool IsWorkshared { get; private set; }
 
@@ -33,6 +105,9 @@ public class Document
         IsWorkshared = true;
         Worksets.Add(new Workset(new WorksetId(Worksets.Count + 1), worksetNameGridLevel, WorksetKind.UserWorkset));
         Worksets.Add(new Workset(new WorksetId(Worksets.Count + 1), worksetName, WorksetKind.UserWorkset));
+        ActiveWorksetId = Worksets[^1].Id;
+        foreach (var e in _elements.Values.Where(e => e.WorksetId == WorksetId.InvalidWorksetId))
+            e.WorksetId = e is Level ? Worksets[0].Id : ActiveWorksetId;
     }
 
     internal Transaction OpenTransaction { get; set; }

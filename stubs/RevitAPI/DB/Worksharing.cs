@@ -25,7 +25,7 @@ public enum ModelUpdatesStatus
     NotYetInCentral,
 }
 
-public class Workset
+public partial class Workset
 {
     internal Workset(WorksetId id, string name, WorksetKind kind)
     {
@@ -36,12 +36,29 @@ public class Workset
 
     public WorksetId Id { get; }
 
-    public string Name { get; }
+    public string Name { get; internal set; }
+
+    public bool IsOpen { get; internal set; } = true;
+
+    public bool IsEditable { get; internal set; } = true;
+
+    public string Owner { get; internal set; } = string.Empty;
+
+    public static Workset Create(Document document, string name)
+    {
+        document.EnsureModifiable();
+        if (!document.IsWorkshared) throw new Exceptions.InvalidOperationException("The document is not workshared.");
+        if (!WorksetTable.IsWorksetNameUnique(document, name)) throw new Exceptions.ArgumentException("The workset name is not unique.");
+        var workset = new Workset(new WorksetId(document.Worksets.Max(w => w.Id.IntegerValue) + 1), name, WorksetKind.UserWorkset);
+        document.Worksets.Add(workset);
+        document.Changed(() => document.Worksets.Remove(workset));
+        return workset;
+    }
 
     public WorksetKind Kind { get; }
 }
 
-public class FilteredWorksetCollector
+public partial class FilteredWorksetCollector
 {
     private readonly Document _document;
     private WorksetKind? _kind;
@@ -58,7 +75,7 @@ public class FilteredWorksetCollector
         _document.Worksets.Where(w => _kind == null || w.Kind == _kind).ToList();
 }
 
-public static class WorksharingUtils
+public static partial class WorksharingUtils
 {
     public static CheckoutStatus GetCheckoutStatus(Document document, ElementId elementId, out string owner)
     {
@@ -69,4 +86,24 @@ public static class WorksharingUtils
 
     public static ModelUpdatesStatus GetModelUpdatesStatus(Document document, ElementId elementId) =>
         document.UpdatedInCentral.Contains(elementId.Value) ? ModelUpdatesStatus.UpdatedInCentral : ModelUpdatesStatus.CurrentWithCentral;
+}
+
+public partial class WorksetTable
+{
+    private readonly Document _document;
+
+    internal WorksetTable(Document document) => _document = document;
+
+    public Workset GetWorkset(WorksetId id) => _document.Worksets.FirstOrDefault(w => w.Id == id);
+
+    public WorksetId GetActiveWorksetId() => _document.ActiveWorksetId;
+
+    public void SetActiveWorksetId(WorksetId id)
+    {
+        if (GetWorkset(id) == null) throw new Exceptions.ArgumentException("The workset is not in the document.");
+        _document.ActiveWorksetId = id;
+    }
+
+    public static bool IsWorksetNameUnique(Document document, string name) =>
+        document.Worksets.All(w => !string.Equals(w.Name, name, StringComparison.OrdinalIgnoreCase));
 }

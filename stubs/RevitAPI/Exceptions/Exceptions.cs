@@ -20,3 +20,14 @@ public class ArgumentException : System.ArgumentException
 {
     public ArgumentException(string message) : base(message) { }
 }
+
+public class ArgumentsInconsistentException : ArgumentException
+{
+    public ArgumentsInconsistentException(string message) : base(message) { }
+}
+
+/// <summary>The user cancelled a pick (Esc).</summary>
+public class OperationCanceledException : ApplicationException
+{
+    public OperationCanceledException(string message) : base(message) { }
+}

@@ -1,10 +1,11 @@
 // Stand-in for the Revit API (RevitAPIUI.dll): the running host session as an add-in sees it. It
-// holds what the host would hand in: the active document.
+// holds what the host would hand in: the active document, the host's window handle, the commands an
+// add-in posts.
 using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.UI;
 
-public class UIApplication
+public partial class UIApplication
 {
     private static UIApplication _session;
 
@@ -16,17 +17,51 @@ public class UIApplication
 
     public UIDocument ActiveUIDocument { get; }
 
+    /// <summary>The host's main window: none here.</summary>
+    public IntPtr MainWindowHandle => IntPtr.Zero;
+
+    public ApplicationServices.Application Application => ActiveUIDocument?.Document.Application ?? _application;
+
+    private readonly ApplicationServices.Application _application = new();
+
+    /// <summary>The commands posted to the host, in order; the host runs them after the current command.</summary>
+    internal List<RevitCommandId> Posted { get; } = new();
+
+    public bool CanPostCommand(RevitCommandId commandId) => commandId != null;
+
+    public void PostCommand(RevitCommandId commandId)
+    {
+        if (!CanPostCommand(commandId)) throw new Exceptions.ArgumentException("The command cannot be posted.");
+        Posted.Add(commandId);
+    }
+
     /// <summary>The session that external events run in: the last one started.</summary>
     internal static UIApplication Session => _session ??= new UIApplication();
 }
 
-public class UIDocument
+public partial class RevitCommandId
+{
+    private RevitCommandId(string name) => Name = name;
+
+    public string Name { get; }
+
+    /// <summary>The id of a command by its name (an add-in button's or the host's own); null for none.</summary>
+    public static RevitCommandId LookupCommandId(string name) => string.IsNullOrWhiteSpace(name) ? null : new RevitCommandId(name);
+}
+
+public partial class UIDocument
 {
     public UIDocument(Document document) => Document = document;
 
     public Document Document { get; }
 
     public Selection.Selection Selection { get; } = new();
+
+    public View ActiveView
+    {
+        get => Document.ActiveView;
+        set => Document.ActiveView = value;
+    }
 
     /// <summary>The elements the view was last zoomed to.</summary>
     internal IReadOnlyList<ElementId> Shown { get; private set; } = [];
