@@ -26,3 +26,10 @@ public class ExternalCommandData
 
     public UIApplication Application { get; }
 }
+
+public interface IExternalApplication
+{
+    Result OnStartup(UIControlledApplication application);
+
+    Result OnShutdown(UIControlledApplication application);
+}

@@ -43,11 +43,25 @@ public partial class PushButtonData : ButtonData
 
 public abstract partial class RibbonItem
 {
+    private string _itemText;
+    private string _toolTip;
+
     public string Name { get; internal set; }
 
-    public string ItemText { get; set; }
+    public string ItemText
+    {
+        get => _itemText;
+        set { _itemText = value; Sync(); }
+    }
 
-    public string ToolTip { get; set; }
+    public string ToolTip
+    {
+        get => _toolTip;
+        set { _toolTip = value; Sync(); }
+    }
+
+    /// <summary>Shows a change on the host's ribbon.</summary>
+    internal virtual void Sync() { }
 
     public bool Enabled { get; set; } = true;
 
@@ -56,13 +70,36 @@ public abstract partial class RibbonItem
 
 public partial class RibbonButton : RibbonItem
 {
-    public ImageSource Image { get; set; }
+    private ImageSource _image;
+    private ImageSource _largeImage;
 
-    public ImageSource LargeImage { get; set; }
+    public ImageSource Image
+    {
+        get => _image;
+        set { _image = value; Sync(); }
+    }
+
+    public ImageSource LargeImage
+    {
+        get => _largeImage;
+        set { _largeImage = value; Sync(); }
+    }
 }
 
 public partial class PushButton : RibbonButton
 {
+    /// <summary>The button as the host's ribbon shows it (its id is the command id the host posts).</summary>
+    internal Autodesk.Windows.RibbonButton Shown { get; set; }
+
+    internal override void Sync()
+    {
+        if (Shown == null) return;
+        Shown.Text = ItemText;
+        Shown.ToolTip = ToolTip;
+        Shown.Image = Image;
+        Shown.LargeImage = LargeImage;
+    }
+
     public string AssemblyName { get; internal set; }
 
     public string ClassName { get; internal set; }
@@ -90,9 +127,13 @@ public partial class RibbonPanel
         TabName = tabName;
         Name = name;
         Title = name;
+        Shown = new Autodesk.Windows.RibbonPanel { Source = new Autodesk.Windows.RibbonPanelSource { Title = name } };
     }
 
     internal string TabName { get; }
+
+    /// <summary>The panel as the host's ribbon shows it.</summary>
+    internal Autodesk.Windows.RibbonPanel Shown { get; }
 
     public string Name { get; }
 
@@ -124,9 +165,14 @@ public partial class RibbonPanel
 
     public IList<RibbonItem> GetItems() => _items.Where(i => i is not RibbonSeparator).ToList();
 
-    private static RibbonItem Make(RibbonItemData data) => data switch
+    private RibbonItem Make(RibbonItemData data)
     {
-        PushButtonData p => PushButton.From(p),
-        _ => throw new Exceptions.ArgumentException("This kind of ribbon item is not supported."),
-    };
+        if (data is not PushButtonData p) throw new Exceptions.ArgumentException("This kind of ribbon item is not supported.");
+        if (_items.Any(i => i.Name == p.Name)) throw new Exceptions.ArgumentException($"The item '{p.Name}' already exists.");
+        var button = PushButton.From(p);
+        button.Shown = new Autodesk.Windows.RibbonButton { Id = $"{TabName}%{Name}%{p.Name}", Name = p.Name };
+        button.Sync();
+        Shown.Source.Items.Add(button.Shown);
+        return button;
+    }
 }

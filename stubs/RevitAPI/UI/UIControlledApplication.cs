@@ -31,6 +31,8 @@ public partial class UIControlledApplication
     {
         if (_tabs.Contains(tabName)) throw new Exceptions.ArgumentException($"The tab '{tabName}' already exists.");
         _tabs.Add(tabName);
+        (Autodesk.Windows.ComponentManager.Ribbon ??= new Autodesk.Windows.RibbonControl()).Tabs.Add(
+            new Autodesk.Windows.RibbonTab { Id = tabName, Title = tabName });
     }
 
     public RibbonPanel CreateRibbonPanel(string panelName) => CreateRibbonPanel("Add-Ins", panelName);
@@ -41,6 +43,7 @@ public partial class UIControlledApplication
         if (_panels.Any(p => p.TabName == tabName && p.Name == panelName))
             throw new Exceptions.ArgumentException($"The panel '{panelName}' already exists.");
         var panel = new RibbonPanel(tabName, panelName);
+        Autodesk.Windows.ComponentManager.Ribbon?.Tabs.FirstOrDefault(t => t.Id == tabName)?.Panels.Add(panel.Shown);
         _panels.Add(panel);
         return panel;
     }

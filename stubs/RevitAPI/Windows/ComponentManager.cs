@@ -4,22 +4,36 @@ using System.Collections.ObjectModel;
 
 namespace Autodesk.Windows
 {
-    public class RibbonItem
+    public partial class RibbonItem
     {
         public string Id { get; set; }
 
         public string Name { get; set; }
     }
 
-    public class RibbonCommandItem : RibbonItem
+    public partial class RibbonItem
+    {
+        public string Text { get; set; }
+
+        public object ToolTip { get; set; }
+    }
+
+    public partial class RibbonCommandItem : RibbonItem
     {
     }
 
-    public class RibbonItemCollection : Collection<RibbonItem>
+    public partial class RibbonButton : RibbonCommandItem
+    {
+        public System.Windows.Media.ImageSource Image { get; set; }
+
+        public System.Windows.Media.ImageSource LargeImage { get; set; }
+    }
+
+    public partial class RibbonItemCollection : Collection<RibbonItem>
     {
     }
 
-    public class RibbonPanelSource
+    public partial class RibbonPanelSource
     {
         public string Title { get; set; }
 
@@ -28,24 +42,32 @@ namespace Autodesk.Windows
         public RibbonCommandItem DialogLauncher { get; set; }
     }
 
-    public class RibbonPanel
+    public partial class RibbonPanel
     {
         public RibbonPanelSource Source { get; set; }
     }
 
-    public class RibbonTab
+    public partial class RibbonTab
     {
+        public string Id { get; set; }
+
         public string Title { get; set; }
+
+        public bool IsVisible { get; set; } = true;
+
+        public bool IsEnabled { get; set; } = true;
+
+        public bool IsActive { get; set; }
 
         public ObservableCollection<RibbonPanel> Panels { get; } = new();
     }
 
-    public class RibbonControl
+    public partial class RibbonControl
     {
         public ObservableCollection<RibbonTab> Tabs { get; } = new();
     }
 
-    public static class ComponentManager
+    public static partial class ComponentManager
     {
         /// <summary>The host's ribbon; null until the host has built it.</summary>
         public static RibbonControl Ribbon { get; internal set; }
@@ -60,7 +82,7 @@ namespace Autodesk.Windows
 
 namespace Autodesk.Internal.Windows
 {
-    public class RibbonItemExecutedEventArgs : EventArgs
+    public partial class RibbonItemExecutedEventArgs : EventArgs
     {
         public RibbonItemExecutedEventArgs(Autodesk.Windows.RibbonItem item) => Item = item;
 
