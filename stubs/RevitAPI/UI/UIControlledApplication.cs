@@ -21,7 +21,7 @@ public partial class UIControlledApplication
     public event EventHandler<IdlingEventArgs> Idling;
 
     /// <summary>The host is idle: the idling handlers run.</summary>
-    internal void RaiseIdling(UIApplication application) => Idling?.Invoke(application, new IdlingEventArgs());
+    internal void RaiseIdling(UIApplication application) { application.Controlled = this; Idling?.Invoke(application, new IdlingEventArgs()); }
 
     internal bool HasIdlingHandlers => Idling != null;
 

@@ -33,7 +33,7 @@ namespace Autodesk.Windows
         public RibbonPanelSource Source { get; set; }
     }
 
-    public class RibbonTab
+    public partial class RibbonTab
     {
         public string Title { get; set; }
 

@@ -161,4 +161,22 @@ namespace LorroFen.Services.Common
             return char.ToUpperInvariant(value[0]) + value.Substring(1).ToLowerInvariant();
         }
     }
+
+    // Ответ client/hello: рекомендации сервера по версии плагина
+    // (минимальная/последняя версия, сообщение, принудительное обновление) + ok.
+    public class ServerVersionHints
+    {
+        public string min_supported_version { get; set; }
+
+        public string latest_version { get; set; }
+
+        public string update_message { get; set; }
+
+        public bool? force_update { get; set; }
+    }
+
+    public class ClientHelloResponse : ServerVersionHints
+    {
+        public bool ok { get; set; }
+    }
 }

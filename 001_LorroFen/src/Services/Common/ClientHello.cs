@@ -78,22 +78,4 @@ namespace LorroFen.Services.Common
         private static readonly object _lock = new object();
         private static string _sentForToken;
     }
-
-    // Ответ client/hello: рекомендации сервера по версии плагина
-    // (минимальная/последняя версия, сообщение, принудительное обновление) + ok.
-    public class ServerVersionHints
-    {
-        public string min_supported_version { get; set; }
-
-        public string latest_version { get; set; }
-
-        public string update_message { get; set; }
-
-        public bool? force_update { get; set; }
-    }
-
-    public class ClientHelloResponse : ServerVersionHints
-    {
-        public bool ok { get; set; }
-    }
 }
