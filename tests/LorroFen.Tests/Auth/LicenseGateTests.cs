@@ -111,4 +111,19 @@ public class LicenseGateTests : IDisposable
         Assert.Equal("e@test.example", info.Data.email);
         Assert.Empty(info.Data.licenses);
     }
+
+    [Fact]
+    public async Task AServerRefusal_IsRemembered_ForTheGuardsFirstAsk_UntilDenialsAreCleared()
+    {
+        await _session.SignedIn();
+        var licenses = _session.Services().Licenses;
+        var refused = await licenses.CheckAccessAsync(LicenseModules.Export, false, true);
+        _session.Server.Dispose();
+
+        Assert.Same(refused, await licenses.CheckAccessAsync(LicenseModules.Export, false, true));
+        Assert.StartsWith("Нет связи", (await licenses.CheckAccessAsync(LicenseModules.Export, true, true)).ErrorMessage);
+
+        licenses.ClearDenials();
+        Assert.StartsWith("Нет связи", (await licenses.CheckAccessAsync(LicenseModules.Export, false, true)).ErrorMessage);
+    }
 }

@@ -1,5 +1,6 @@
 using LorroFen.Core.Licensing;
 using LorroFen.Services.Common;
+using LorroFen.Stubs.LicenseServer;
 
 namespace LorroFen.Tests.Auth;
 
@@ -84,5 +85,28 @@ public class SignInTests : IDisposable
 
         Assert.False((await auth.LoginAsync("d@test.example", "old")).Success);
         Assert.True((await auth.LoginAsync("d@test.example", "new")).Success);
+    }
+
+    [Fact]
+    public async Task PasswordReset_WhenTheMainServerWasDown_SendsTheCodeBackToTheReserveThatMailedIt()
+    {
+        using var reserve = LicenseServer.Start();
+        var (_, auth, _) = _session.Services();
+        // The same account on both servers; the main one is down when the code is asked for.
+        await auth.RegisterAsync("f@test.example", "old", PersonalData.ConsentVersion);
+        ServerSettings.Save(new ServerSettings { ApiUrl = reserve.Url });
+        await auth.RegisterAsync("f@test.example", "old", PersonalData.ConsentVersion);
+        ServerSettings.Save(new ServerSettings { ApiUrl = "http://127.0.0.1:1", ReserveApiUrl = reserve.Url });
+
+        Assert.True((await auth.RequestPasswordResetAsync("f@test.example")).Success);
+        Assert.Null(_session.Server.SentCode("f@test.example"));
+
+        // The main server is back; the code still goes to the reserve.
+        ServerSettings.Save(new ServerSettings { ApiUrl = _session.Server.Url, ReserveApiUrl = reserve.Url });
+        Assert.True((await auth.ResetPasswordAsync("f@test.example", reserve.SentCode("f@test.example"), "new")).Success);
+
+        Assert.True((await auth.LoginAsync("f@test.example", "old")).Success);
+        ServerSettings.Save(new ServerSettings { ApiUrl = reserve.Url });
+        Assert.True((await auth.LoginAsync("f@test.example", "new")).Success);
     }
 }
