@@ -6,5 +6,12 @@ namespace LorroFen.Core.HeatBalance.Models
     /// </summary>
     public sealed class MaterialLayer
     {
+        public string MaterialName { get; set; } = string.Empty;
+
+        /// <summary>Толщина слоя, м.</summary>
+        public double ThicknessM { get; set; }
+
+        /// <summary>Теплопроводность материала λ, Вт/(м·°C); нет данных — null.</summary>
+        public double? ConductivityWmK { get; set; }
     }
 }
