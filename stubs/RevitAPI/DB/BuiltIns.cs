@@ -41,6 +41,7 @@ public enum BuiltInCategory
     OST_TitleBlocks = -2000133,
     OST_VolumeOfInterest = -2000134,
     OST_Walls = -2000135,
+    OST_Windows = -2000136,
 }
 
 public enum BuiltInParameter

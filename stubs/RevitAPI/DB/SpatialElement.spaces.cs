@@ -3,7 +3,8 @@
 // smallest closed loop of wall centre lines on the element's level (walls of links included, placed
 // by the link's transform) that holds the point. A point that no loop holds leaves the element
 // unbounded (area 0). A room or space deleted from its level stays unplaced (no location, area 0).
-namespace Autodesk.Revit.DB;
+namespace Autodesk.Revit.DB
+{
 
 public partial class SpatialElement
 {
@@ -188,5 +189,21 @@ public partial class RevitLinkInstance
         var link = host.AddElement(new RevitLinkInstance { _linked = linked, _transform = transform });
         link.Name = linked.Title;
         return link;
+    }
+}
+
+}
+
+namespace Autodesk.Revit.DB.Architecture
+{
+    public partial class Room
+    {
+        /// <summary>True when the point lies inside the room's boundary, between its level and its top.</summary>
+        public bool IsPointInRoom(XYZ point)
+        {
+            if (Level == null || point.Z < Level.Elevation + BaseOffset - 1e-6 || point.Z > Level.Elevation + LimitOffset + 1e-6) return false;
+            var loop = GetBoundarySegments(new SpatialElementBoundaryOptions());
+            return loop.Count > 0 && Holds(loop[0].ToList(), point);
+        }
     }
 }
