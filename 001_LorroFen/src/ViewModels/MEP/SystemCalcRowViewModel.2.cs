@@ -12,32 +12,6 @@ namespace LorroFen.ViewModels.MEP
     /// </summary>
     public sealed partial class SystemCalcRowViewModel : ObservableObject
     {
-        public string GroupLabel => Kind == SystemGroupKind.Pipe ? "Трубопроводные системы" : "Системы воздуховодов";
-
-        /// <summary>
-        /// OriginalLevel is fixed at construction, so selecting the original level again clears the
-        /// flag.
-        /// </summary>
-        public bool IsChanged => Level != OriginalLevel;
-
-        public SystemCalcRowViewModel(SystemCalcTypeInfo info)
-        {
-            ElementIdValue = info.ElementIdValue;
-            Name = info.Name;
-            Kind = info.Kind;
-            InstanceCount = info.InstanceCount;
-            OriginalLevel = info.Level;
-            // This sets the backing field rather than Level, so construction raises no
-            // notifications and does not call Changed.
-            _level = info.Level;
-            // The available levels are copied into a set so later changes to info do not alter
-            // which options are enabled.
-            _available = new HashSet<SystemCalcLevel>(info.AvailableLevels);
-        }
-
-        /// <summary>Поддерживает ли тип данный уровень расчета (поле активно для этого уровня).</summary>
-        public bool Supports(SystemCalcLevel level) => _available.Contains(level);
-
         /// <summary>
         /// These only drive whether each option is enabled; Level itself accepts any value.
         /// </summary>
@@ -85,25 +59,5 @@ namespace LorroFen.ViewModels.MEP
                 if (value) Level = SystemCalcLevel.All;
             }
         }
-
-        [ObservableProperty]
-        private SystemCalcLevel _level;
-
-        /// <summary>
-        /// The generator calls this only when the value actually differs, so re-selecting the
-        /// current level raises nothing and does not call Changed.
-        /// </summary>
-        partial void OnLevelChanged(SystemCalcLevel value)
-        {
-            OnPropertyChanged(nameof(IsChanged));
-            OnPropertyChanged(nameof(IsNone));
-            OnPropertyChanged(nameof(IsFlow));
-            OnPropertyChanged(nameof(IsPerformance));
-            OnPropertyChanged(nameof(IsAll));
-            Changed?.Invoke();
-        }
-
-        /// <summary>Вызывается после смены <see cref="Level"/>, чтобы VM пересчитал «грязность».</summary>
-        public Action? Changed { get; set; }
     }
 }

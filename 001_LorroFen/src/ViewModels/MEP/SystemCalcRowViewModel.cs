@@ -98,6 +98,10 @@ namespace LorroFen.ViewModels.MEP
         {
             foreach (var option in Options)
                 option.Refresh();
+            OnPropertyChanged(nameof(IsNone));
+            OnPropertyChanged(nameof(IsFlow));
+            OnPropertyChanged(nameof(IsPerformance));
+            OnPropertyChanged(nameof(IsAll));
             Changed?.Invoke();
         }
     }
