@@ -29,9 +29,9 @@ public class MoveConnectAlignCommand : IExternalCommand
                 "Выберите элемент, к которому присоединить (останется на месте)",
                 "Выберите элемент, который присоединить и выровнять");
 
-            // requireAligned is true because the moving element is rotated afterwards, so
+            // align is true because the moving element is rotated afterwards, so
             // connectors that do not yet face each other are still acceptable here.
-            var pair = MepHelper.ClosestConnectorPair(target, moving, requireAligned: true)
+            var pair = MepHelper.ClosestConnectorPair(target, moving, align: true)
                        ?? throw new NetworkStepException(
                            "Не найдены подходящие свободные коннекторы",
                            "Убедитесь, что у элементов есть незадействованные коннекторы совместимого типа.");

@@ -30,8 +30,8 @@ public class MoveConnectCommand : IExternalCommand
                 "Выберите элемент, который присоединить");
 
             // Without rotation the connectors must already face each other, which is why
-            // requireAligned is set here and the hint points to the align command.
-            var connectors = MepHelper.ClosestConnectorPair(target, moving, requireAligned: false)
+            // align is false here and the hint points to the align command.
+            var connectors = MepHelper.ClosestConnectorPair(target, moving, align: false)
                              ?? throw new NetworkStepException(
                                  "Не найдены подходящие свободные коннекторы",
                                  "Коннекторы должны смотреть навстречу друг другу. " +
