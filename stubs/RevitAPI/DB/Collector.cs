@@ -1,5 +1,5 @@
 // Stand-in for the Revit API (RevitAPI.dll): the element collector and its filters, over the elements
-// a document holds. A view-scoped collector sees the model elements and the view's own annotations.
+// a document holds. A view-scoped collector sees the model elements of the categories the view shows and the view's own annotations.
 using System.Collections;
 
 namespace Autodesk.Revit.DB;
@@ -52,7 +52,8 @@ public partial class FilteredElementCollector : IEnumerable<Element>
         IEnumerable<Element> items = _document.Elements;
         if (_viewId != null)
             items = items.Where(e => e is not ElementType && e is not View && e is not ProjectInfo
-                                     && (!e.ViewSpecific || e.OwnerViewId == _viewId));
+                                     && (!e.ViewSpecific || e.OwnerViewId == _viewId)
+                                     && (e.Category == null || !((View)_document.GetElement(_viewId)).GetCategoryHidden(e.Category.Id)));
         return items.Where(e => _tests.All(t => t(e)));
     }
 

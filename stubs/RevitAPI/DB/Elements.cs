@@ -89,7 +89,7 @@ public partial class FamilyInstance : Instance
         var t = Transform.Identity;
         if (Location is LocationPoint lp)
         {
-            t = Transform.CreateRotation(XYZ.BasisZ, lp.Rotation);
+            t = Tilt.Multiply(Transform.CreateRotation(XYZ.BasisZ, lp.Rotation));
             t.Origin = lp.Point;
         }
         return t;
@@ -110,6 +110,7 @@ public partial class FamilySymbol
     {
         if (Connectors.Count == 0) return;
         instance.MEPModel = new MechanicalFitting(instance);
+        instance.AddSystemParameters();
         for (var i = 0; i < Connectors.Count; i++)
         {
             var c = Connectors[i];

@@ -14,6 +14,7 @@ namespace Autodesk.Revit.DB
                 () => MEPSystem?.Name;
             AddParameter("System Classification", StorageType.String, null, true, BuiltInParameter.RBS_SYSTEM_CLASSIFICATION_PARAM).Computed =
                 () => (Document?.GetElement(SystemTypeId) as MEPSystemType)?.SystemClassification.ToString();
+            AddSystemAbbreviation();
         }
 
         public ConnectorManager ConnectorManager { get; }
