@@ -46,7 +46,7 @@ namespace LorroFen.Services.Common
                 catch
                 {
                     // A corrupt file falls back to defaults silently; the next save overwrites it.
-                    // This object skips Migrate, so it has no presets.
+                    // This object skips Migrate; it keeps the three empty default presets.
                     _currentConfig = new RadialMenuConfig();
                 }
             }
@@ -88,10 +88,11 @@ namespace LorroFen.Services.Common
             if (config.Presets == null)
                 config.Presets = new List<RadialMenuPreset>();
 
-            // Only when there are no presets yet, so an old Items list never overwrites existing
-            // presets.
-            if (config.Items != null && config.Items.Count > 0 && config.Presets.Count == 0)
+            // Only when no preset holds items yet, so an old Items list never overwrites existing
+            // presets. An old file has no Presets, so it reads back with the three empty defaults.
+            if (config.Items != null && config.Items.Count > 0 && config.Presets.TrueForAll(p => p.Items == null || p.Items.Count == 0))
             {
+                config.Presets.Clear();
                 config.Presets.Add(new RadialMenuPreset { Name = "Пресет 1", Items = config.Items });
                 config.Items = null;
             }
