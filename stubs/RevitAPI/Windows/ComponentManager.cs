@@ -4,7 +4,7 @@ using System.Collections.ObjectModel;
 
 namespace Autodesk.Windows
 {
-    public class RibbonItem
+    public partial class RibbonItem
     {
         public string Id { get; set; }
 
