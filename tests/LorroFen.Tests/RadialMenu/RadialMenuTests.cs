@@ -44,17 +44,18 @@ public sealed class RadialMenuTests : IDisposable
         build.Items.Add(row);
         build.Items.Add(new RibbonItem { Id = "separator1" });
 
-        var levels = new RibbonPanelSource { Title = "BIM" };
-        levels.Items.Add(new RibbonButton
+        // The add-in's button as the host shows it (its id: tab%panel%button name).
+        var bim = new RibbonPanelSource { Title = "BIM" };
+        bim.Items.Add(new RibbonButton
         {
-            Id = "CustomCtrl_%CustomCtrl_%LorroFen%BIM%CreateLevelsCommand", Name = "LorroFen.Commands.BIM.CreateLevelsCommand",
+            Id = "LorroFen%BIM%CreateLevelsCommand", Name = "CreateLevelsCommand",
             Text = "Создать\nуровни", ToolTip = "Уровни вручную или из связи"
         });
 
-        var revitTab = new RibbonTab { Title = "Архитектура" };
+        var revitTab = new RibbonTab { Id = "Architecture", Title = "Архитектура" };
         revitTab.Panels.Add(new Autodesk.Windows.RibbonPanel { Source = build });
-        var lorroFen = new RibbonTab { Title = "LorroFen" };
-        lorroFen.Panels.Add(new Autodesk.Windows.RibbonPanel { Source = levels });
+        var lorroFen = new RibbonTab { Id = "LorroFen", Title = "LorroFen" };
+        lorroFen.Panels.Add(new Autodesk.Windows.RibbonPanel { Source = bim });
         ComponentManager.Ribbon = new RibbonControl();
         ComponentManager.Ribbon.Tabs.Add(revitTab);
         ComponentManager.Ribbon.Tabs.Add(lorroFen);
@@ -72,7 +73,7 @@ public sealed class RadialMenuTests : IDisposable
         Assert.Equal(["ID_OBJECTS_WALL", "ID_OBJECTS_DOOR", "ID_OBJECTS_WINDOW", "ID_OBJECTS_ROOF"], groups[0].Commands.Select(c => c.CommandId));
         Assert.Equal("Создаёт стену", groups[0].Commands[0].ToolTip);
         var levels = Assert.Single(groups[1].Commands);
-        Assert.Equal("Создать уровни", levels.Text);
+        Assert.Equal(("Создать уровни", "Уровни вручную или из связи"), (levels.Text, levels.ToolTip));
 
         var found = discovery.FindCommand("ID_OBJECTS_WINDOW");
         Assert.Equal(("Window", "Окно"), (found.Name, found.Text));

@@ -138,7 +138,8 @@ namespace LorroFen.Services.Common
         /// </summary>
         private static string EncodeIcon(AW.RibbonItem item)
         {
-            if ((item.Image ?? item.LargeImage) is not BitmapSource bitmap) return string.Empty;
+            if (item is not AW.RibbonButton button || (button.Image ?? button.LargeImage) is not BitmapSource bitmap)
+                return string.Empty;
             var encoder = new PngBitmapEncoder();
             encoder.Frames.Add(BitmapFrame.Create(bitmap));
             using var stream = new MemoryStream();
