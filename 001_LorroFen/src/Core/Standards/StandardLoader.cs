@@ -28,7 +28,8 @@ namespace LorroFen.Core.Standards
             Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
         };
 
-        static readonly HashSet<string> Types = new HashSet<string> {
+        /// <summary>Типы проверок, которые умеет прогон стандарта.</summary>
+        public static readonly IReadOnlyList<string> CheckTypes = new[] {
             "name", "requiredParameters", "valueFormat", "worksets", "projectSettings", "openings", "families"
         };
 
@@ -100,7 +101,7 @@ namespace LorroFen.Core.Standards
                         Block("код проверки повторяется");
                         continue;
                     }
-                    if (!Types.Contains(c.Type))
+                    if (!CheckTypes.Contains(c.Type))
                     {
                         Block("неизвестный тип проверки «" + c.Type + "»");
                         continue;
