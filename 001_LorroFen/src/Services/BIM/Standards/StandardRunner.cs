@@ -11,6 +11,7 @@ using LorroFen.Core.Standards;
 using LorroFen.Core.Worksets;
 using LorroFen.Services.BIM.ModelAudit;
 using Nice3point.Revit.Extensions;
+using ParameterCondition = LorroFen.Core.Standards.ParameterCondition;
 
 namespace LorroFen.Services.BIM.Standards
 {

@@ -238,8 +238,8 @@ namespace LorroFen.Core.ModelAudit
     public enum AuditFix
     {
         None, SetLevel, WriteValue, CopyFromHost, SetWorkset, Delete,
-        AddBindingCategories, AllowVaryBetweenGroups, AddProjectParameter,
-        PinAndMoveLink, Pin, Rename, CreateWorkset, SetUnits
+        AddBindingCategories, AllowVaryBetweenGroups, AddSharedParameter,
+        PinAndMoveLink, Pin, RenameElement, CreateWorkset, SetUnits
     }
     public enum AuditKind
     {
