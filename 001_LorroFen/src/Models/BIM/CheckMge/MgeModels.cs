@@ -37,6 +37,8 @@ namespace LorroFen.Models.BIM.CheckMge
         public string CurrentCode { get; set; } = "";
         public string ExpectedCode { get; set; } = "";
         public string ExpectedName { get; set; } = "";
+        /// <summary>Параметр, в который пишется код.</summary>
+        public string Parameter { get; set; } = "";
         /// <summary>Параметра кода у элемента нет — записать некуда.</summary>
         public bool ParameterMissing { get; set; }
         public bool HasError => !string.Equals(CurrentCode.Trim(), ExpectedCode, System.StringComparison.OrdinalIgnoreCase);
