@@ -35,12 +35,15 @@ public enum BuiltInCategory
     OST_PipeCurves = -2000127,
     OST_PipeFitting = -2000128,
     OST_PipeInsulations = -2000129,
+    OST_PlumbingFixtures = -2001160,
     OST_Rooms = -2000130,
     OST_Sections = -2000131,
+    OST_Sprinklers = -2008099,
     OST_StructuralColumns = -2000132,
     OST_TitleBlocks = -2000133,
     OST_VolumeOfInterest = -2000134,
     OST_Walls = -2000135,
+    OST_Windows = -2000136,
 }
 
 public enum BuiltInParameter
@@ -77,6 +80,7 @@ public enum BuiltInParameter
     RBS_PIPE_OUTER_DIAMETER = -1002028,
     RBS_PIPING_SYSTEM_TYPE_PARAM = -1002029,
     RBS_REFERENCE_INSULATION_TYPE = -1002030,
+    RBS_SYSTEM_ABBREVIATION_PARAM = -1140325,
     RBS_SYSTEM_CLASSIFICATION_PARAM = -1002031,
     RBS_SYSTEM_NAME_PARAM = -1002032,
     ROOM_HEIGHT_OFFSET_FROM_LEVEL = -1002033,
