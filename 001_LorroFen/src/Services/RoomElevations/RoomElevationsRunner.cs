@@ -4,7 +4,6 @@ using System.Linq;
 using LorroFen.Core.RoomElevations.Geometry;
 using LorroFen.Core.RoomElevations.Models;
 using LorroFen.Core.RoomElevations.Revit;
-using LorroFen.Services.DimensionSchemes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.UI;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
-using LorroFen.Core.Interfaces;
 using LorroFen.Core.RoomElevations.Geometry;
 using LorroFen.Core.RoomElevations.Models;
 using LorroFen.Core.RoomElevations.Naming;
@@ -42,7 +41,7 @@ namespace LorroFen.Services.RoomElevations
             // one bad wall never cancels the room's other views.
             foreach (RoomFace face in room.Faces)
             {
-                if (face.Skip != FaceSkipReason.None)
+                if (face.Skip != SkipReason.None)
                     continue;
                 try
                 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
-using LorroFen.Core.Interfaces;
 using LorroFen.Core.RoomElevations.Models;
 using LorroFen.Core.RoomElevations.Revit;
 

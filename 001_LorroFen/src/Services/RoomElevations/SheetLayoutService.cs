@@ -39,7 +39,7 @@ public sealed class SheetLayoutService : ISheetLayoutService
         ElevationReport report)
     {
         // Nothing is placed unless a mode is chosen or a sheet is being replaced.
-        if (options.Mode == SheetPlacementMode.None && options.ReplaceSheetId == ElementId.InvalidElementId)
+        if (options.Mode == SheetPlacementMode.NoSheets && options.ReplaceSheetId == ElementId.InvalidElementId)
         {
             return null;
         }

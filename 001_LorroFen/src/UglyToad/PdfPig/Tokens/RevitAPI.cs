@@ -285,7 +285,7 @@ namespace LorroFen.Core.RoomElevations.Models
 namespace LorroFen.Core.RoomElevations.Revit
 {
     public enum ElevationKind { Room, Wall, Column }
-    public enum SheetPlacementMode { None, ExistingSheet, NewSheet }
+    public enum SheetPlacementMode { NoSheets, ExistingSheet, NewSheet }
 }
 namespace LorroFen.Core.SpaceManager
 {
