@@ -71,7 +71,7 @@ public partial class Element
     public Parameter get_Parameter(BuiltInParameter parameterId) =>
         _parameters.FirstOrDefault(p => p.Definition is InternalDefinition d && d.BuiltInParameter == parameterId);
 
-    public virtual BoundingBoxXYZ get_BoundingBox(View view) => null;
+    public virtual BoundingBoxXYZ get_BoundingBox(View view) => Extent == null ? null : new BoundingBoxXYZ { Min = Extent.Min, Max = Extent.Max };
 
     /// <summary>Gives the element a parameter, as a family or a project binding would.</summary>
     internal Parameter AddParameter(string name, StorageType storageType, object value = null, bool readOnly = false,

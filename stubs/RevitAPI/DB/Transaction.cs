@@ -10,7 +10,7 @@ public enum TransactionStatus
     Committed,
 }
 
-public class Transaction : IDisposable
+public partial class Transaction : IDisposable
 {
     private readonly Document _document;
     private TransactionStatus _status = TransactionStatus.Uninitialized;

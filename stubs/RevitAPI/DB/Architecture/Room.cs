@@ -1,6 +1,6 @@
 // Stand-in for the Revit API (RevitAPI.dll): a room of the architectural model.
 namespace Autodesk.Revit.DB.Architecture;
 
-public class Room : SpatialElement
+public partial class Room : SpatialElement
 {
 }
