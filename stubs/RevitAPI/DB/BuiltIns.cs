@@ -43,6 +43,7 @@ public enum BuiltInCategory
     OST_Viewports = -2000510,
     OST_VolumeOfInterest = -2000134,
     OST_Walls = -2000135,
+    OST_Windows = -2000136,
 }
 
 public enum BuiltInParameter

@@ -1,6 +1,6 @@
 // Stand-in for the Revit API (RevitAPI.dll): what room elevations read of walls, doors, columns and
-// links: a wall's side and thickness, a door's rooms, an element's model extent, a link's document and
-// placement; and the test-model helpers that place walls, doors, columns and links.
+// links: a wall's side and thickness, a door's rooms, an element's model extent;
+// and the test-model helper that places walls.
 using Autodesk.Revit.DB.Architecture;
 
 namespace Autodesk.Revit.DB;
@@ -61,25 +61,6 @@ public partial class FamilyInstance
     public Room FromRoom { get; internal set; }
 
     public Room ToRoom { get; internal set; }
-}
-
-public partial class RevitLinkInstance
-{
-    private Document _linkDocument;
-    private Transform _placement = Transform.Identity;
-
-    public Document GetLinkDocument() => _linkDocument;
-
-    public override Transform GetTransform() => new(_placement);
-
-    /// <summary>A link of another model for a test model, placed by the transform.</summary>
-    internal static RevitLinkInstance Make(Document document, Document linked, Transform placement, string name)
-    {
-        var link = new RevitLinkInstance { _linkDocument = linked, _placement = placement };
-        document.AddElement(link);
-        link.Name = name;
-        return link;
-    }
 }
 
 public partial class Document

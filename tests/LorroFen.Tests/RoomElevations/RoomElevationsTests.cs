@@ -118,7 +118,7 @@ public class RoomElevationsTests
         using (var tx = new Transaction(host.Doc, "link"))
         {
             tx.Start();
-            link = RevitLinkInstance.Make(host.Doc, linked.Doc, Transform.CreateTranslation(new XYZ(100, 50, 0)), "АР.rvt : 1");
+            link = RevitLinkInstance.Create(host.Doc, linked.Doc, Transform.CreateTranslation(new XYZ(100, 50, 0)));
             tx.Commit();
         }
         var options = new BoundaryOptions { Clockwise = true, StartRule = StartCornerRule.Entrance, MinSegmentLengthFt = 0.3 };

@@ -1,35 +1,33 @@
-// Stand-in for the Revit API (RevitAPI.dll): a room's number, level, heights and boundary loops, and the
-// test-model helper that places one. The boundary is kept as given (loops of curves with the element
-// that bounds each), as the host would compute it from the walls.
+// Stand-in for the Revit API (RevitAPI.dll): a room's height, its boundary loops when given (outer loop,
+// islands, arcs: loops of curves with the element that bounds each, as the host would compute them), the
+// room at a point, and the test-model helper that places such a room.
 namespace Autodesk.Revit.DB.Architecture;
 
 public partial class Room
 {
     private List<List<(Curve Curve, ElementId Element)>> _loops = new();
 
-    public string Number { get; set; } = string.Empty;
-
-    public Level Level => Document?.GetElement(LevelId) as Level;
-
-    public double BaseOffset { get; set; }
-
+    /// <summary>Height of the room's volume above its base, feet.</summary>
     public double UnboundedHeight { get; set; }
 
-    /// <summary>Plan area of the outer loop less the inner ones; 0 for a room without a boundary.</summary>
-    public double Area
+    /// <summary>With loops given to the room: the outer loop's area less the inner ones'; else as bounded by walls.</summary>
+    public new double Area
     {
         get
         {
-            if (_loops.Count == 0) return 0;
+            if (_loops.Count == 0) return base.Area;
             var areas = _loops.Select(l => Math.Abs(SignedArea(l))).ToList();
             return areas[0] - areas.Skip(1).Sum();
         }
     }
 
-    public IList<IList<BoundarySegment>> GetBoundarySegments(SpatialElementBoundaryOptions options) =>
-        _loops.Select(l => (IList<BoundarySegment>)l.Select(s => new BoundarySegment(s.Curve, s.Element)).ToList()).ToList();
+    /// <summary>The loops given to the room (outer first, then islands); else the loop of walls around it.</summary>
+    public new IList<IList<BoundarySegment>> GetBoundarySegments(SpatialElementBoundaryOptions options) =>
+        _loops.Count == 0
+            ? base.GetBoundarySegments(options)
+            : _loops.Select(l => (IList<BoundarySegment>)l.Select(s => new BoundarySegment(s.Element, s.Curve)).ToList()).ToList();
 
-    /// <summary>True when the plan point lies inside the outer loop and outside the inner ones.</summary>
+    /// <summary>True when the point lies in the room's volume: inside the outer loop, outside the inner ones.</summary>
     internal bool Contains(XYZ point)
     {
         if (_loops.Count == 0 || Level == null) return false;
@@ -38,16 +36,17 @@ public partial class Room
         return Inside(_loops[0], point) && !_loops.Skip(1).Any(l => Inside(l, point));
     }
 
-    /// <summary>Places a room for a test model: loops of curves in walk order, the outer loop first.</summary>
+    /// <summary>Places a room for a test model with its boundary given: loops of curves in walk order, the
+    /// outer loop first, each curve with the element that bounds it. No loops: an unplaced room.</summary>
     internal static Room Make(Document document, Level level, string number, string name, double height,
         IEnumerable<IEnumerable<(Curve Curve, ElementId Element)>> loops)
     {
-        var room = new Room { Number = number, UnboundedHeight = height, LevelId = level.Id };
-        room._loops = loops.Select(l => l.ToList()).ToList();
-        // A room without a boundary is not placed: it has no location.
-        var pts = room._loops.FirstOrDefault()?.Select(s => s.Curve.GetEndPoint(0)).ToList() ?? new List<XYZ>();
-        if (pts.Count > 0) room.Location = new LocationPoint(new XYZ(pts.Average(p => p.X), pts.Average(p => p.Y), level.Elevation));
-        document.AddElement(room, BuiltInCategory.OST_Rooms);
+        var given = loops.Select(l => l.ToList()).ToList();
+        var pts = given.FirstOrDefault()?.Select(s => s.Curve.GetEndPoint(0)).ToList() ?? new List<XYZ>();
+        var at = pts.Count > 0 ? new UV(pts.Average(p => p.X), pts.Average(p => p.Y)) : UV.Zero;
+        var room = Place(document, new Room { UnboundedHeight = height, _loops = given }, level, at, BuiltInCategory.OST_Rooms);
+        if (pts.Count == 0) room.Location = null;
+        room.Number = number;
         room.Name = name;
         return room;
     }

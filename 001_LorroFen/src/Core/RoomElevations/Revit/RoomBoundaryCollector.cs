@@ -141,10 +141,7 @@ namespace LorroFen.Core.RoomElevations.Revit
         private List<List<Segment2>> ReadLoops(Room room)
         {
             var result = new List<List<Segment2>>();
-            var boundary = room.GetBoundarySegments(new SpatialElementBoundaryOptions
-            {
-                SpatialElementBoundaryLocation = SpatialElementBoundaryLocation.Finish,
-            });
+            var boundary = room.GetBoundarySegments(new SpatialElementBoundaryOptions());
             if (boundary == null)
             {
                 return result;
