@@ -84,7 +84,7 @@ public static class RunBuilder
 
         // Прогоны упорядочены по id: порядок групп есть часть вывода, а словарь его не даёт.
         var groups = runCurves
-            .GroupBy(Find)
+            .GroupBy(c => Find(c.Id))
             .Select(g => g.OrderBy(c => c.Id).ToList())
             .OrderBy(g => g[0].Id);
 
