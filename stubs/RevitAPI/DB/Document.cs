@@ -141,7 +141,7 @@ public partial class Document
         _undo.RemoveRange(mark, _undo.Count - mark);
     }
 
-    internal void Accept() => _undo.Clear();
+    internal void Accept() { if (OpenGroups == 0) _undo.Clear(); }
 
     private T Add<T>(T element) where T : Element
     {

@@ -7,6 +7,8 @@ public class ElementId : IEquatable<ElementId>
 
     public ElementId(long id) => Value = id;
 
+    public int IntegerValue => (int)Value;
+
     public long Value { get; }
 
     public bool Equals(ElementId other) => other is not null && other.Value == Value;

@@ -10,7 +10,7 @@ public enum TransactionStatus
     Committed,
 }
 
-public class Transaction : IDisposable
+public partial class Transaction : IDisposable
 {
     private readonly Document _document;
     private TransactionStatus _status = TransactionStatus.Uninitialized;
@@ -39,6 +39,7 @@ public class Transaction : IDisposable
     public TransactionStatus Commit()
     {
         EnsureOpen();
+        Preprocess();
         _document.OpenTransaction = null;
         _document.Accept();
         return _status = TransactionStatus.Committed;

@@ -40,7 +40,7 @@ internal static class DimensionCreator
             foreach (var t in dim.Targets)
             {
                 Reference? r = null;
-                if (t.Kind == TargetKind.Element)
+                if (t.Kind == TargetKind.Ref)
                 {
                     if (collected.Refs.TryGetValue(t.RefKey!, out var src)) r = src.Resolve(doc);
                 }
@@ -58,7 +58,7 @@ internal static class DimensionCreator
                 if (r != null)
                 {
                     refs.Append(r);
-                    if (t.Kind == TargetKind.Element) hasRealRef = true; else axisCount++;
+                    if (t.Kind == TargetKind.Ref) hasRealRef = true; else axisCount++;
                 }
             }
 

@@ -387,8 +387,8 @@ namespace LorroFen.ViewModels.MEP.AutoDimension
                 Pipes = Pipes,
                 Ducts = Ducts,
                 Trays = Trays,
-                RectDuctMode = DuctByAxis ? MeasureMode.Center : MeasureMode.Edge,
-                TrayMode = TrayByAxis ? MeasureMode.Center : MeasureMode.Edge,
+                RectDuctMode = DuctByAxis ? MeasureMode.Axis : MeasureMode.Edge,
+                TrayMode = TrayByAxis ? MeasureMode.Axis : MeasureMode.Edge,
                 Edge = EdgeFar ? EdgeSide.Far : EdgeSide.Near,
                 Priority = PriorityGrids
                     ? RefPriority.GridsFirst
