@@ -10,11 +10,6 @@ public enum HorizontalTextAlignment
     Right,
 }
 
-public enum ElementTypeGroup
-{
-    TextNoteType,
-}
-
 public enum GraphicsStyleType
 {
     Projection,
@@ -137,14 +132,4 @@ public partial class DetailCurve : CurveElement
 public partial class Category
 {
     public Category Parent { get; internal set; }
-}
-
-public partial class Document
-{
-    /// <summary>The default type of the group: the first text note type of the document.</summary>
-    public ElementId GetDefaultElementTypeId(ElementTypeGroup defaultTypeId) => defaultTypeId switch
-    {
-        ElementTypeGroup.TextNoteType => Elements.OfType<TextNoteType>().FirstOrDefault()?.Id ?? ElementId.InvalidElementId,
-        _ => ElementId.InvalidElementId,
-    };
 }

@@ -9,6 +9,8 @@ public class ElementId : IEquatable<ElementId>
 
     public ElementId(BuiltInCategory id) => Value = (long)id;
 
+    public int IntegerValue => (int)Value;
+
     public long Value { get; }
 
     public bool Equals(ElementId other) => other is not null && other.Value == Value;

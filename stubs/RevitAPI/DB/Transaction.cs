@@ -39,6 +39,7 @@ public partial class Transaction : IDisposable
     public TransactionStatus Commit()
     {
         EnsureOpen();
+        Preprocess();
         _document.OpenTransaction = null;
         _document.Accept();
         return _status = TransactionStatus.Committed;
