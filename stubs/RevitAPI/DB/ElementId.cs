@@ -7,6 +7,10 @@ public class ElementId : IEquatable<ElementId>
 
     public ElementId(long id) => Value = id;
 
+    public ElementId(BuiltInCategory id) => Value = (long)id;
+
+    public int IntegerValue => (int)Value;
+
     public long Value { get; }
 
     public bool Equals(ElementId other) => other is not null && other.Value == Value;

@@ -1,135 +1,132 @@
-// Stand-in for the Revit API (RevitAPI.dll): sheets and their title blocks, the sheet sets of the
-// print settings, and the project browser's sheet folders. A sheet's number, name and current
-// revision are its parameters; a title block placed on a sheet takes its size from its type.
-using System.Collections;
+// Stand-in for the Revit API (RevitAPI.dll): sheets and the viewports that place views on them. A
+// viewport shows its view's crop box at the view's scale, centred on its box centre; the projection of
+// a view is its crop box frame (model → view coordinates).
+using Autodesk.Revit.DB.Architecture;
 
 namespace Autodesk.Revit.DB;
 
 public partial class ViewSheet : View
 {
-    private Parameter _number;
-    private Parameter _name;
+    private string _number = string.Empty;
 
-    internal ViewSheet() { ViewType = ViewType.DrawingSheet; }
+    internal ViewSheet() { }
 
     public string SheetNumber
     {
-        get => _number.AsString();
-        set => _number.Set(value);
+        get => _number;
+        set
+        {
+            if (Document != null && Document.Elements.OfType<ViewSheet>().Any(s => s != this && string.Equals(s.SheetNumber, value, StringComparison.OrdinalIgnoreCase)))
+                throw new Exceptions.ArgumentException("The sheet number is already in use.");
+            Change(_number, value, v => _number = v);
+        }
     }
 
-    public override string Name
-    {
-        get => _name?.AsString() ?? string.Empty;
-        set => _name.Set(value);
-    }
-
-    public bool IsPlaceholder { get; internal set; }
-
-    /// <summary>Makes a sheet with the next free number and, unless the id is invalid, a title block of the given type on it.</summary>
+    /// <summary>A new sheet; with a title block type, an instance of it at the sheet's origin.</summary>
     public static ViewSheet Create(Document document, ElementId titleBlockTypeId)
     {
-        FamilySymbol titleBlock = null;
-        if (titleBlockTypeId != ElementId.InvalidElementId
-            && (titleBlock = document.GetElement(titleBlockTypeId) as FamilySymbol)?.Category?.BuiltInCategory != BuiltInCategory.OST_TitleBlocks)
-            throw new Exceptions.ArgumentException("The id is not a title block type of the document.");
-
-        var sheet = document.AddElement(new ViewSheet(), BuiltInCategory.OST_Sheets);
+        var block = titleBlockTypeId == ElementId.InvalidElementId ? null : document.GetElement(titleBlockTypeId) as FamilySymbol;
+        if (titleBlockTypeId != ElementId.InvalidElementId && block == null)
+            throw new Exceptions.ArgumentException("The title block type is not in the document.");
+        var sheet = new ViewSheet { ViewType = ViewType.DrawingSheet, Scale = 1 };
+        document.AddElement(sheet);
         var n = 1;
-        while (document.Elements.OfType<ViewSheet>().Any(s => s != sheet && s.SheetNumber == n.ToString())) n++;
-        sheet._number = sheet.AddParameter("Номер листа", StorageType.String, n.ToString(), builtIn: BuiltInParameter.SHEET_NUMBER);
-        sheet._name = sheet.AddParameter("Имя листа", StorageType.String, "Без имени", builtIn: BuiltInParameter.SHEET_NAME);
-        sheet.AddParameter("Текущая редакция", StorageType.String, string.Empty, true, BuiltInParameter.SHEET_CURRENT_REVISION);
-
-        if (titleBlock != null)
+        while (document.Elements.OfType<ViewSheet>().Any(s => s.SheetNumber == "A" + n)) n++;
+        sheet.SheetNumber = "A" + n;
+        sheet.Name = "Unnamed";
+        if (block != null)
         {
-            var instance = new FamilyInstance { OwnerViewId = sheet.Id };
-            instance.SetTypeId(titleBlock.Id);
-            instance.Location = new LocationPoint(XYZ.Zero);
+            var instance = new FamilyInstance { OwnerViewId = sheet.Id, Location = new LocationPoint(XYZ.Zero) };
+            instance.SetTypeId(block.Id);
+            instance.Extent = block.Extent;
             document.AddElement(instance, BuiltInCategory.OST_TitleBlocks);
-            instance.Name = titleBlock.Name;
-            foreach (var size in new[] { (BuiltInParameter.SHEET_WIDTH, "Ширина листа"), (BuiltInParameter.SHEET_HEIGHT, "Высота листа") })
-                instance.AddParameter(size.Item2, StorageType.Double, null, true, size.Item1).Computed =
-                    () => titleBlock.get_Parameter(size.Item1)?.AsDouble() ?? 0.0;
+            instance.Name = block.Name;
         }
+        sheet.AddExportParameters();
         return sheet;
     }
 }
 
-/// <summary>A set of views: what a sheet set holds.</summary>
-public class ViewSet : IEnumerable
+public partial class Viewport : Element
 {
-    private readonly List<View> _views = new();
+    private XYZ _center;
 
-    public int Size => _views.Count;
+    internal Viewport() { }
 
-    public bool IsEmpty => _views.Count == 0;
+    public ElementId ViewId { get; private set; }
 
-    public bool Insert(View view)
+    public ElementId SheetId => OwnerViewId;
+
+    private View View => Document.GetElement(ViewId) as View;
+
+    /// <summary>False for a sheet, a template or a view already placed on a sheet.</summary>
+    public static bool CanAddViewToSheet(Document document, ElementId viewSheetId, ElementId viewId) =>
+        document.GetElement(viewSheetId) is ViewSheet
+        && document.GetElement(viewId) is View { IsTemplate: false } view and not ViewSheet
+        && !document.Elements.OfType<Viewport>().Any(v => v.ViewId == view.Id);
+
+    public static Viewport Create(Document document, ElementId viewSheetId, ElementId viewId, XYZ point)
     {
-        if (_views.Contains(view)) return false;
-        _views.Add(view);
-        return true;
+        if (!CanAddViewToSheet(document, viewSheetId, viewId))
+            throw new Exceptions.ArgumentException("The view cannot be added to the sheet.");
+        var viewport = new Viewport { ViewId = viewId, OwnerViewId = viewSheetId, _center = point };
+        var type = document.Elements.OfType<ElementType>().FirstOrDefault(t => t.Category?.BuiltInCategory == BuiltInCategory.OST_Viewports);
+        if (type != null) viewport.SetTypeId(type.Id);
+        return document.AddElement(viewport, BuiltInCategory.OST_Viewports);
     }
 
-    public bool Contains(View view) => _views.Contains(view);
+    public ICollection<ElementId> GetValidTypes() =>
+        Document.Elements.OfType<ElementType>().Where(t => t.Category?.BuiltInCategory == BuiltInCategory.OST_Viewports)
+            .Select(t => t.Id).ToList();
 
-    public IEnumerator GetEnumerator() => _views.GetEnumerator();
+    public XYZ GetBoxCenter() => _center;
+
+    public void SetBoxCenter(XYZ newCenterPoint) => Change(_center, newCenterPoint, v => _center = v);
+
+    /// <summary>The crop box on the sheet around the box centre.</summary>
+    public Outline GetBoxOutline()
+    {
+        var (w, h) = SizeOnSheet();
+        return new Outline(new XYZ(_center.X - w / 2, _center.Y - h / 2, 0), new XYZ(_center.X + w / 2, _center.Y + h / 2, 0));
+    }
+
+    /// <summary>View coordinates (feet of model) → sheet: scaled down, the crop centre at the box centre.</summary>
+    public Transform GetProjectionToSheetTransform()
+    {
+        var view = View;
+        var crop = view.CropBox;
+        var k = 1.0 / Math.Max(1, view.Scale);
+        var cropCenter = (crop.Min + crop.Max) / 2;
+        var t = Transform.Identity;
+        t.BasisX = new XYZ(k, 0, 0);
+        t.BasisY = new XYZ(0, k, 0);
+        t.BasisZ = new XYZ(0, 0, k);
+        t.Origin = new XYZ(_center.X - cropCenter.X * k, _center.Y - cropCenter.Y * k, 0);
+        return t;
+    }
+
+    internal override bool DependsOn(Element element) => element.Id == ViewId || element.Id == OwnerViewId;
+
+    private (double W, double H) SizeOnSheet()
+    {
+        var view = View;
+        var crop = view?.CropBox;
+        if (crop == null) return (0, 0);
+        var k = 1.0 / Math.Max(1, view.Scale);
+        return (Math.Abs(crop.Max.X - crop.Min.X) * k, Math.Abs(crop.Max.Y - crop.Min.Y) * k);
+    }
 }
 
-/// <summary>A named sheet set of the print settings, as the print dialog saves it.</summary>
-public partial class ViewSheetSet : Element
+public partial class ScheduleSheetInstance : Element
 {
-    internal ViewSheetSet() { }
-
-    public ViewSet Views { get; internal set; } = new();
-
-    /// <summary>Makes a saved sheet set, as the print dialog of the host would.</summary>
-    internal static ViewSheetSet Make(Document document, string name, IEnumerable<View> views)
-    {
-        var set = document.AddElement(new ViewSheetSet());
-        set.Name = name;
-        foreach (var view in views) set.Views.Insert(view);
-        return set;
-    }
+    internal ScheduleSheetInstance() { }
 }
 
-/// <summary>The project browser's organisation of sheets: folders by sheet parameters.</summary>
-public class BrowserOrganization
+public partial class TransformWithBoundary
 {
-    private readonly Document _document;
+    private readonly Transform _transform;
 
-    private BrowserOrganization(Document document) => _document = document;
+    internal TransformWithBoundary(Transform transform) => _transform = transform;
 
-    public static BrowserOrganization GetCurrentBrowserOrganizationForSheets(Document document) => new(document);
-
-    /// <summary>The folders above the element, outermost first; a folder of an empty value shows as "???", as the browser does.</summary>
-    public IList<FolderItemInfo> GetFolderItems(ElementId elementId)
-    {
-        var element = _document.GetElement(elementId);
-        var items = new List<FolderItemInfo>();
-        if (element is not ViewSheet) return items;
-        foreach (var name in _document.SheetBrowserFolders)
-        {
-            var parameter = element.LookupParameter(name);
-            if (parameter == null) continue;
-            var value = parameter.AsValueString();
-            items.Add(new FolderItemInfo(new ElementId(name.GetHashCode()), string.IsNullOrEmpty(value) ? "???" : value));
-        }
-        return items;
-    }
-}
-
-public class FolderItemInfo
-{
-    internal FolderItemInfo(ElementId elementId, string name)
-    {
-        ElementId = elementId;
-        Name = name;
-    }
-
-    /// <summary>The parameter the folder groups by.</summary>
-    public ElementId ElementId { get; }
-
-    public string Name { get; }
+    public Transform GetModelToProjectionTransform() => new(_transform);
 }

@@ -41,7 +41,7 @@ public sealed class ExportSheetsTests : IDisposable
         t.Commit();
     }
 
-    /// <summary>АР: 1 and 2 (A3), 10 (A1, a name with a slash and a zero-width space); КР: 1 (A3, same name as АР 1).</summary>
+    /// <summary>АР: 1 and 2 (A3), 10 (A1, a name with a slash and a zero-width space); КР: К1 (A3, same name as АР 1).</summary>
     private static Document Project()
     {
         var doc = new Document { Title = "Дом" };
@@ -49,16 +49,14 @@ public sealed class ExportSheetsTests : IDisposable
         {
             doc.ProjectInformation.AddParameter("Шифр проекта", StorageType.String, "П-17");
             var a3 = FamilySymbol.Make(doc, "Штамп", "А3", BuiltInCategory.OST_TitleBlocks);
-            a3.AddParameter("Ширина листа", StorageType.Double, 420 / 304.8, builtIn: BuiltInParameter.SHEET_WIDTH);
-            a3.AddParameter("Высота листа", StorageType.Double, 297 / 304.8, builtIn: BuiltInParameter.SHEET_HEIGHT);
+            a3.Extent = new BoundingBoxXYZ { Min = XYZ.Zero, Max = new XYZ(420 / 304.8, 297 / 304.8, 0) };
             a3.AddParameter("Формат", StorageType.String, "A3");
             var a1 = FamilySymbol.Make(doc, "Штамп", "А1", BuiltInCategory.OST_TitleBlocks);
-            a1.AddParameter("Ширина листа", StorageType.Double, 841 / 304.8, builtIn: BuiltInParameter.SHEET_WIDTH);
-            a1.AddParameter("Высота листа", StorageType.Double, 594 / 304.8, builtIn: BuiltInParameter.SHEET_HEIGHT);
+            a1.Extent = new BoundingBoxXYZ { Min = XYZ.Zero, Max = new XYZ(841 / 304.8, 594 / 304.8, 0) };
             a1.AddParameter("Формат", StorageType.String, "A1");
             foreach (var (section, number, name, type) in new[]
                      {
-                         ("КР", "1", "Общие данные", a3), ("АР", "10", "Разрез 1/1\u200B", a1),
+                         ("КР", "К1", "Общие данные", a3), ("АР", "10", "Разрез 1/1\u200B", a1),
                          ("АР", "2", "План", a3), ("АР", "1", "Общие данные", a3),
                      })
             {
@@ -99,9 +97,9 @@ public sealed class ExportSheetsTests : IDisposable
         var service = new ExportSheetsService();
         var items = Items(service, Project());
 
-        service.UpdateFileNamePreviews(items, "<Шифр проекта>_{Номер листа}_{Имя листа}_[Формат]", removeInvisibleUnicode: true);
+        service.UpdateFileNamePreviews(items, "<Шифр проекта>_{Имя листа}_[Формат]", removeInvisibleUnicode: true);
 
-        Assert.Equal(new[] { "П-17_1_Общие данные_A3", "П-17_2_План_A3", "П-17_10_Разрез 11_A1", "П-17_1_Общие данные_A3 (2)" },
+        Assert.Equal(new[] { "П-17_Общие данные_A3", "П-17_План_A3", "П-17_Разрез 11_A1", "П-17_Общие данные_A3 (2)" },
             items.Select(i => i.FileName));
         // Kept, the zero-width space makes a name that looks the same but differs.
         Assert.Equal("Разрез 11\u200B", service.PreviewFileName(items[2], "{Имя листа}", removeInvisibleUnicode: false));
@@ -144,7 +142,7 @@ public sealed class ExportSheetsTests : IDisposable
         ExportResultViewModel shown = null;
         vm.ShowResult = r => shown = r;
         vm.AskExisting = _ => ExistingFilesAction.Skip;
-        vm.ApplySetCommand.Execute(new SheetSelectionSet { SheetNumbers = { "1", "10" } });
+        vm.ApplySetCommand.Execute(new SheetSelectionSet { SheetNumbers = { "1", "10", "К1" } });
         vm.Folder = Out;
         vm.ExportDwg = true;
         vm.DwgSetup = "ГОСТ";
@@ -156,11 +154,11 @@ public sealed class ExportSheetsTests : IDisposable
         vm.ExportCommand.Execute(null);
 
         Assert.NotNull(shown);
-        Assert.Equal(new[] { "АР-1.pdf", "АР-10.pdf", "КР-1.pdf", "АР-1.dwg", "КР-1.dwg", "П-17 комплект.pdf" },
+        Assert.Equal(new[] { "АР-1.pdf", "АР-10.pdf", "КР-К1.pdf", "АР-1.dwg", "КР-К1.dwg", "П-17 комплект.pdf" },
             shown.Rows.Where(r => r.Kind == "ok").Select(r => r.File));
         Assert.Equal("АР-10.dwg", Assert.Single(shown.Rows, r => r.Kind == "skip").File);
-        Assert.Contains("setup: ГОСТ", File.ReadAllText(Path.Combine(Out, "КР-1.dwg")));
-        Assert.Equal(new[] { "view: 1 - Общие данные", "view: 10 - Разрез 1/1\u200B", "view: 1 - Общие данные" },
+        Assert.Contains("setup: ГОСТ", File.ReadAllText(Path.Combine(Out, "КР-К1.dwg")));
+        Assert.Equal(new[] { "view: 1 - Общие данные", "view: 10 - Разрез 1/1\u200B", "view: К1 - Общие данные" },
             File.ReadAllLines(Path.Combine(Out, "П-17 комплект.pdf")).Where(l => l.StartsWith("view:")));
 
         // A PDF printer that is not installed fails each sheet; the report lists them as errors.
