@@ -25,6 +25,7 @@ namespace LorroFen.Commands.HeatLoss
         /// </summary>
         private ActionType _currentAction = ActionType.None;
         private ModelItem _selectedModel;
+        private List<LevelMappingItem> _selectedLevels;
         private string _numberParam = "";
         private string _nameParam = "";
 
@@ -108,6 +109,8 @@ namespace LorroFen.Commands.HeatLoss
                 {
                     // A mapping missing either level is skipped, so such levels create nothing.
                     if (levelMapping.SourceLevel == null || levelMapping.TargetLevel == null) continue; // User opted to not map this level
+                    // The row names the target level by id; the level itself lives in this document.
+                    if (doc.GetElement(new ElementId(levelMapping.TargetLevel.Id)) is not Level target) continue;
 
                     // Filter rooms by that source level, then map the parameters
                     var roomsOnLevel = rooms.Where(r => r.LevelId == levelMapping.SourceLevel.Id).ToList();
@@ -136,7 +139,7 @@ namespace LorroFen.Commands.HeatLoss
                         try
                         {
                             // Create space on TargetLevel (User-Facing Level in active doc)
-                            newSpace = doc.Create.NewSpace(levelMapping.TargetLevel, uv);
+                            newSpace = doc.Create.NewSpace(target, uv);
                         }
                         catch
                         {
@@ -208,7 +211,7 @@ namespace LorroFen.Commands.HeatLoss
                         // Always set the limit offset regardless if upper level is invalid
                         newSpace.get_Parameter(BuiltInParameter.ROOM_UPPER_OFFSET).Set(sourceLimitOffset);
 
-                        allCreatedSpaces.Add((newSpace, savedRoom, levelMapping.TargetLevel));
+                        allCreatedSpaces.Add((newSpace, savedRoom, target));
                     }
                 }
 
@@ -254,7 +257,7 @@ namespace LorroFen.Commands.HeatLoss
                 .ToList();
 
             // Target Levels in current document based on selection
-            var targetLevelIds = _selectedLevels.Where(l => l.TargetLevel != null).Select(l => l.TargetLevel.Id).ToHashSet();
+            var targetLevelIds = _selectedLevels.Where(l => l.TargetLevel != null).Select(l => new ElementId(l.TargetLevel.Id)).ToHashSet();
 
             // Filter spaces by target levels
             var spacesToDelete = allSpaces.Where(s => targetLevelIds.Contains(s.LevelId)).ToList();

@@ -11,16 +11,11 @@ namespace LorroFen.ViewModels.SpaceManager
 {
     public partial class LevelMappingItem : ObservableObject
     {
-        public ObservableCollection<Level> AvailableTargetLevels { get; set; }
-
-        [ObservableProperty]
-        private bool _isSelected = true;
-
-        [ObservableProperty]
-        private string _sourceLevelName;
-
-        [ObservableProperty]
-        private Level _targetLevel;
+        /// <summary>
+        /// Уровень исходной модели (старая схема с обработчиком события): по нему отбираются
+        /// помещения. Имя, цель и выбор строки берутся из общей части строки (LevelMappingItem.cs).
+        /// </summary>
+        public Level SourceLevel { get; set; }
     }
 
     public partial class SpaceManagerViewModel : ObservableObject
@@ -187,23 +182,22 @@ namespace LorroFen.ViewModels.SpaceManager
             Levels.Clear();
             // One shared collection backs every row's target list, so all combo boxes offer the
             // same levels in elevation order.
-            var targetLevelsList = new ObservableCollection<Level>(_currentTargetLevels);
+            var targetLevelsList = _currentTargetLevels.Select(l => new LevelOption(l.Id.Value, l.Name, l.Elevation)).ToList();
 
             foreach (var sl in levelsWithRooms)
             {
-                var item = new LevelMappingItem
+                var item = new LevelMappingItem(sl.Id.Value, sl.Name, sl.Elevation,
+                    rooms.Count(r => r.LevelId == sl.Id), 0, targetLevelsList)
                 {
-                    SourceLevelName = sl.Name,
                     SourceLevel = sl,
-                    AvailableTargetLevels = targetLevelsList,
                     IsSelected = true
                 };
                 
                 // Picks the target level whose elevation is within 0.1 internal units (feet) of
                 // the source level, else the lowest target level; with no target levels the
                 // mapping stays null.
-                item.TargetLevel = _currentTargetLevels.FirstOrDefault(tl => Math.Abs(tl.Elevation - sl.Elevation) < 0.1) 
-                                ?? _currentTargetLevels.FirstOrDefault();
+                item.TargetLevel = targetLevelsList.FirstOrDefault(tl => Math.Abs(tl.ElevationFeet - sl.Elevation) < 0.1) 
+                                ?? targetLevelsList.FirstOrDefault();
 
                 Levels.Add(item);
             }
@@ -220,9 +214,6 @@ namespace LorroFen.ViewModels.SpaceManager
 
         [ObservableProperty]
         private string _selectedNameParameter = "Имя";
-
-        [ObservableProperty]
-        private ObservableCollection<LevelMappingItem> _levels = new ObservableCollection<LevelMappingItem>();
 
         [ObservableProperty]
         private bool _isSelectAll = true;
