@@ -2,6 +2,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.UI;
+using LorroFen.Commands.HeatLoss;
 using LorroFen.Core.SpaceManager;
 using LorroFen.Services.Common;
 using LorroFen.Services.HeatLoss.SpaceManager;
@@ -122,6 +123,43 @@ public class SpaceManagerTests
         await vm.DeleteCommand.ExecuteAsync(null);
 
         Assert.Equal(new[] { "Кухня" }, SpaceNames(host, first));
+    }
+
+    [Fact]
+    public void OldHandler_CreatesFromMappedLevels_ThenDeletesUnplacedThenAll()
+    {
+        var host = new Document();
+        Level level = null;
+        Change(host, () =>
+        {
+            level = Level.Create(host, 0);
+            Level.Create(host, 12);
+            TwoBays(host, level, 0);
+            var kitchen = host.Create.NewRoom(level, new UV(5, 5));
+            kitchen.Number = "1";
+            kitchen.Name = "Кухня";
+            var hall = host.Create.NewRoom(level, new UV(15, 5));
+            hall.Number = "2";
+            hall.Name = "Холл";
+            host.Create.NewSpace(level, new UV(50, 50));   // outside every wall loop: unbounded
+        });
+        var vm = ViewModel(host);
+        var handler = new SpaceManagerEventHandler();
+        vm.Initialize(host, new UIDocument(host), ExternalEvent.Create(handler), handler);
+
+        var row = Assert.Single(vm.Levels);
+        Assert.Equal((level, level.Id.Value), (row.SourceLevel, row.TargetLevel.Id));
+
+        vm.CreateSpacesCommand.Execute(null);
+        Assert.Equal("Создано пространств: 2", TaskDialog.Shown.Last().MainInstruction);
+        Assert.Equal(new[] { "Кухня", "Пространство", "Холл" }, SpaceNames(host, level));
+
+        vm.DeleteUnplacedSpacesCommand.Execute(null);
+        Assert.Equal(new[] { "Кухня", "Холл" }, SpaceNames(host, level));
+
+        vm.DeleteAllSpacesCommand.Execute(null);
+        Assert.Empty(SpaceNames(host, level));
+        Assert.Equal("Успешно удалено пространств: 2", TaskDialog.Shown.Last().MainInstruction);
     }
 
     private static string[] SpaceNames(Document doc, Level level) =>
