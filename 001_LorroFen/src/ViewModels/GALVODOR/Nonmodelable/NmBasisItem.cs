@@ -9,7 +9,7 @@ namespace LorroFen.ViewModels.GALVODOR.Nonmodelable;
 /// <summary>
 /// One basis line of the type window - a code and its quoted text.
 /// </summary>
-public sealed class NmBasisItem : ObservableObject {
+public sealed partial class NmBasisItem : ObservableObject {
     private readonly Action _changed;
     private readonly Action<NmBasisItem> _remove;
 

@@ -10,7 +10,7 @@ namespace LorroFen.ViewModels.GALVODOR.Nonmodelable;
 /// A manual specification row: which category it is placed into, what
 /// it holds, and whether it is in the model or waiting to be applied.
 /// </summary>
-public sealed class NmManualItem : ObservableObject {
+public sealed partial class NmManualItem : ObservableObject {
     private readonly Action _changed;
 
     public NmManualItem(ManualItemModel item, string typeId, bool placed, Action changed) {

@@ -11,7 +11,7 @@ namespace LorroFen.ViewModels.GALVODOR.Nonmodelable;
 /// <summary>
 /// One norm of the table - where it counts, from what, by what.
 /// </summary>
-public sealed class NmNormItem : ObservableObject {
+public sealed partial class NmNormItem : ObservableObject {
     private readonly NmType _type;
     private readonly Action _changed;
     private readonly Action<NmNormItem> _remove;

@@ -9,7 +9,7 @@ namespace LorroFen.ViewModels.GALVODOR.Nonmodelable;
 /// <summary>
 /// One row of the pipe fixtures step table - диаметр сверху и масса.
 /// </summary>
-public sealed class NmPipeStepItem : ObservableObject {
+public sealed partial class NmPipeStepItem : ObservableObject {
     private readonly Action _changed;
     private readonly Action<NmPipeStepItem> _remove;
 

@@ -12,7 +12,7 @@ namespace LorroFen.ViewModels.GALVODOR.Nonmodelable;
 /// <summary>
 /// The conditions of a rule and what the rule catches in the model.
 /// </summary>
-public sealed class NmRuleEditor : ObservableObject {
+public sealed partial class NmRuleEditor : ObservableObject {
     private readonly Action _changed;
     private readonly Func<NmRule, IEnumerable<NmFoundType>> _find;
     private readonly NmCatalog _catalog;
