@@ -25,6 +25,7 @@ public partial class Document
         _document.AddElement(instance, symbol.Category?.BuiltInCategory ?? BuiltInCategory.INVALID);
         instance.Name = symbol.Name;
         symbol.PlaceConnectors(instance);
+        symbol.Family?.AddInstanceParameters(instance);
         return instance;
     }
 }

@@ -24,6 +24,7 @@ public enum BuiltInCategory
     OST_FabricationPipework = -2000116,
     OST_FlexDuctCurves = -2000117,
     OST_FlexPipeCurves = -2000118,
+    OST_GenericModel = -2000151,
     OST_Grids = -2000119,
     OST_InvisibleLines = -2000120,
     OST_Levels = -2000121,

@@ -100,7 +100,7 @@ namespace LorroFen.ViewModels.GALVODOR.Grouping
         public void SyncSortItems()
         {
             var values = CategoryMappings.Select(m => m.Value)
-                .Concat(FamilyExceptions.Select(e => e.AlternativeValue))
+                .Concat(FamilyExceptions.Where(e => !string.IsNullOrWhiteSpace(e.SearchSubstring)).Select(e => e.AlternativeValue))
                 .Concat(NestedRules.Where(r => r.Behavior == NestedBehavior.FixedValue).Select(r => r.FixedValue))
                 .Where(v => !string.IsNullOrWhiteSpace(v)).Select(v => v.Trim())
                 .Distinct().ToList();
