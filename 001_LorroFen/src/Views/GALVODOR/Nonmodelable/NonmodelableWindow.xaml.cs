@@ -7,6 +7,8 @@ namespace LorroFen.Views.GALVODOR.Nonmodelable
 {
     public partial class NonmodelableWindow : Window
     {
+        private readonly NonmodelableWindowViewModel _viewModel;
+
         public NonmodelableWindow(NonmodelableWindowViewModel viewModel)
         {
             LorrofenTheme.Apply(this);
