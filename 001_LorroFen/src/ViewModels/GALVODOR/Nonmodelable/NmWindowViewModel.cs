@@ -481,16 +481,21 @@ public sealed partial class NmWindowViewModel : ObservableObject {
 
     private void ReadModel() {
         _model = NmModelReader.Read(_doc, Catalog, _settings.SystemParameter);
+        List<(string Name, int Count)> found = _model.Pipes.Select(p => p.System)
+            .Concat(_model.Ducts.Select(d => d.System))
+            .Concat(_model.Insulations.Select(i => i.System))
+            .GroupBy(s => s.Length == 0 ? NoSystem : s)
+            .Select(g => (Name: g.Key, Count: g.Count()))
+            .OrderBy(s => s.Name, StringComparer.CurrentCultureIgnoreCase)
+            .ToList();
+        // The same systems as shown: the list (and its selection) stays as it is.
+        if (found.SequenceEqual(Systems.Where(s => s.IsSystem).Select(s => (s.Name, s.Count)))) {
+            return;
+        }
+
         HashSet<string> unchecked_ = Systems.Where(s => s.IsSystem && !s.IsChecked).Select(s => s.Name).ToHashSet();
         Systems.Clear();
-        IEnumerable<string> all = _model.Pipes.Select(p => p.System)
-            .Concat(_model.Ducts.Select(d => d.System))
-            .Concat(_model.Insulations.Select(i => i.System));
-        foreach (IGrouping<string, (string Name, int Count)> group in all
-                     .GroupBy(s => s.Length == 0 ? NoSystem : s)
-                     .Select(g => (Name: g.Key, Count: g.Count()))
-                     .OrderBy(s => s.Name, StringComparer.CurrentCultureIgnoreCase)
-                     .GroupBy(s => GroupOf(s.Name))) {
+        foreach (IGrouping<string, (string Name, int Count)> group in found.GroupBy(s => GroupOf(s.Name))) {
             Systems.Add(NmSystemItem.Section(group.Key));
             foreach ((string name, int count) in group) {
                 NmSystemItem item = NmSystemItem.ForSystem(name, group.Key, count, _ => Invalidate());
