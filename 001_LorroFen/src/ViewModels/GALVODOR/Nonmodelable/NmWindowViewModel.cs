@@ -281,8 +281,7 @@ public sealed partial class NmWindowViewModel : ObservableObject {
         }
 
         if (selected != null) {
-            _selectedTreeItem = Tree.FirstOrDefault(i => ReferenceEquals(i.Type, selected) || ReferenceEquals(i.Complex, selected));
-            OnPropertyChanged(nameof(SelectedTreeItem));
+            SelectedTreeItem = Tree.FirstOrDefault(i => ReferenceEquals(i.Type, selected) || ReferenceEquals(i.Complex, selected));
         }
     }
 
