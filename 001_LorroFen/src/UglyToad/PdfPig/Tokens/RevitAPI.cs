@@ -238,8 +238,8 @@ namespace LorroFen.Core.ModelAudit
     public enum AuditFix
     {
         None, SetLevel, WriteValue, CopyFromHost, SetWorkset, Delete,
-        AddBindingCategories, AllowVaryBetweenGroups, AddProjectParameter,
-        PinAndMoveLink, Pin, Rename, CreateWorkset, SetUnits
+        AddBindingCategories, AllowVaryBetweenGroups, AddSharedParameter,
+        PinAndMoveLink, Pin, RenameElement, CreateWorkset, SetUnits
     }
     public enum AuditKind
     {
@@ -285,7 +285,7 @@ namespace LorroFen.Core.RoomElevations.Models
 namespace LorroFen.Core.RoomElevations.Revit
 {
     public enum ElevationKind { Room, Wall, Column }
-    public enum SheetPlacementMode { None, ExistingSheet, NewSheet }
+    public enum SheetPlacementMode { NoSheets, ExistingSheet, NewSheet }
 }
 namespace LorroFen.Core.SpaceManager
 {
