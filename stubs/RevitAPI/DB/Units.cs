@@ -10,7 +10,7 @@ public partial class ForgeTypeId : IEquatable<ForgeTypeId>
 
     public string TypeId { get; }
 
-    public static ForgeTypeId Empty() => new();
+    public bool Empty() => TypeId.Length == 0;
 
     public bool Equals(ForgeTypeId other) => other is not null && other.TypeId == TypeId;
 

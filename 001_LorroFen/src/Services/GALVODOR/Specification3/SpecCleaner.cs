@@ -4,6 +4,8 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using LorroFen.Core.Extensions;
 using LorroFen.Core.Specification;
+using Autodesk.Revit.UI;
+using LorroFen.Models.GALVODOR;
 
 namespace LorroFen.Services.GALVODOR.Specification3;
 
@@ -24,6 +26,69 @@ public static class SpecCleaner
     public static Dictionary<SpecCategory, int> Count(Document doc)
         => Allowed.ToDictionary(c => c, c => new FilteredElementCollector(doc)
             .OfCategory(SpecRevitCategories.Of(c)).WhereElementIsNotElementType().GetElementCount());
+
+    /// <summary>
+    /// Очищает наименование и/или количество у элементов выбранных категорий в области и удаляет
+    /// доп. позиции их труб. Параметры берутся из настроек профиля категории. Открывает свою транзакцию.
+    /// </summary>
+    public static SpecClearResult Clear(UIDocument uidoc, SpecClearRequest request,
+        Func<SpecProfile, SpecSettings> settingsFor, NonModeledSettingsModel nm)
+    {
+        Document doc = uidoc.Document;
+        var result = new SpecClearResult();
+        var settings = new Dictionary<SpecProfile, SpecSettings>();
+        Dictionary<string, List<ExtraElement>> extras = request.DeleteExtras ? PieceExtras.FindAll(doc, nm) : null;
+
+        using var tx = new Transaction(doc, "LorroFen: очистка наименования и количества");
+        tx.Start();
+
+        foreach (SpecCategory category in request.Categories.Where(Allowed.Contains))
+        {
+            SpecProfile profile = SpecCategories.Profile(category);
+            if (!settings.TryGetValue(profile, out SpecSettings s))
+                settings[profile] = s = settingsFor(profile);
+
+            foreach (Element element in SpecModelReader.Collect(doc, category, request.Scope, uidoc).ToList())
+            {
+                if (PieceExtras.IsExtra(element)) continue;
+
+                if (DummyPlacement.OwnedByOther(doc, element.Id, out string owner))
+                {
+                    result.Busy.Skip($"Занят: {owner}");
+                    continue;
+                }
+
+                if (HasValue(element, s, request))
+                {
+                    if (request.ClearName) ClearParameter(element.LookupParameter(s.TargetNameParameter));
+                    if (request.ClearQuantity) ClearParameter(element.LookupParameter(s.TargetQuantityParameter));
+                    result.Cleared++;
+                }
+                else
+                {
+                    result.AlreadyEmpty++;
+                }
+
+                if (extras != null && extras.TryGetValue(element.UniqueId, out List<ExtraElement> pieces))
+                {
+                    foreach (ExtraElement extra in pieces)
+                    {
+                        if (DummyPlacement.OwnedByOther(doc, extra.Id, out string extraOwner))
+                        {
+                            result.Busy.Skip($"Занят: {extraOwner}");
+                            continue;
+                        }
+                        DummyPlacement.Delete(doc, extra.Id);
+                        result.ExtrasDeleted++;
+                    }
+                    extras.Remove(element.UniqueId);
+                }
+            }
+        }
+
+        tx.Commit();
+        return result;
+    }
 
     /// <summary>Whether an element HAS a value in any stored slot the request covers.</summary>
     static bool HasValue(Element element, SpecSettings settings, SpecClearRequest request)

@@ -474,9 +474,9 @@ namespace LorroFen.ViewModels.GALVODOR.Specification3
                 ("Штуки", QuantityMethod.Count, null),
             };
             // Volume is inserted before "Штуки" and only for pipe insulation. "По мерным длинам"
-            // exists only for lining, and "Значение параметра" is always last.
+            // exists only for pipes, and "Значение параметра" is always last.
             if (_rules.Category == SpecCategory.PipeInsulation) methodOptions.Insert(2, ("Объём, м³", QuantityMethod.Volume, null));
-            if (_rules.Category == SpecCategory.PipeLining) methodOptions.Add(("По мерным длинам", QuantityMethod.Pieces, null));
+            if (_rules.Category == SpecCategory.Pipe) methodOptions.Add(("По мерным длинам", QuantityMethod.Pieces, null));
             methodOptions.Add(("Значение параметра", QuantityMethod.Parameter, null));
             foreach (SpecOption<QuantityMethod> m in SpecOptions.Create(methodOptions, q.Method, SetMethod))
                 Methods.Add(m);

@@ -1,0 +1,151 @@
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Electrical;
+using Autodesk.Revit.DB.Plumbing;
+using Autodesk.Revit.UI;
+using LorroFen.Core.Specification;
+using LorroFen.Models.GALVODOR;
+using LorroFen.Services.GALVODOR.Specification3;
+
+namespace LorroFen.Tests.Specification;
+
+/// <summary>
+/// «Наименование и количество» (v3), as the window runs it: the store loads the settings, the reader
+/// takes snapshots, the planner plans, the writer writes; on stand-in pipes, insulation and trays.
+/// </summary>
+public class SpecificationTests : IDisposable
+{
+    private const string Name = "ADSK_Наименование", Quantity = "ADSK_Количество";
+    private readonly string _appData = Directory.CreateTempSubdirectory("spec").FullName;
+    private readonly string _oldAppData = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+    private readonly Document _doc = new();
+    private readonly UIDocument _uidoc;
+    private readonly Pipe _steel, _plastic;
+    private readonly PipeInsulation _insulation;
+    private readonly CableTray _tray;
+
+    public SpecificationTests()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _appData);
+        _uidoc = new UIApplication(_doc).ActiveUIDocument;
+        using var tx = new Transaction(_doc, "model");
+        tx.Start();
+        var level = Level.Create(_doc, 0);
+        var steelType = ElementType.Make<PipeType>(_doc, "Сталь");
+        var plasticType = ElementType.Make<PipeType>(_doc, "ПП");
+        steelType.AddParameter("Материал", StorageType.String, "сталь");
+        plasticType.AddParameter("Материал", StorageType.String, "полипропилен");
+        _steel = Pipe.Create(_doc, null, steelType.Id, level.Id, XYZ.Zero, new XYZ(10 / 0.3048, 0, 0));
+        _plastic = Pipe.Create(_doc, null, plasticType.Id, level.Id, new XYZ(0, 5, 0), new XYZ(4.5 / 0.3048, 5, 0));
+        _insulation = PipeInsulation.Create(_doc, _steel.Id, ElementType.Make<PipeInsulationType>(_doc, "K-Flex").Id, 9 / 304.8);
+        var trayType = ElementType.Make<CableTrayType>(_doc, "Лоток");
+        trayType.AddParameter("Материал", StorageType.String, "перфорированный");
+        _tray = CableTray.Create(_doc, trayType.Id, XYZ.Zero, new XYZ(0, 3 / 0.3048, 0), level.Id);
+        foreach (Element e in new Element[] { _steel, _plastic, _insulation, _tray })
+        {
+            e.AddParameter(Name, StorageType.String);
+            e.AddParameter(Quantity, StorageType.Double).Definition.DataType = SpecTypeId.Length;
+        }
+        tx.Commit();
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _oldAppData);
+        Directory.Delete(_appData, true);
+    }
+
+    /// <summary>Pipes named by material, one type with its own rule; insulation in metres of its pipe.</summary>
+    private static SpecSettings MepRules()
+    {
+        var settings = SpecSettings.CreateDefault(SpecProfile.Mep);
+        foreach (var c in settings.Categories) c.Enabled = c.Category is SpecCategory.Pipe or SpecCategory.PipeInsulation;
+        var pipe = settings.Get(SpecCategory.Pipe);
+        pipe.Rule.Name.Rows = [new NameRow("Труба ", "Материал")];
+        pipe.DetachType("ПП").Name.Rows = [new NameRow("Труба PP-R, ", "Материал")];
+        settings.Get(SpecCategory.PipeInsulation).Rule.Name.Rows = [new NameRow("Изоляция для ", ComputedValues.HostName, computed: true)];
+        return settings;
+    }
+
+    private List<ElementPlan> Plan(SpecSettings settings, NonModeledSettingsModel nm = null) =>
+        SpecPlanner.Plan(settings, SpecModelReader.ReadSnapshots(_uidoc, settings, SpecScope.Project, nm ?? new NonModeledSettingsModel()));
+
+    private ElementPlan Of(IEnumerable<ElementPlan> plans, Element e) => plans.Single(p => p.Element.Id == e.Id.Value);
+
+    [Fact]
+    public void CategoryAndTypeRules_GiveThePlannedNamesAndQuantities_AndWritingReadsBackAsSame()
+    {
+        var settings = MepRules();
+
+        var plans = Plan(settings);
+
+        Assert.Equal(("Труба сталь", 10.0), (Of(plans, _steel).NewName, Of(plans, _steel).NewQuantity!.Value));
+        Assert.Equal(("Труба PP-R, полипропилен", RuleSource.Type), (Of(plans, _plastic).NewName, Of(plans, _plastic).RuleSource));
+        Assert.Equal("Изоляция для Труба сталь", Of(plans, _insulation).NewName);
+        Assert.All(plans, p => Assert.Equal(PlanStatus.Change, p.Status));
+
+        var result = SpecWriter.Write(_doc, settings, plans, new NonModeledSettingsModel(), null);
+
+        Assert.Equal((3, 0), (result.Written, result.Skipped.Count));
+        Assert.Equal("Труба сталь", _steel.LookupParameter(Name).AsString());
+        // The quantity goes in as the project shows the parameter (its display unit), so it reads back equal.
+        Assert.Equal(10.0, UnitUtils.ConvertFromInternalUnits(_steel.LookupParameter(Quantity).AsDouble(), UnitTypeId.Millimeters), 6);
+        Assert.All(Plan(settings), p => Assert.Equal(PlanStatus.Same, p.Status));
+    }
+
+    [Fact]
+    public void Preview_MarksAProblem_WhenTheNameParameterIsMissingOrReadOnly_AndTheWriterSkipsIt()
+    {
+        var settings = MepRules();
+        using (var tx = new Transaction(_doc, "lock"))
+        {
+            tx.Start();
+            _plastic.LookupParameter(Name).IsReadOnly = true;
+            tx.Commit();
+        }
+
+        var plans = Plan(settings);
+        var result = SpecWriter.Write(_doc, settings, plans, new NonModeledSettingsModel(), null);
+
+        Assert.Equal(PlanStatus.Problem, Of(plans, _plastic).Status);
+        Assert.Contains("только для чтения", Of(plans, _plastic).Problems.Single());
+        Assert.Equal(1, result.Skipped.Values.Sum());
+        Assert.Null(_plastic.LookupParameter(Name).AsString());
+    }
+
+    [Fact]
+    public void Trays_UseTheirOwnSettings_StoredInTheProjectAndLocally()
+    {
+        var trays = SpecSettingsStore.Load(_doc, SpecProfile.Electrical).Settings;
+        trays.Get(SpecCategory.CableTray).Rule.Name.Rows = [new NameRow("Лоток ", "Материал")];
+        trays.TargetNameParameter = Name;
+        SpecSettingsStore.Save(_doc, trays, SpecStorage.Project);
+        var mep = MepRules();
+        SpecSettingsStore.Save(_doc, mep, SpecStorage.Local);
+
+        var loadedTrays = SpecSettingsStore.Load(_doc, SpecProfile.Electrical);
+        var loadedMep = SpecSettingsStore.Load(_doc, SpecProfile.Mep);
+
+        Assert.Equal(SpecStorage.Project, loadedTrays.Storage);
+        Assert.Equal(SpecStorage.Local, loadedMep.Storage);
+        Assert.Equal("Труба PP-R, ", loadedMep.Settings.Get(SpecCategory.Pipe).TypeRules["пп"].Name.Rows[0].Prefix);
+        Assert.Null(loadedMep.Settings.Get(SpecCategory.CableTray));
+        var trayPlan = Of(Plan(loadedTrays.Settings), _tray);
+        Assert.Equal("Лоток перфорированный", trayPlan.NewName);
+        Assert.Equal(3.0, trayPlan.NewQuantity!.Value, 6);
+    }
+
+    [Fact]
+    public void Clear_EmptiesNamesAndQuantities_InTheChosenCategories()
+    {
+        var settings = MepRules();
+        SpecWriter.Write(_doc, settings, Plan(settings), new NonModeledSettingsModel(), null);
+
+        var result = SpecCleaner.Clear(_uidoc, new SpecClearRequest { Categories = [SpecCategory.Pipe], Scope = SpecScope.Project },
+            p => settings, new NonModeledSettingsModel());
+
+        Assert.Equal((2, 0), (result.Cleared, result.AlreadyEmpty));
+        Assert.False(_steel.LookupParameter(Name).HasValue);
+        Assert.False(_plastic.LookupParameter(Quantity).HasValue);
+        Assert.Equal("Изоляция для Труба сталь", _insulation.LookupParameter(Name).AsString());
+    }
+}
