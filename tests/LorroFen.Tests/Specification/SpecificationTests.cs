@@ -5,6 +5,7 @@ using Autodesk.Revit.UI;
 using LorroFen.Core.Specification;
 using LorroFen.Models.GALVODOR;
 using LorroFen.Services.GALVODOR.Specification3;
+using LorroFen.ViewModels.GALVODOR.Specification3;
 
 namespace LorroFen.Tests.Specification;
 
@@ -140,8 +141,11 @@ public class SpecificationTests : IDisposable
         var settings = MepRules();
         SpecWriter.Write(_doc, settings, Plan(settings), new NonModeledSettingsModel(), null);
 
-        var result = SpecCleaner.Clear(_uidoc, new SpecClearRequest { Categories = [SpecCategory.Pipe], Scope = SpecScope.Project },
-            p => settings, new NonModeledSettingsModel());
+        // The dialog as the command fills it: pipes only, the rest unticked.
+        var dialog = new SpecClearViewModel(SpecCleaner.Count(_doc), 0);
+        foreach (var c in dialog.Categories) c.IsChecked = c.Category == SpecCategory.Pipe;
+
+        var result = SpecCleaner.Clear(_uidoc, dialog.BuildRequest(), p => settings, new NonModeledSettingsModel());
 
         Assert.Equal((2, 0), (result.Cleared, result.AlreadyEmpty));
         Assert.False(_steel.LookupParameter(Name).HasValue);
