@@ -1,0 +1,23 @@
+// Stand-in for the Revit API (RevitAPI.dll): linked models. A link type stands for a model file; each
+// link instance places it in the host model.
+namespace Autodesk.Revit.DB;
+
+public partial class RevitLinkType : ElementType
+{
+    internal RevitLinkType() { }
+}
+
+public partial class RevitLinkInstance
+{
+    internal RevitLinkInstance() { }
+
+    public static RevitLinkInstance Create(Document document, ElementId revitLinkTypeId)
+    {
+        if (document.GetElement(revitLinkTypeId) is not RevitLinkType type) throw new Exceptions.ArgumentException("The id is not a link type of the document.");
+        var instance = new RevitLinkInstance();
+        instance.SetTypeId(revitLinkTypeId);
+        document.AddElement(instance, BuiltInCategory.INVALID);
+        instance.Name = $"{type.Name} : {document.Elements.OfType<RevitLinkInstance>().Count(i => i.GetTypeId() == revitLinkTypeId)}";
+        return instance;
+    }
+}
