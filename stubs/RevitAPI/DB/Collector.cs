@@ -51,8 +51,14 @@ public partial class FilteredElementCollector : IEnumerable<Element>
     {
         IEnumerable<Element> items = _document.Elements;
         if (_viewId != null)
+        {
+            var view = (View)_document.GetElement(_viewId);
             items = items.Where(e => e is not ElementType && e is not View && e is not ProjectInfo
-                                     && (!e.ViewSpecific || e.OwnerViewId == _viewId));
+                                     && (!e.ViewSpecific || e.OwnerViewId == _viewId)
+                                     && (e.Category == null || !view.GetCategoryHidden(e.Category.Id))
+                                     // A plan shows the model elements of its own level.
+                                     && (view.GenLevel == null || e.LevelId == ElementId.InvalidElementId || e.LevelId == view.GenLevel.Id));
+        }
         return items.Where(e => _tests.All(t => t(e)));
     }
 
