@@ -1,11 +1,5 @@
-// Stand-in for the Revit API (RevitAPI.dll): linked models. A link type stands for a model file; each
-// link instance places it in the host model.
+// Stand-in for the Revit API (RevitAPI.dll): placing a link instance of a link type (the type: Marking/Links.cs).
 namespace Autodesk.Revit.DB;
-
-public partial class RevitLinkType : ElementType
-{
-    internal RevitLinkType() { }
-}
 
 public partial class RevitLinkInstance
 {
