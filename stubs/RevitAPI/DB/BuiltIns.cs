@@ -38,6 +38,7 @@ public enum BuiltInCategory
     OST_PipeInsulations = -2000129,
     OST_PlumbingFixtures = -2001160,
     OST_Rooms = -2000130,
+    OST_RvtLinks = -2001352,
     OST_Sections = -2000131,
     OST_Sprinklers = -2008099,
     OST_StructuralColumns = -2000132,

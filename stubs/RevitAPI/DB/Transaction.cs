@@ -40,6 +40,7 @@ public partial class Transaction : IDisposable
     {
         EnsureOpen();
         Preprocess();
+        _document.Application.RaiseFailuresProcessing(_document);
         _document.OpenTransaction = null;
         _document.Accept();
         return _status = TransactionStatus.Committed;

@@ -63,6 +63,7 @@ public partial class TaskDialog
     public TaskDialogResult Show()
     {
         Shown.Add(this);
+        if (UIApplication.RaiseDialogBoxShowing(new Events.TaskDialogShowingEventArgs(Title, MainInstruction)) is var answer and not 0) return (TaskDialogResult)answer;
         return DefaultButton != TaskDialogResult.None ? DefaultButton : TaskDialogResult.Cancel;
     }
 
