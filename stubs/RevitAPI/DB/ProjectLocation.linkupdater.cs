@@ -79,8 +79,7 @@ public partial class Document
             if (_activeLocation == null)
             {
                 // Every model has its internal site; it is made on first use so a model's element ids stay as built.
-                _activeLocation = Add(new ProjectLocation());
-                _activeLocation.Name = "Internal";
+                _activeLocation = Add(new ProjectLocation { Name = "Internal" });
             }
             return _activeLocation;
         }
