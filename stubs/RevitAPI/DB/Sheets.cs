@@ -42,6 +42,7 @@ public partial class ViewSheet : View
             document.AddElement(instance, BuiltInCategory.OST_TitleBlocks);
             instance.Name = block.Name;
         }
+        sheet.AddExportParameters();
         return sheet;
     }
 }
