@@ -15,7 +15,7 @@ namespace LorroFen.ViewModels.BIM.Worksets
     /// <summary>
     /// Вкладка «Рабочие наборы»: список наборов и операции над ними.
     /// </summary>
-    public class WorksetSetsViewModel : ObservableObject
+    public partial class WorksetSetsViewModel : ObservableObject
     {
         private const string CommandTitle = "Рабочие наборы";
         private readonly WorksetsViewModel _owner;
