@@ -45,6 +45,7 @@ public partial class Level : Element
     {
         var level = document.AddElement(new Level { _elevation = elevation }, BuiltInCategory.OST_Levels);
         level.Name = document.UniqueName("Level ");
+        level.AddParameter("Building Story", StorageType.Integer, 1, false, BuiltInParameter.LEVEL_IS_BUILDING_STORY);
         return level;
     }
 }
