@@ -1,5 +1,5 @@
 // Stand-in for the Revit API (RevitAPI.dll): the element collector and its filters, over the elements
-// a document holds. A view-scoped collector sees the model elements and the view's own annotations.
+// a document holds. A view-scoped collector sees the model elements of the categories the view shows and the view's own annotations.
 using System.Collections;
 
 namespace Autodesk.Revit.DB;

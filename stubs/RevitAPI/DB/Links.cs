@@ -2,11 +2,6 @@
 // link instance places it in the host model.
 namespace Autodesk.Revit.DB;
 
-public partial class RevitLinkType : ElementType
-{
-    internal RevitLinkType() { }
-}
-
 public partial class RevitLinkInstance
 {
     internal RevitLinkInstance() { }

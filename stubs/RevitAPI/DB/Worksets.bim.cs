@@ -1,6 +1,6 @@
 // Stand-in for the Revit API (RevitAPI.dll): what a workshared model adds for the worksets window —
 // the default visibility of worksets, workset visibility and temporary isolation on a view, deleting
-// worksets, and the element kinds the window sorts (CAD imports and links, point clouds, datums).
+// worksets, and the element kinds the window sorts (CAD imports and links, point clouds, reference planes).
 namespace Autodesk.Revit.DB;
 
 public enum WorksetVisibility
@@ -90,8 +90,4 @@ public partial class PointCloudInstance : Instance
 public partial class ReferencePlane : Element
 {
     internal ReferencePlane() { }
-}
-
-public partial class Grid : Element
-{
 }
