@@ -21,6 +21,7 @@ public partial class Transaction : IDisposable
     public Transaction(Document document, string name)
     {
         _document = document ?? throw new ArgumentNullException(nameof(document));
+        _name = name ?? string.Empty;
     }
 
     public TransactionStatus Start()
@@ -42,6 +43,7 @@ public partial class Transaction : IDisposable
         Preprocess();
         _document.OpenTransaction = null;
         _document.Accept();
+        _document.Application.OnDocumentChanged(_document, _name, Events.UndoOperation.TransactionCommitted);
         return _status = TransactionStatus.Committed;
     }
 
