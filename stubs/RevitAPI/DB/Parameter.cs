@@ -103,6 +103,7 @@ public partial class Parameter
         }
         doc?.Changed(() => _value = old);
         _value = value;
+        Changed?.Invoke(this);
         return true;
     }
 
@@ -111,6 +112,9 @@ public partial class Parameter
 
     /// <summary>For a computed value: how a value set through the parameter reaches the element.</summary>
     internal Action<object> Apply { get; set; }
+
+    /// <summary>Lets an element follow a value set through the parameter.</summary>
+    internal Action<Parameter> Changed { get; set; }
 }
 
 public class ParameterSet : IEnumerable<Parameter>
