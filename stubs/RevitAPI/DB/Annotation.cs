@@ -16,7 +16,7 @@ public enum GraphicsStyleType
     Cut,
 }
 
-public partial class TextNoteType : ElementType
+public partial class TextNoteType : TextElementType
 {
     internal TextNoteType() { }
 

@@ -46,6 +46,15 @@ public enum BuiltInCategory
     OST_VolumeOfInterest = -2000134,
     OST_Walls = -2000135,
     OST_Windows = -2000136,
+    OST_CableTrayTags = -2008131,
+    OST_ConduitTags = -2008133,
+    OST_DuctAccessoryTags = -2008015,
+    OST_DuctTags = -2008017,
+    OST_DuctTerminalTags = -2008014,
+    OST_MechanicalEquipmentTags = -2005015,
+    OST_PipeAccessoryTags = -2008056,
+    OST_PipeTags = -2008182,
+    OST_PlumbingFixtureTags = -2005022,
 }
 
 public enum BuiltInParameter

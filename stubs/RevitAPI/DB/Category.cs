@@ -48,7 +48,7 @@ public class Categories : IEnumerable<Category>
         foreach (var bic in Enum.GetValues<BuiltInCategory>().Where(b => b != BuiltInCategory.INVALID))
         {
             var name = bic.ToString().Substring(4);
-            var type = name is "Grids" or "Levels" or "Sections" or "TitleBlocks" or "Lines" or "CLines" or "InvisibleLines"
+            var type = name is "Grids" or "Levels" or "Sections" or "TitleBlocks" or "Lines" or "CLines" or "InvisibleLines" || name.EndsWith("Tags")
                 ? CategoryType.Annotation : CategoryType.Model;
             _items[bic] = new Category(bic, name, type);
         }

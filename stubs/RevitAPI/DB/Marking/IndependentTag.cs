@@ -40,7 +40,7 @@ public partial class IndependentTag : Element
         if (document.GetElement(symbolId) is not FamilySymbol symbol) throw new Exceptions.ArgumentException("The tag type is not in the document.");
         if (document.GetElement(ownerViewId) is not View) throw new Exceptions.ArgumentException("The view is not in the document.");
         if (document.GetElement(referenceToTag.ElementId) == null) throw new Exceptions.ArgumentException("The element to tag is not in the document.");
-        var tag = new IndependentTag { _hasLeader = addLeader, _head = pnt, OwnerViewId = ownerViewId };
+        var tag = new IndependentTag { _hasLeader = addLeader, _head = pnt, _orientation = tagOrientation, OwnerViewId = ownerViewId };
         tag._references.Add(referenceToTag);
         tag.SetTypeId(symbolId);
         document.AddElement(tag, symbol.Category?.BuiltInCategory ?? BuiltInCategory.INVALID);
@@ -130,6 +130,7 @@ public partial class IndependentTag : Element
         var scale = (Document.GetElement(OwnerViewId) as View)?.Scale ?? 100;
         var halfWidth = Math.Max(1, TagText.Length) * 2.5 / 304.8 * scale / 2;
         var halfHeight = 2.5 / 304.8 * scale / 2;
+        if (_orientation == TagOrientation.Vertical) (halfWidth, halfHeight) = (halfHeight, halfWidth);
         return new BoundingBoxXYZ
         {
             Min = new XYZ(_head.X - halfWidth, _head.Y - halfHeight, _head.Z),
