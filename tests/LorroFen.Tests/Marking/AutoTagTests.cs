@@ -20,12 +20,6 @@ public class AutoTagTests
         return symbol;
     }
 
-    private static AutoTagCategoryRule Rule(BuiltInCategory category, bool enabled, params FamilySymbol[] types) => new()
-    {
-        Category = category.ToString(), Enabled = enabled,
-        TagTypes = types.Select(t => t.Family.Name + ": " + t.Name).ToList(),
-    };
-
     private static List<IndependentTag> TagsOf(MarkingModel m, Element e) =>
         new FilteredElementCollector(m.Doc, m.Plan.Id).OfClass(typeof(IndependentTag)).Cast<IndependentTag>()
             .Where(t => t.GetTaggedLocalElementIds().Contains(e.Id)).ToList();
@@ -36,7 +30,7 @@ public class AutoTagTests
         var m = new MarkingModel();
         var pipeTag = TagType(m, "Марка труб", "Диаметр", BuiltInCategory.OST_PipeTags, "Diameter");
         var ductTag = TagType(m, "Марка воздуховодов", "Комментарий", BuiltInCategory.OST_DuctTags, "Comments");
-        var trayTag = TagType(m, "Марка лотков", "Имя", BuiltInCategory.OST_CableTrayTags, null!);
+        TagType(m, "Марка лотков", "Имя", BuiltInCategory.OST_CableTrayTags, null!);
         var pipe = m.Pipe(0, 0, 10, 0);
         var tagged = m.Pipe(0, 6, 10, 6, 80);
         var shortPipe = m.Pipe(20, 0, 20.5, 0, 100);
@@ -48,12 +42,15 @@ public class AutoTagTests
             IndependentTag.Create(m.Doc, pipeTag.Id, m.Plan.Id, new Reference(tagged), false, TagOrientation.Horizontal, new XYZ(5, 7, 0));
             tray = CableTray.Create(m.Doc, ElementType.Make<CableTrayType>(m.Doc, "Лоток").Id, new XYZ(0, 14, 1), new XYZ(10, 14, 1), m.Level.Id);
         });
-        var config = new AutoTagConfig
-        {
-            MinLengthMm = 500,
-            Categories = { Rule(BuiltInCategory.OST_PipeCurves, true, pipeTag), Rule(BuiltInCategory.OST_DuctCurves, true, ductTag),
-                           Rule(BuiltInCategory.OST_CableTray, false, trayTag) },
-        };
+        // The window's rows: pipes and ducts ticked, trays left out; each row offers its category's tag types.
+        var vm = new AutoTagViewModel(m.Doc, m.Plan, new AutoTagConfig { MinLengthMm = 500 }, AutoTagSettingsStorage.Local, []);
+        var rows = vm.Categories.ToDictionary(r => r.Key);
+        Assert.Equal(["Марка лотков: Имя"], rows["OST_CableTray"].TagTypes);
+        Assert.False(vm.CanPlace);
+        rows["OST_PipeCurves"].Enabled = true;
+        rows["OST_DuctCurves"].Enabled = true;
+        Assert.True(vm.CanPlace);
+        var config = vm.ToConfig();
 
         AutoTagReport report = Service().PlaceTags(m.Doc, m.Plan, config);
 
