@@ -73,4 +73,68 @@ public class AutoTagTests
         Assert.Equal([shortPipe.Id], tree[2].AllIds());
         Assert.Equal([tagged.Id], tree[3].AllIds());
     }
+
+    [Fact]
+    public void Grouping_TagsOneElementPerRun_JoinedThroughFittings_AndEachStepInBranchMode()
+    {
+        var m = new MarkingModel();
+        var a = m.Pipe(0, 0, 4, 0);
+        var b = m.Pipe(4, 0, 12, 0);
+        var c = m.Pipe(12, 0, 16, 0);
+        var d = m.Pipe(16, 0, 26, 0, 80);
+        var e = m.Pipe(26.5, 0.5, 26.5, 6.5, 80);
+        m.Edit(() =>
+        {
+            a.ConnectorManager.Lookup(1).ConnectTo(b.ConnectorManager.Lookup(0));
+            b.ConnectorManager.Lookup(1).ConnectTo(c.ConnectorManager.Lookup(0));
+            c.ConnectorManager.Lookup(1).ConnectTo(d.ConnectorManager.Lookup(0));
+            var symbol = FamilySymbol.Make(m.Doc, "Отвод", "90°", BuiltInCategory.OST_PipeFitting);
+            symbol.Connectors.Add((new XYZ(-0.5, 0, 0), new XYZ(-1, 0, 0), Domain.DomainPiping, ConnectorProfileType.Round, 0.13));
+            symbol.Connectors.Add((new XYZ(0, 0.5, 0), new XYZ(0, 1, 0), Domain.DomainPiping, ConnectorProfileType.Round, 0.13));
+            symbol.Activate();
+            var elbow = m.Doc.Create.NewFamilyInstance(new XYZ(26.5, 0, 1), symbol, Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
+            elbow.MEPModel.ConnectorManager.Lookup(0).ConnectTo(d.ConnectorManager.Lookup(1));
+            elbow.MEPModel.ConnectorManager.Lookup(1).ConnectTo(e.ConnectorManager.Lookup(0));
+        });
+        var grouping = new PipeGroupingService();
+        var pipes = new List<Element> { a, b, c, d, e };
+        var network = TagSceneCollector.Network(m.Doc, m.Plan);
+
+        // Ø50 a-b-c is one run (longest b); Ø80 d and e join through the elbow (longest d).
+        Assert.Equal([b.Id, d.Id], grouping.GetElementsToTag(m.Doc, pipes, 1000 / 304.8, network: network).OrderBy(i => i.Value));
+        Assert.Equal([1, 1], grouping.LastBoundaries.Values);
+        // Steps of at most 5 ft: the 16 ft run gets three steps, one element each; d+e (16 ft) too.
+        Assert.Equal([a.Id, b.Id, c.Id, d.Id, e.Id],
+            grouping.GetElementsToTag(m.Doc, pipes, 1000 / 304.8, branchMode: true, spacingFeet: 5, network: network).OrderBy(i => i.Value));
+    }
+
+    [Fact]
+    public void ReadTagProfiles_MeasuresTheVisibleLabelsOfTheTagFamily()
+    {
+        var m = new MarkingModel();
+        var type = TagType(m, "Марка труб", "Диаметр", BuiltInCategory.OST_PipeTags, "Diameter");
+        var famDoc = type.Family.MakeFamilyDocument();
+        using (var t = new Transaction(famDoc, "label"))
+        {
+            t.Start();
+            var view = new FilteredElementCollector(famDoc).OfClass(typeof(ViewPlan)).Cast<View>().First();
+            var textType = ElementType.Make<TextNoteType>(famDoc, "2.5 мм");
+            TextNote.Create(famDoc, view.Id, new XYZ(0, 2 / 304.8, 0), "Ø50", textType.Id);
+            var hidden = TextNote.Create(famDoc, view.Id, new XYZ(0, 20 / 304.8, 0), "скрыто", textType.Id);
+            hidden.AddParameter("Visible", StorageType.Integer, 0, false, BuiltInParameter.IS_VISIBLE_PARAM);
+            t.Commit();
+        }
+        var config = new AutoTagConfig
+        {
+            Categories = { new AutoTagCategoryRule { Category = "OST_PipeCurves", Enabled = true, TagTypes = ["Марка труб: Диаметр"] } },
+        };
+
+        var profiles = Service().ReadTagProfiles(m.Doc, config);
+
+        var profile = profiles[type.Id];
+        Assert.Equal(-0.5, profile.MinY, 6);
+        Assert.Equal(2.0, profile.MaxY, 6);
+        Assert.Single(profile.Labels);
+        Assert.False(famDoc.IsModifiable);
+    }
 }
