@@ -1,7 +1,6 @@
-// Stand-in for the Revit API (RevitAPI.dll): editing a loaded family and the family document's types.
-// A loaded family keeps its own family document (its view, texts, lines and types), as the family
-// file holds it; EditFamily opens that document and Close ends the editing. There is no LoadFamily
-// here, so what an editor changes and commits stays in the family document only.
+// Stand-in for the Revit API (RevitAPI.dll): a loaded family's own document and its types. A family
+// may keep its family document (its view, texts, lines and types), as the family file holds it;
+// EditFamily (Family.nonmod.cs) then opens that document. What an editor commits in it stays there.
 namespace Autodesk.Revit.DB;
 
 public partial class Family
@@ -13,6 +12,7 @@ public partial class Family
     internal Document MakeFamilyDocument()
     {
         var famDoc = new Document { IsFamilyDocument = true, Title = Name };
+        famDoc.SetFamilyManager(new FamilyManager(InstanceParameters.Select(p => new FamilyParameter(p.Name))) { Owner = famDoc });
         using (var t = new Transaction(famDoc, "family"))
         {
             t.Start();
@@ -28,31 +28,7 @@ public partial class Family
 
 public partial class Document
 {
-    private FamilyManager _familyManager;
-
-    /// <summary>The types of a family document; null in a project.</summary>
-    public FamilyManager FamilyManager => IsFamilyDocument ? _familyManager ??= new FamilyManager(this) : null;
-
-    internal bool IsOpenForEditing { get; private set; }
-
-    /// <summary>Opens a loaded family for editing; refused while a transaction is open in this document.</summary>
-    public Document EditFamily(Family loadedFamily)
-    {
-        if (IsModifiable) throw new Exceptions.InvalidOperationException("The document has an open transaction.");
-        if (loadedFamily == null || loadedFamily.Document != this) throw new Exceptions.ArgumentException("The family is not loaded in this document.");
-        if (!loadedFamily.IsEditable || loadedFamily.IsInPlace) throw new Exceptions.ArgumentException("The family cannot be edited.");
-        var famDoc = loadedFamily.FamilyDocument ?? loadedFamily.MakeFamilyDocument();
-        famDoc.IsOpenForEditing = true;
-        return famDoc;
-    }
-
-    /// <summary>Closes the document; refused while a transaction is open in it.</summary>
-    public bool Close(bool saveModified)
-    {
-        if (IsModifiable) throw new Exceptions.InvalidOperationException("The document has an open transaction.");
-        IsOpenForEditing = false;
-        return true;
-    }
+    internal void SetFamilyManager(FamilyManager familyManager) => FamilyManager = familyManager;
 }
 
 public partial class FamilyType
@@ -77,11 +53,11 @@ public class FamilyTypeSet : IEnumerable<FamilyType>
 
 public partial class FamilyManager
 {
-    private readonly Document _document;
     private readonly List<FamilyType> _types = new();
     private FamilyType _current;
 
-    internal FamilyManager(Document document) => _document = document;
+    /// <summary>The family document whose types these are; changes need its open transaction.</summary>
+    internal Document Owner { get; init; }
 
     public FamilyTypeSet Types => new(_types);
 
@@ -91,7 +67,7 @@ public partial class FamilyManager
         get => _current;
         set
         {
-            _document.EnsureModifiable();
+            Owner?.EnsureModifiable();
             if (value == null || !_types.Contains(value)) throw new Exceptions.ArgumentException("The type is not of this family.");
             _current = value;
         }
@@ -99,7 +75,7 @@ public partial class FamilyManager
 
     public FamilyType NewType(string typeName)
     {
-        _document.EnsureModifiable();
+        Owner?.EnsureModifiable();
         if (string.IsNullOrEmpty(typeName) || _types.Any(t => t.Name == typeName)) throw new Exceptions.ArgumentException("The type name is empty or taken.");
         var type = new FamilyType(typeName);
         _types.Add(type);
