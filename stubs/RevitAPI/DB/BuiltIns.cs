@@ -46,6 +46,16 @@ public enum BuiltInCategory
     OST_VolumeOfInterest = -2000134,
     OST_Walls = -2000135,
     OST_Windows = -2000136,
+    OST_GenericModel = -2000151,
+    OST_ElectricalEquipment = -2001040,
+    OST_ElectricalFixtures = -2001060,
+    OST_LightingFixtures = -2001120,
+    OST_LightingDevices = -2008087,
+    OST_CommunicationDevices = -2008081,
+    OST_DataDevices = -2008083,
+    OST_FireAlarmDevices = -2008085,
+    OST_SecurityDevices = -2008079,
+    OST_IOSModelGroups = -2000095,
 }
 
 public enum BuiltInParameter
@@ -108,4 +118,9 @@ public enum BuiltInParameter
     TEXT_WIDTH_SCALE = -1002046,
     VIEWER_ANNOTATION_CROP_ACTIVE = -1002047,
     VIEWPORT_ATTR_SHOW_LABEL = -1002048,
+    RBS_START_LEVEL_PARAM = -1114000,
+    FAMILY_LEVEL_PARAM = -1001352,
+    INSTANCE_ELEVATION_PARAM = -1001360,
+    INSTANCE_SCHEDULE_ONLY_LEVEL_PARAM = -1001364,
+    SCHEDULE_LEVEL_PARAM = -1001365,
 }

@@ -36,7 +36,26 @@ public partial class Element
 
     public bool ViewSpecific => OwnerViewId != ElementId.InvalidElementId;
 
-    public WorksetId WorksetId { get; internal set; } = WorksetId.InvalidWorksetId;
+    private WorksetId _worksetId = WorksetId.InvalidWorksetId;
+
+    public WorksetId WorksetId
+    {
+        get => _worksetId;
+        internal set
+        {
+            _worksetId = value;
+            if (get_Parameter(BuiltInParameter.ELEM_PARTITION_PARAM) != null) return;
+            // In a workshared model every element has the workset parameter; setting it moves the element.
+            var p = AddParameter("Workset", StorageType.Integer, null, false, BuiltInParameter.ELEM_PARTITION_PARAM);
+            p.Computed = () => _worksetId.IntegerValue;
+            p.Apply = v =>
+            {
+                var id = new WorksetId((int)v);
+                if (Document?.GetWorksetTable().GetWorkset(id) == null) throw new Exceptions.ArgumentException("The workset is not in the document.");
+                _worksetId = id;
+            };
+        }
+    }
 
     public ElementId GroupId { get; internal set; } = ElementId.InvalidElementId;
 

@@ -93,22 +93,24 @@ public partial class Parameter
         if (type != StorageType) return false;
         if (IsReadOnly) throw new Exceptions.InvalidOperationException($"The parameter '{Definition.Name}' is read-only.");
         var doc = Element.Document;
-        if (doc != null)
+        doc?.EnsureModifiable();
+        var old = _value;
+        if (Apply != null)
         {
-            doc.EnsureModifiable();
-            var old = _value;
-            doc.Changed(() => _value = old);
+            Apply(value);
+            doc?.Changed(() => Apply(old));
+            return true;
         }
+        doc?.Changed(() => _value = old);
         _value = value;
-        Changed?.Invoke(this);
         return true;
     }
 
     /// <summary>Puts a value in place as the host computes it (no transaction needed).</summary>
     internal void Store(object value) => _value = value;
 
-    /// <summary>Lets an element follow a value set through the parameter.</summary>
-    internal Action<Parameter> Changed { get; set; }
+    /// <summary>For a computed value: how a value set through the parameter reaches the element.</summary>
+    internal Action<object> Apply { get; set; }
 }
 
 public class ParameterSet : IEnumerable<Parameter>
