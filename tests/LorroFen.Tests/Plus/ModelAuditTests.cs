@@ -144,7 +144,7 @@ public class ModelAuditTests : IDisposable
             tee.Connectors.Add((XYZ.Zero, XYZ.BasisX, Domain.DomainPiping, ConnectorProfileType.Round, 0.05));
             tee.Activate();
             var tap = _doc.Create.NewFamilyInstance(P(8, 0, 1), tee, level, Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
-            ((MechanicalFitting)tap.MEPModel).PartType = PartType.Tap;
+            ((MechanicalFitting)tap.MEPModel).PartType = PartType.TapAdjustable;
             onTap = PipeInsulation.Create(_doc, tap.Id, _insulation, 0.1);
         });
         Fop(("Секция", Guid.NewGuid()));
@@ -197,7 +197,7 @@ public class ModelAuditTests : IDisposable
             twin.Pinned = true;
             twin.Monitored = true;
             link = RevitLinkInstance.Make(_doc, new Document(), "АР_Корпус1.rvt");
-            ((RevitLinkType)_doc.GetElement(link.GetTypeId())).FilePath = @"C:\Work\АР_Корпус1.rvt";
+            ((RevitLinkType)_doc.GetElement(link.GetTypeId())).PointAt(@"C:\Work\АР_Корпус1.rvt", LinkedFileStatus.Loaded);
             Workset.Create(_doc, "ivanov_черновик");
             var view = View.Make3D(_doc, "3D");
             unusedTemplate = view.MakeTemplate("Шаблон А");

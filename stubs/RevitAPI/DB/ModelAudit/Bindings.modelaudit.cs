@@ -27,13 +27,6 @@ namespace Autodesk.Revit.DB
         public TypeBinding(CategorySet categorySet) : base(categorySet) { }
     }
 
-    public abstract partial class Definition
-    {
-        internal ForgeTypeId DataType { get; set; } = SpecTypeId.String.Text;
-
-        public ForgeTypeId GetDataType() => DataType;
-    }
-
     public partial class InternalDefinition
     {
         public bool VariesAcrossGroups { get; private set; }
@@ -119,7 +112,7 @@ namespace Autodesk.Revit.DB
             var definition = key as InternalDefinition;
             if (definition == null)
             {
-                definition = new InternalDefinition(key.Name, BuiltInParameter.INVALID) { DataType = key.DataType };
+                definition = new InternalDefinition(key.Name, BuiltInParameter.INVALID) { DataType = key.GetDataType() };
                 var element = key is ExternalDefinition external ? new SharedParameterElement { GuidValue = external.GUID } : new ParameterElement();
                 element.Definition = definition;
                 _document.AddElement(element, BuiltInCategory.INVALID);
@@ -154,8 +147,9 @@ namespace Autodesk.Revit.DB
         /// <summary>The elements (instance binding) or types (type binding) of the bound categories get the parameter.</summary>
         private void Spread(InternalDefinition definition, ElementBinding binding)
         {
-            var storage = definition.DataType == SpecTypeId.String.Text ? StorageType.String
-                : definition.DataType == SpecTypeId.Int.Integer || definition.DataType == SpecTypeId.Boolean.YesNo ? StorageType.Integer
+            var type = definition.GetDataType();
+            var storage = type.TypeId.Length == 0 ? StorageType.String
+                : type == SpecTypeId.Int.Integer || definition.DataType == SpecTypeId.Boolean.YesNo ? StorageType.Integer
                 : StorageType.Double;
             foreach (var e in _document.Elements)
             {
@@ -185,11 +179,6 @@ namespace Autodesk.Revit.DB
 
     public static partial class SpecTypeId
     {
-        public static partial class String
-        {
-            public static ForgeTypeId Text { get; } = new("autodesk.spec:spec.string-2.0.0");
-        }
-
         public static partial class Int
         {
             public static ForgeTypeId Integer { get; } = new("autodesk.spec:spec.int64-2.0.0");
@@ -223,7 +212,7 @@ namespace Autodesk.Revit.DB
                          && groups.TryGetValue(cells[5], out var group))
                     group.Definitions.Add(new ExternalDefinition(cells[2], guid, cells[3] switch
                     {
-                        "TEXT" or "URL" or "MULTILINETEXT" => SpecTypeId.String.Text,
+                        "TEXT" or "URL" or "MULTILINETEXT" => null,
                         "INTEGER" => SpecTypeId.Int.Integer,
                         "YESNO" => SpecTypeId.Boolean.YesNo,
                         "LENGTH" => SpecTypeId.Length,

@@ -53,21 +53,6 @@ namespace Autodesk.Revit.DB
         internal CADLinkType() { }
     }
 
-    public enum PartType
-    {
-        Undefined,
-        Normal,
-        Elbow,
-        Tee,
-        Cross,
-        Transition,
-        Union,
-        Cap,
-        Tap,
-        SpudAdjustable,
-        SpudPerpendicular,
-    }
-
     public partial class MechanicalFitting
     {
         public PartType PartType { get; internal set; } = PartType.Normal;

@@ -1,16 +1,7 @@
-// Stand-in for the Revit API (RevitAPI.dll): the workset collector enumerated directly, and renaming
-// a workset, as the model audit and the customer standards use them.
-using System.Collections;
+// Stand-in for the Revit API (RevitAPI.dll): renaming a workset, as the customer standards' rename fix does it.
 
 namespace Autodesk.Revit.DB
 {
-    public partial class FilteredWorksetCollector : IEnumerable<Workset>
-    {
-        public IEnumerator<Workset> GetEnumerator() => ToWorksets().GetEnumerator();
-
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
-
     public partial class WorksetTable
     {
         public static void RenameWorkset(Document document, WorksetId worksetId, string name)

@@ -400,7 +400,7 @@ namespace LorroFen.Services.BIM.ModelAudit
             foreach (InsulationLiningBase ins in elements.OfType<InsulationLiningBase>())
             {
                 Element host = doc.GetElement(ins.HostElementId);
-                bool onTap = host is FamilyInstance fi && fi.MEPModel is MechanicalFitting { PartType: PartType.Tap };
+                bool onTap = host is FamilyInstance fi && fi.MEPModel is MechanicalFitting { PartType: PartType.TapPerpendicular or PartType.TapAdjustable };
                 if (host != null && !onTap) continue;
                 issues.Add(new AuditIssue
                 {
@@ -703,8 +703,8 @@ namespace LorroFen.Services.BIM.ModelAudit
             {
                 ExternalFileReference reference = type.GetExternalFileReference();
                 if (reference == null) continue;
-                string path = ModelPathUtils.ConvertModelPathToUserVisiblePath(reference.GetAbsolutePath());
-                string problem = reference.GetLinkedFileStatus() == LinkedFileStatus.NotFound ? "файл не найден"
+                string path = ModelPathUtils.ConvertModelPathToUserVisiblePath(reference.GetPath());
+                string problem = type.GetLinkedFileStatus() == LinkedFileStatus.NotFound ? "файл не найден"
                     : LocalDrive.IsMatch(path) ? "путь на локальный диск" : null;
                 if (problem == null) continue;
                 issues.Add(new AuditIssue { ElementId = type.Id.ToLong(), Name = type.Name, Sub = "Связь Revit", Col1 = problem, Col2 = path });
