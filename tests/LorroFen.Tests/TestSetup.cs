@@ -14,10 +14,32 @@ namespace LorroFen.Tests
         {
             lock (Gate)
             {
-                if (!_started) Host.Start();
+                if (!_started) Start();
                 _started = true;
             }
             return Host.GetService<T>();
+        }
+
+        /// <summary>
+        /// Host.Start opens the file log under the application data folder of that moment; a test may
+        /// have pointed it at a folder it deletes, so the log gets a folder of its own for the run.
+        /// </summary>
+        private static void Start()
+        {
+            string configHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+            string appData = Environment.GetEnvironmentVariable("APPDATA");
+            string folder = Directory.CreateTempSubdirectory("lorrofen-host-").FullName;
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
+            Environment.SetEnvironmentVariable("APPDATA", folder);
+            try
+            {
+                Host.Start();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHome);
+                Environment.SetEnvironmentVariable("APPDATA", appData);
+            }
         }
     }
 }

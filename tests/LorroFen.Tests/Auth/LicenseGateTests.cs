@@ -105,7 +105,7 @@ public class LicenseGateTests : IDisposable
     {
         var auth = await _session.SignedIn("e@test.example");
 
-        var info = await new ApiClient().PostAsync<AccountInfoResponse>("/account/info", new { token = auth.GetToken() });
+        var info = await TestHost.Get<ApiClient>().PostAsync<AccountInfoResponse>("/account/info", new { token = auth.GetToken() });
 
         Assert.True(info.Success);
         Assert.Equal("e@test.example", info.Data.email);

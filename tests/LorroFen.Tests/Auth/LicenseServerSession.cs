@@ -22,10 +22,14 @@ internal sealed class LicenseServerSession : IDisposable
         ServerSettings.Save(new ServerSettings { ApiUrl = Server.Url, ChangelogUrl = Server.Url + "/changelog" });
     }
 
-    /// <summary>The services as Host registers them: one ApiClient, AuthService on it, LicenseManager on both.</summary>
+    /// <summary>
+    /// The services as Host registers them: Host's ApiClient (it reads server.json at each request),
+    /// AuthService on it, LicenseManager on both. Those two keep their own instances: Host's are
+    /// singletons that hold the token and the refusals in memory, and each call stands for a new session.
+    /// </summary>
     public (ApiClient Api, AuthService Auth, LicenseManager Licenses) Services()
     {
-        var api = new ApiClient();
+        var api = TestHost.Get<ApiClient>();
         var auth = new AuthService(api);
         return (api, auth, new LicenseManager(auth, api));
     }

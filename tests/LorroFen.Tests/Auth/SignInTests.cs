@@ -30,7 +30,7 @@ public class SignInTests : IDisposable
         Assert.False(next.IsLoggedIn());
         Assert.False(_session.Services().Auth.IsLoggedIn());
         // The server dropped the session too: the old token no longer opens the account.
-        var info = await new ApiClient().PostAsync<AccountInfoResponse>("/account/info", new { token = auth.GetToken() });
+        var info = await TestHost.Get<ApiClient>().PostAsync<AccountInfoResponse>("/account/info", new { token = auth.GetToken() });
         Assert.Equal(401, info.StatusCode);
     }
 

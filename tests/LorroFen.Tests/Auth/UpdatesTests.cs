@@ -45,7 +45,7 @@ public class UpdatesTests : IDisposable
             _session.Server.MinSupportedVersion = minimum;
             _session.Server.ForceUpdate = force;
             // The request ClientHello sends, and what it does with the answer.
-            var response = await new ApiClient().PostAsync<ClientHelloResponse>("/client/hello", new
+            var response = await TestHost.Get<ApiClient>().PostAsync<ClientHelloResponse>("/client/hello", new
             {
                 token = auth.GetToken(),
                 machine_hash = HardwareInfoHelper.GetMachineHash(),
