@@ -1,7 +1,6 @@
 using Autodesk.Revit.DB;
 using LorroFen.Services.BIM.Levels;
 using LorroFen.ViewModels.BIM.Levels;
-using Microsoft.Extensions.Logging.Abstractions;
 
 namespace LorroFen.Tests.BIM;
 
@@ -19,7 +18,7 @@ public sealed class LevelsTests : IDisposable
         Directory.Delete(_config, true);
     }
 
-    private static LevelsService NewService() => new(NullLogger<LevelsService>.Instance);
+    private static ILevelsService NewService() => TestHost.Get<ILevelsService>();
 
     private static double Feet(double meters) => UnitUtils.ConvertToInternalUnits(meters, UnitTypeId.Meters);
 

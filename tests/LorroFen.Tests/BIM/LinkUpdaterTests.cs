@@ -5,7 +5,6 @@ using LorroFen.Services.BIM.LinkUpdater;
 using LorroFen.Services.BIM.LinkUpdater.RevitServer;
 using LorroFen.Stubs.RevitServer;
 using LorroFen.ViewModels.BIM;
-using Microsoft.Extensions.Logging.Abstractions;
 
 namespace LorroFen.Tests.BIM;
 
@@ -45,12 +44,17 @@ public class LinkUpdaterTests : IDisposable
         return doc;
     }
 
-    private static LinkUpdaterViewModel Window(Document doc, out LinkUpdaterService service)
+    /// <summary>
+    /// As the command builds it. Host's settings service is one for the run and keeps the file under
+    /// the application data folder of its first use; no test here moves that folder, so it is the
+    /// file the constructor deletes.
+    /// </summary>
+    private static LinkUpdaterViewModel Window(Document doc, out ILinkUpdaterService service)
     {
-        service = new LinkUpdaterService(NullLogger<LinkUpdaterService>.Instance);
-        var browser = new RevitServerBrowser(NullLogger<RevitServerBrowser>.Instance);
+        service = TestHost.Get<ILinkUpdaterService>();
+        var browser = TestHost.Get<IRevitServerBrowser>();
         browser.Configure("2025");
-        return new LinkUpdaterViewModel(doc, service, browser, new LinkUpdaterSettingsService());
+        return new LinkUpdaterViewModel(doc, service, browser, TestHost.Get<ILinkUpdaterSettingsService>());
     }
 
     private static string SavedPath(Document doc, string linkName) =>
@@ -153,7 +157,7 @@ public class LinkUpdaterTests : IDisposable
         Directory.CreateDirectory(Path.Combine(_dir, "server", "Другое"));
         using var server = new RevitServerStub(Path.Combine(_dir, "server"), "2025");
         var vm = Window(HostWithLinks(Model("old/АР.rvt")), out _);
-        var browser = new RevitServerBrowser(NullLogger<RevitServerBrowser>.Instance);
+        var browser = TestHost.Get<IRevitServerBrowser>();
         browser.Configure("2025");
 
         var browse = new RevitServerBrowseViewModel(browser, server.Host, "");

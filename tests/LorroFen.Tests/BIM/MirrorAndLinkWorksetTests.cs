@@ -30,7 +30,7 @@ public class MirrorAndLinkWorksetTests
             t.Commit();
         }
         var app = new UIApplication(doc);
-        var vm = new MirrorFinderViewModel(app, new MirrorFinderService());
+        var vm = new MirrorFinderViewModel(app, TestHost.Get<IMirrorFinderService>());
 
         await vm.SearchCommand.ExecuteAsync(null);
         Assert.Equal([mirroredHere.Id, mirroredElsewhere.Id], vm.Items.Select(i => i.Id));
@@ -62,7 +62,7 @@ public class MirrorAndLinkWorksetTests
             t.Commit();
         }
         doc.Owners[taken.Id.Value] = "Петров";
-        var vm = new LinkWorksetEditorViewModel(doc, new LinkWorksetService());
+        var vm = new LinkWorksetEditorViewModel(doc, TestHost.Get<ILinkWorksetService>());
         var linksItem = vm.Worksets.Single(w => w.Name == "Связи");
 
         Assert.False(vm.HasPendingChanges);

@@ -5,13 +5,12 @@ using LorroFen.Core.Worksets;
 using LorroFen.Services.BIM.Worksets;
 using LorroFen.Services.Common;
 using LorroFen.ViewModels.BIM.Worksets;
-using Microsoft.Extensions.Logging.Abstractions;
 
 namespace LorroFen.Tests.BIM;
 
 public class WorksetsTests
 {
-    private static WorksetsService NewService() => new(NullLogger<WorksetsService>.Instance);
+    private static IWorksetsService NewService() => TestHost.Get<IWorksetsService>();
 
     /// <summary>A workshared model with the worksets named; columns placed on the worksets given.</summary>
     private static (Document Doc, Dictionary<string, Workset> Worksets, List<FamilyInstance> Columns) Model(
@@ -44,7 +43,7 @@ public class WorksetsTests
     {
         var (doc, ws, columns) = Model(["00_Связи", "АР", "КР"], "КР", "КР", "00_Связи");
         var app = new UIApplication(doc);
-        var vm = new WorksetsViewModel(app, doc, NewService(), RevitTaskQueue.Create("WorksetsQueue"), new WorksetTemplateStore());
+        var vm = new WorksetsViewModel(app, doc, NewService(), RevitTaskQueue.Create("WorksetsQueue"), TestHost.Get<IWorksetTemplateStore>());
         int ar = ws["АР"].Id.IntegerValue;
 
         var stray = Assert.Single(vm.Findings, f => f.Code == AuditCode.ModelInLinksWorkset);
@@ -76,7 +75,7 @@ public class WorksetsTests
     {
         var (doc, ws, columns) = Model(["АР", "КР"], "КР");
         var app = new UIApplication(doc);
-        var vm = new WorksetsViewModel(app, doc, NewService(), RevitTaskQueue.Create("WorksetsQueue"), new WorksetTemplateStore());
+        var vm = new WorksetsViewModel(app, doc, NewService(), RevitTaskQueue.Create("WorksetsQueue"), TestHost.Get<IWorksetTemplateStore>());
         var service = vm.Service;
 
         var created = service.CreateWorkset(doc, " ОВ ");
