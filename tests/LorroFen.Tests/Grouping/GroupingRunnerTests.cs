@@ -21,8 +21,8 @@ public class GroupingRunnerTests
 
     private static List<ElementProcessingResult> Run(Document doc, GroupingRulesConfig config, bool preview) =>
         GroupingRunner.Run(doc, config, preview, (_, _, _) => { },
-            new ElementCollectorService(new NestedElementService()), new NestedElementService(),
-            new GroupingValueEngine(new ParameterProcessingService()), new ParameterProcessingService());
+            TestHost.Get<IElementCollectorService>(), TestHost.Get<INestedElementService>(),
+            TestHost.Get<IGroupingValueEngine>(), TestHost.Get<IParameterProcessingService>());
 
     [Fact]
     public void Grouping_writes_numbered_values_by_category_exceptions_and_nested_rules_and_a_preview_writes_nothing()
@@ -41,8 +41,10 @@ public class GroupingRunnerTests
             t.Commit();
         }
 
-        // The grouping parameter comes from the plugin settings, not from the grouping file.
-        var vm = new GroupingSettingsViewModel(new ConfigurationService(), Parameter);
+        // The grouping parameter comes from the plugin settings, not from the grouping file. Host's
+        // configuration service keeps the file of its first use; the rules loaded from it are all
+        // replaced below.
+        var vm = new GroupingSettingsViewModel(TestHost.Get<IConfigurationService>(), Parameter);
         vm.CategoryMappings.Clear();
         vm.CategoryMappings.Add(new CategoryMapping { CategoryName = "MechanicalEquipment", Value = "Оборудование" });
         vm.CategoryMappings.Add(new CategoryMapping { CategoryName = "PipeAccessory", Value = "Арматура" });

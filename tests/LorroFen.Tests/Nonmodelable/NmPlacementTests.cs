@@ -31,7 +31,7 @@ public class NmPlacementTests
     {
         var doc = new Document();
         doc.EnableWorksharing("Общие уровни и сетки", "Рабочий");
-        var elements = new NonModeledElementsService();
+        var elements = TestHost.Get<INonModeledElementsService>();
         var settings = new NonModeledSettingsModel { WorksetName = "Немоделируемые", PinElements = true };
         FamilySymbolInfo symbol = null;
         Apply(doc, () =>
@@ -99,7 +99,7 @@ public class NmPlacementTests
     {
         var doc = new Document();
         doc.EnableWorksharing("Общие уровни и сетки", "Рабочий");
-        var elements = new NonModeledElementsService();
+        var elements = TestHost.Get<INonModeledElementsService>();
         var settings = new NonModeledSettingsModel { SelectedFamilySymbol = "LorroFen_Немоделируемые : Немоделируемый элемент", WorksetName = "Нет такого" };
 
         Assert.Null(NmPlacement.EnsureSymbol(doc, elements, settings, out var problem));

@@ -13,8 +13,8 @@ public class NmSettingsTests
     {
         var doc = new Document();
         doc.EnableWorksharing("Общие уровни и сетки", "Рабочий");
-        var service = new NonModeledSettingsService();
-        var elements = new NonModeledElementsService();
+        var service = TestHost.Get<INonModeledSettingsService>();
+        var elements = TestHost.Get<INonModeledElementsService>();
 
         var vm = new NonmodelableSettingsViewModel(doc, service, elements);
         Assert.False(vm.HasSymbol);

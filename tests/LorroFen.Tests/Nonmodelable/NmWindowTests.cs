@@ -14,12 +14,12 @@ public class NmWindowTests
     [Fact]
     public void The_window_calculates_checked_systems_applies_the_plan_and_manual_rows_and_saves_the_catalog()
     {
-        var service = new NonModeledSettingsService();
+        var service = TestHost.Get<INonModeledSettingsService>();
         var appData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LorroFen");
         foreach (var file in new[] { "NonModeledSettings.json", "nonmodelable.json" })
             File.Delete(Path.Combine(appData, file));
         var doc = new Document();
-        var elements = new NonModeledElementsService();
+        var elements = TestHost.Get<INonModeledElementsService>();
         using (var t = new Transaction(doc, "model"))
         {
             t.Start();
