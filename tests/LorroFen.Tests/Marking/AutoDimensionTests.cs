@@ -1,7 +1,6 @@
 using Autodesk.Revit.DB;
 using LorroFen.Models.MEP.AutoDimension;
 using LorroFen.Services.MEP.AutoDimension;
-using Microsoft.Extensions.Logging.Abstractions;
 
 namespace LorroFen.Tests.Marking;
 
@@ -18,7 +17,7 @@ public class AutoDimensionTests
         m.Grid(m.Doc, -5, 40, 30, 40);
         var pipe = m.Pipe(0, 5, 20, 5);
         var duct = m.RectDuct(0, -8, 20, -8, widthMm: 400);
-        var service = new AutoDimensionService(NullLogger<AutoDimensionService>.Instance);
+        var service = TestHost.Get<IAutoDimensionService>();
         var config = new AutoDimensionConfig { GridModel = AutoDimensionConfig.HostModel };
 
         var info = service.Describe(m.Doc, m.Plan, []);

@@ -3,14 +3,12 @@ using Autodesk.Revit.DB.Electrical;
 using LorroFen.Models.GALVODOR.AutoTag;
 using LorroFen.Services.GALVODOR.AutoTag;
 using LorroFen.ViewModels.GALVODOR.AutoTag;
-using Microsoft.Extensions.Logging.Abstractions;
 
 namespace LorroFen.Tests.Marking;
 
 public class AutoTagTests
 {
-    private static TagPlacementService Service() =>
-        new(NullLogger<TagPlacementService>.Instance, new PipeGroupingService());
+    private static ITagPlacementService Service() => TestHost.Get<ITagPlacementService>();
 
     private static FamilySymbol TagType(MarkingModel m, string family, string type, BuiltInCategory category, string label)
     {
@@ -96,7 +94,7 @@ public class AutoTagTests
             elbow.MEPModel.ConnectorManager.Lookup(0).ConnectTo(d.ConnectorManager.Lookup(1));
             elbow.MEPModel.ConnectorManager.Lookup(1).ConnectTo(e.ConnectorManager.Lookup(0));
         });
-        var grouping = new PipeGroupingService();
+        var grouping = TestHost.Get<IPipeGroupingService>();
         var pipes = new List<Element> { a, b, c, d, e };
         var network = TagSceneCollector.Network(m.Doc, m.Plan);
 

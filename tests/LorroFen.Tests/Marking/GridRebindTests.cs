@@ -25,7 +25,7 @@ public class GridRebindTests
             onGrid.Prefix = "до оси ";
             offGrid = Dimension(m, new XYZ(0, 7, 0), XYZ.BasisX, new Reference(strayGrid), pipe);
         });
-        var service = new GridRebindService();
+        var service = TestHost.Get<IGridRebindService>();
 
         var sources = service.Sources(m.Doc, m.Plan);
         GridRebindReport report = service.Rebind(m.Doc, m.Plan, "AR.rvt", null);

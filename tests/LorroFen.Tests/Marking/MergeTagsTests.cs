@@ -1,7 +1,6 @@
 using Autodesk.Revit.DB;
 using LorroFen.Models.GALVODOR.AutoTag;
 using LorroFen.Services.GALVODOR.AutoTag;
-using Microsoft.Extensions.Logging.Abstractions;
 
 namespace LorroFen.Tests.Marking;
 
@@ -26,7 +25,7 @@ public class MergeTagsTests
         var baseTag = Tag(m, type, p1, leader: true, new XYZ(5, -2, 0));
         var same = Tag(m, type, p2, leader: true, new XYZ(5, 5, 0));
         var other = Tag(m, type, duct, leader: false, new XYZ(5, 8, 0));
-        var service = new TagMergeService(NullLogger<TagMergeService>.Instance);
+        var service = TestHost.Get<TagMergeService>();
 
         TagMergeReport report = null!;
         m.Edit(() => report = service.Merge(m.Doc, m.Plan, baseTag, [baseTag, same, other]));
@@ -51,7 +50,7 @@ public class MergeTagsTests
         });
         var baseTag = Tag(m, type, m.Pipe(0, 0, 10, 0), leader: false, new XYZ(5, 1, 0));
         var tag = Tag(m, otherType, m.Pipe(0, 4, 10, 4), leader: false, new XYZ(5, 5, 0));
-        var service = new TagMergeService(NullLogger<TagMergeService>.Instance);
+        var service = TestHost.Get<TagMergeService>();
 
         TagMergeReport report = null!;
         m.Edit(() => report = service.Merge(m.Doc, m.Plan, baseTag, [tag]));
