@@ -8,8 +8,8 @@ namespace LorroFen.Tests.ExportSheets;
 
 /// <summary>
 /// Sheet export on a stand-in project: sheets with A3/A1 title blocks, browser folders by the
-/// sheet parameter "Раздел", project and title block parameters. The service is built the way the
-/// command's container builds it; settings live in a temporary AppData.
+/// sheet parameter "Раздел", project and title block parameters. The service comes from Host, as the
+/// command takes it; settings live in a temporary AppData.
 /// </summary>
 public sealed class ExportSheetsTests : IDisposable
 {
@@ -78,7 +78,7 @@ public sealed class ExportSheetsTests : IDisposable
     [Fact]
     public void Tree_GroupsSheetsByBrowserFolder_InNaturalNumberOrder()
     {
-        var tree = new ExportSheetsService().GetSheetTree(Project());
+        var tree = TestHost.Get<IExportSheetsService>().GetSheetTree(Project());
 
         Assert.Equal(new[] { "АР", "КР" }, tree.Select(n => n.Name));
         Assert.Equal(new[] { "1", "2", "10" }, tree[0].Children.Select(n => n.Number));
@@ -94,7 +94,7 @@ public sealed class ExportSheetsTests : IDisposable
     [Fact]
     public void FileNames_FromSheetProjectAndTitleBlockTokens_CleanedAndNumbered()
     {
-        var service = new ExportSheetsService();
+        var service = TestHost.Get<IExportSheetsService>();
         var items = Items(service, Project());
 
         service.UpdateFileNamePreviews(items, "<Шифр проекта>_{Имя листа}_[Формат]", removeInvisibleUnicode: true);
@@ -108,7 +108,7 @@ public sealed class ExportSheetsTests : IDisposable
     [Fact]
     public void PlannedFiles_FlagExisting_AndTheModeSkipsReplacesOrNumbers()
     {
-        var service = new ExportSheetsService();
+        var service = TestHost.Get<IExportSheetsService>();
         var doc = Project();
         var items = Items(service, doc, "АР1", "АР2");
         Directory.CreateDirectory(Path.Combine(Out, "PDF"));
@@ -137,7 +137,7 @@ public sealed class ExportSheetsTests : IDisposable
     public void Export_FromTheWindow_WritesPdfDwgAndCombined_AndReportsCreatedSkippedAndFailed()
     {
         var doc = Project();
-        var service = new ExportSheetsService();
+        var service = TestHost.Get<IExportSheetsService>();
         var vm = new ExportSheetsViewModel(new UIApplication(doc), doc, service, new List<ElementId>(), ElementId.InvalidElementId);
         ExportResultViewModel shown = null;
         vm.ShowResult = r => shown = r;
@@ -173,7 +173,7 @@ public sealed class ExportSheetsTests : IDisposable
     public void ProfilesAndOwnSheetSets_SaveAndLoad()
     {
         var doc = Project();
-        var service = new ExportSheetsService();
+        var service = TestHost.Get<IExportSheetsService>();
         var vm = new ExportSheetsViewModel(new UIApplication(doc), doc, service, new List<ElementId>(), ElementId.InvalidElementId);
         vm.AskName = (_, _, _) => "Только А1";
         vm.ApplySetCommand.Execute(new SheetSelectionSet { SheetNumbers = { "10" } });
@@ -184,7 +184,7 @@ public sealed class ExportSheetsTests : IDisposable
         vm.RememberParameter("[Формат]");
         vm.Close();
 
-        var again = new ExportSheetsViewModel(new UIApplication(doc), doc, new ExportSheetsService(), new List<ElementId>(), ElementId.InvalidElementId);
+        var again = new ExportSheetsViewModel(new UIApplication(doc), doc, TestHost.Get<IExportSheetsService>(), new List<ElementId>(), ElementId.InvalidElementId);
         Assert.Equal("Только А1", again.ActiveProfile);
         Assert.Equal(new[] { ExportSettingsStore.DefaultProfile, "Только А1" }, again.Profiles);
         Assert.Equal("[Формат] {Номер листа}", again.FileNameTemplate);

@@ -28,7 +28,7 @@ public class SystemCalculationTests
             Pipe.Create(doc, heating.Id, ElementType.Make<PipeType>(doc, "Сталь").Id, Level.Create(doc, 0).Id, XYZ.Zero, XYZ.BasisX);
             tx.Commit();
         }
-        var service = new SystemCalculationService();
+        var service = TestHost.Get<ISystemCalculationService>();
 
         var types = service.Collect(doc);
         Assert.Equal(["К1 Канализация", "Т1 Отопление", "П1"], types.Select(t => t.Name));

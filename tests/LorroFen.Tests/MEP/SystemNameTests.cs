@@ -68,12 +68,12 @@ public class SystemNameTests
     private static string Value(Element e) => e.LookupParameter(Target).AsString() ?? "";
 
     private SetSystemNameViewModel Window(params ElementId[] selection) =>
-        new(_doc, selection, _view.Id, new SetSystemNameService(), new SetSystemNameSettingsService());
+        new(_doc, selection, _view.Id, TestHost.Get<ISetSystemNameService>(), TestHost.Get<ISetSystemNameSettingsService>());
 
     [Fact]
     public void Write_PairsAndHostSystems_OverTheModel_ThenReportsEachElement()
     {
-        var service = new SetSystemNameService();
+        var service = TestHost.Get<ISetSystemNameService>();
         var vm = Window();
         var report = service.Execute(_doc, vm.ToSettings(), vm.ScopeElements);
 
@@ -96,7 +96,7 @@ public class SystemNameTests
     [Fact]
     public void Scope_ViewLeavesOutHiddenCategories_SelectionTakesThePicked_AndClearEmptiesOnlyThem()
     {
-        var service = new SetSystemNameService();
+        var service = TestHost.Get<ISetSystemNameService>();
         var vm = Window(_sewer.Id, _view.Id);
         service.Execute(_doc, vm.ToSettings(), vm.ScopeElements);
         var model = vm.ScopeCount;
@@ -124,7 +124,7 @@ public class SystemNameTests
         vm.Storage = SystemNameSettingsStorage.Project;
         Assert.Null(vm.SaveSettings(vm.ToSettings()));
 
-        var settings = new SetSystemNameSettingsService();
+        var settings = TestHost.Get<ISetSystemNameSettingsService>();
         Assert.Equal(SystemNameSettingsStorage.Project, settings.StorageOf(_doc));
         Assert.Equal("", settings.Load(_doc).Systems.First(r => r.Prefix == "Т1").Pair);
         // Another model has no project copy: it takes this computer's, which every save writes too.
