@@ -30,7 +30,7 @@ public class HeatLossViewModelTests
             t.Commit();
         }
         var handler = new HeatLossEventHandler();
-        var vm = new HeatLossViewModel(new ParameterBinder());
+        var vm = TestHost.Get<HeatLossViewModel>();
         vm.Initialize(doc, handler, ExternalEvent.Create(handler));
         foreach (var item in vm.R0Items) item.R0Value = item.Category == "Окна" ? 0.5 : 2.5;
         vm.R0Items.Single(i => i.TypeName.StartsWith("Wall 4")).IsIncluded = false;

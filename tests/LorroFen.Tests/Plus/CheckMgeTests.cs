@@ -29,7 +29,7 @@ public class CheckMgeTests
             right.AddParameter("ADSK_Наименование", StorageType.String, "");
             tx.Commit();
         }
-        var vm = new CheckMgeViewModel(new UIApplication(doc), new MgeClassifierService(), new MgeCheckService());
+        var vm = new CheckMgeViewModel(new UIApplication(doc), TestHost.Get<IMgeClassifierService>(), TestHost.Get<IMgeCheckService>());
 
         await vm.CheckIdsCommand.ExecuteAsync(null);
         Assert.Equal(3, vm.IdResults.Count);

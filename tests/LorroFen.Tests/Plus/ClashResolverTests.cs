@@ -37,7 +37,7 @@ public class ClashResolverTests
         // The window's event handler shows errors in a WPF dialog, so the test drives the service the
         // view model hands to it.
         var app = new UIApplication(doc);
-        var service = new ClashResolverService();
+        var service = TestHost.Get<IClashResolverService>();
 
         var (commands, found) = service.LoadCommands(file, doc);
         Assert.Equal(4, commands.Count);
@@ -59,7 +59,7 @@ public class ClashResolverTests
 
         // A bypass too near the end of the run changes nothing and says why.
         var nearEnd = new ClashCommand { ElementId = middle.Id.Value, Action = ClashAction.BYPASS, OffsetMm = 300, X = 2800, Z = 3300 };
-        Assert.False(new ClashResolverService().ExecuteCommand(nearEnd, doc));
+        Assert.False(service.ExecuteCommand(nearEnd, doc));
         Assert.Contains("близко к концу", nearEnd.Status);
         File.Delete(file);
     }

@@ -11,7 +11,8 @@ namespace LorroFen.Tests.RadialMenu;
 
 /// <summary>
 /// The settings and usage files live under the user's application data; each test points it at a
-/// temporary folder.
+/// temporary folder. Host's settings and usage services are one for the run and fix their file (and
+/// keep what they read) when built, so the tests build their own; the discovery comes from Host.
 /// </summary>
 public sealed class RadialMenuTests : IDisposable
 {
@@ -65,7 +66,7 @@ public sealed class RadialMenuTests : IDisposable
     public void Discovery_ListsTheRibbonsButtonsByTabAndPanel_AndFindsOneById()
     {
         BuildRibbon();
-        var discovery = new CommandDiscoveryService();
+        var discovery = TestHost.Get<ICommandDiscoveryService>();
 
         var groups = discovery.GetAvailableCommands(new UIApplication());
 
@@ -117,7 +118,7 @@ public sealed class RadialMenuTests : IDisposable
         File.WriteAllText(Path.Combine(ConfigDir, "RadialMenuConfig.json"),
             """{"ShortcutKey":"Q","ShortcutModifiers":"Alt","Items":[{"SlotIndex":1,"CommandId":"ID_OBJECTS_WALL","Title":"Стена"}]}""");
         var configService = new RadialMenuConfigService();
-        var discovery = new CommandDiscoveryService();
+        var discovery = TestHost.Get<ICommandDiscoveryService>();
         var vm = new RadialMenuSettingsViewModel(configService, discovery.GetAvailableCommands(new UIApplication()),
             new CommandUsageStatsService(), discovery);
 

@@ -56,8 +56,7 @@ public class RoomElevationsTests
         ]);
     }
 
-    private static RoomElevationsRunner Runner() =>
-        new(new SectionFactory(), new SheetLayoutService(), new PlanAnnotationService(), new SectionLabelService());
+    private static IRoomElevationsRunner Runner() => TestHost.Get<IRoomElevationsRunner>();
 
     private static RoomElevationsSettings Settings(Plan plan) => new()
     {
@@ -203,7 +202,7 @@ public class RoomElevationsTests
         Assert.Equal(3, report.RoomsSkipped);
         Assert.Equal([SkipReason.RoomRedundant, SkipReason.NotARoom, SkipReason.RoomNotPlaced], report.Skipped.Select(s => s.Reason));
         Assert.Empty(All<ViewSheet>(plan.Doc));
-        var text = new ReportService().Format(report);
+        var text = TestHost.Get<IReportService>().Format(report);
         Assert.Contains("Пропущено: 3", text);
         Assert.Contains("Id 99999", text);
     }

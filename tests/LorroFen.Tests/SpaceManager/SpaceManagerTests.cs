@@ -36,7 +36,7 @@ public class SpaceManagerTests
     }
 
     private static SpaceManagerViewModel ViewModel(Document host) =>
-        new(new UIApplication(host), new SpaceManagerService(), RevitTaskQueue.Create("SpaceManagerQueue"), new MemorySettings());
+        new(new UIApplication(host), TestHost.Get<ISpaceManagerService>(), RevitTaskQueue.Create("SpaceManagerQueue"), new MemorySettings());
 
     [Fact]
     public async Task SpacesFromLinkRooms_ByRules_SkipThenUpdateTheExisting()
