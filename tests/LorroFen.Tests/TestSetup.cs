@@ -29,6 +29,7 @@ namespace LorroFen.Tests
             string configHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
             string appData = Environment.GetEnvironmentVariable("APPDATA");
             string folder = Directory.CreateTempSubdirectory("lorrofen-host-").FullName;
+            AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(folder, true);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
             Environment.SetEnvironmentVariable("APPDATA", folder);
             try
