@@ -41,41 +41,6 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>An imported (IsLinked false) or linked CAD file placed in a view or the model.</summary>
-    public partial class ImportInstance : Instance
-    {
-        internal ImportInstance() { }
-
-        public bool IsLinked { get; internal set; }
-    }
-
-    public partial class CADLinkType : ElementType
-    {
-        internal CADLinkType() { }
-    }
-
-    /// <summary>What a family's part type says it is (the fitting kinds the host knows).</summary>
-    public enum PartType
-    {
-        Undefined = 0,
-        Normal = 1,
-        DuctMounted = 2,
-        JunctionBox = 3,
-        AttachesTo = 4,
-        BreaksInto = 5,
-        Elbow = 6,
-        Tee = 7,
-        Transition = 8,
-        Cross = 9,
-        Cap = 10,
-        TapPerpendicular = 11,
-        TapAdjustable = 12,
-        Offset = 13,
-        Union = 14,
-        SpudPerpendicular = 15,
-        SpudAdjustable = 16,
-        Tap = 17,
-    }
-
     public partial class MechanicalFitting
     {
         public PartType PartType { get; internal set; } = PartType.Normal;
@@ -83,11 +48,6 @@ namespace Autodesk.Revit.DB
 
     public partial class Element
     {
-        /// <summary>Copied from a link with Copy/Monitor (levels and grids).</summary>
-        internal bool Monitored { get; set; }
-
-        public bool IsMonitoringLinkElement() => Monitored;
-
         /// <summary>True when the view does not show the element: a view-specific element of another
         /// view, a category hidden in it, or a plan of another level.</summary>
         public bool IsHidden(View view)
