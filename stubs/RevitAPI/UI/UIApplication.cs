@@ -15,7 +15,7 @@ public partial class UIApplication
         _session = this;
     }
 
-    public UIDocument ActiveUIDocument { get; }
+    public UIDocument ActiveUIDocument { get; private set; }
 
     /// <summary>The host's main window: none here.</summary>
     public IntPtr MainWindowHandle => IntPtr.Zero;

@@ -5,6 +5,7 @@ using Autodesk.Revit.UI;
 using LorroFen.Core.SpecCheck;
 using LorroFen.Models.GALVODOR;
 using LorroFen.Services.Common;
+using LorroFen.Services.GALVODOR.Specification3;
 using Nice3point.Revit.Extensions;
 using System;
 using System.Collections.Generic;
@@ -79,7 +80,7 @@ public sealed class SpecCheckService
     }
 
     /// <summary>Снимает с элементов данные, на которых считается спецификация.</summary>
-    public static List<ElementFacts> Collect(Document doc, SpecCheckScope scope, ElementId viewId,
+    public static List<ElementFacts> Collect(Document doc, SpecScope scope, ElementId viewId,
         ICollection<ElementId> selection, IReadOnlyCollection<BuiltInCategory> categories,
         IReadOnlyList<SpecRequirement> requirements)
     {
@@ -92,11 +93,11 @@ public sealed class SpecCheckService
         ElementMulticategoryFilter filter = new(categories.ToList());
         IEnumerable<Element> elements = scope switch
         {
-            SpecCheckScope.ActiveView =>
+            SpecScope.ActiveView =>
                 new FilteredElementCollector(doc, viewId)
                     .WherePasses(filter)
                     .WhereElementIsNotElementType(),
-            SpecCheckScope.Selection =>
+            SpecScope.Selection =>
                 selection.Select(doc.GetElement)
                     .Where(e => e?.Category != null && categories.Contains(
                         (BuiltInCategory)LorroFen.Core.Extensions.ElementIdExtensions.ToInt(e.Category.Id))),
