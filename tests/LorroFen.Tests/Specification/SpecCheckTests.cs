@@ -3,6 +3,7 @@ using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using LorroFen.Core.SpecCheck;
+using LorroFen.Services;
 using LorroFen.Services.Common;
 using LorroFen.ViewModels.SpecCheck;
 
@@ -28,7 +29,8 @@ public class SpecCheckTests : IDisposable
     public SpecCheckTests()
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _appData);
-        Host.Start();
+        // The window reads the parameter names from the plugin settings through the container.
+        TestHost.Get<INonModeledSettingsService>();
         _app = new UIApplication(_doc);
         using var tx = new Transaction(_doc, "model");
         tx.Start();
@@ -47,7 +49,6 @@ public class SpecCheckTests : IDisposable
 
     public void Dispose()
     {
-        Host.Stop();
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _oldAppData);
         Directory.Delete(_appData, true);
     }
