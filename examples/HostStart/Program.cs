@@ -14,6 +14,7 @@ catch (Exception ex)
 {
     // On a machine without the Windows desktop runtime the start stops at its first WPF or Win32 call.
     Console.WriteLine($"OnStartup stopped: {ex.GetType().Name}: {ex.Message}");
+    Console.WriteLine("  " + ex.StackTrace?.Split('\n').FirstOrDefault(l => l.Contains("LorroFen."))?.Trim());
 }
 
 foreach (var tab in host.Tabs)

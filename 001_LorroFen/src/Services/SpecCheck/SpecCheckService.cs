@@ -13,6 +13,9 @@ using System.Linq;
 
 namespace LorroFen.Services.SpecCheck;
 
+// Inside the namespace, so that the host's Application wins over the add-in's LorroFen.Application.
+using Application = Autodesk.Revit.ApplicationServices.Application;
+
 public sealed class SpecCheckService
 {
 
