@@ -7,6 +7,8 @@ namespace LorroFen.Views.GALVODOR.Specification
 {
     public partial class SpecificationWindow : Window
     {
+        private readonly SpecificationViewModel _viewModel;
+
         /// <summary>
         /// The view model is kept in a field so the double-click handlers can run its commands.
         /// </summary>
