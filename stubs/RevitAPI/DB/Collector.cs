@@ -37,15 +37,11 @@ public partial class FilteredElementCollector : IEnumerable<Element>
 
     public FilteredElementCollector OfCategory(BuiltInCategory category) => Where(e => e.Category?.BuiltInCategory == category);
 
-    public FilteredElementCollector OfCategoryId(ElementId categoryId) => Where(e => e.Category?.Id == categoryId);
-
     public FilteredElementCollector WhereElementIsElementType() => Where(e => e is ElementType);
 
     public FilteredElementCollector WhereElementIsNotElementType() => Where(e => e is not ElementType);
 
     public FilteredElementCollector WherePasses(ElementFilter filter) => Where(filter.PassesElement);
-
-    public FilteredElementCollector Excluding(ICollection<ElementId> elementIds) => Where(e => !elementIds.Contains(e.Id));
 
     private IEnumerable<Element> Items()
     {
@@ -67,8 +63,6 @@ public partial class FilteredElementCollector : IEnumerable<Element>
     public ICollection<ElementId> ToElementIds() => Items().Select(e => e.Id).ToList();
 
     public Element FirstElement() => Items().FirstOrDefault();
-
-    public ElementId FirstElementId() => FirstElement()?.Id ?? ElementId.InvalidElementId;
 
     public int GetElementCount() => Items().Count();
 

@@ -78,8 +78,6 @@ public abstract partial class Curve
 
     public abstract double Length { get; }
 
-    public bool IsBound => true;
-
     /// <summary>The point at the parameter; normalized: 0 at the start, 1 at the end.</summary>
     public abstract XYZ Evaluate(double parameter, bool normalized);
 

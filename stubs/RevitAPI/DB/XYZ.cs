@@ -27,7 +27,6 @@ public partial class XYZ
     public double this[int index] => index switch { 0 => X, 1 => Y, 2 => Z, _ => throw new ArgumentOutOfRangeException(nameof(index)) };
 
     public XYZ Add(XYZ source) => this + source;
-    public XYZ Subtract(XYZ source) => this - source;
     public XYZ Multiply(double value) => this * value;
     public XYZ Divide(double value) => new(X / value, Y / value, Z / value);
     public XYZ Negate() => -this;
@@ -47,8 +46,6 @@ public partial class XYZ
 
     public bool IsZeroLength() => GetLength() < Tolerance;
 
-    public bool IsUnitLength() => Math.Abs(GetLength() - 1) < 1e-9;
-
     public double DistanceTo(XYZ source) => (this - source).GetLength();
 
     public bool IsAlmostEqualTo(XYZ source) => IsAlmostEqualTo(source, 1e-9);
@@ -60,13 +57,6 @@ public partial class XYZ
     {
         var d = GetLength() * source.GetLength();
         return d < Tolerance ? 0 : Math.Acos(Math.Clamp(DotProduct(source) / d, -1, 1));
-    }
-
-    /// <summary>The angle to the vector about the axis, 0 to 2π.</summary>
-    public double AngleOnPlaneTo(XYZ right, XYZ normal)
-    {
-        var a = Math.Atan2(normal.DotProduct(CrossProduct(right)), DotProduct(right));
-        return a < 0 ? a + 2 * Math.PI : a;
     }
 
     public static XYZ operator +(XYZ a, XYZ b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);

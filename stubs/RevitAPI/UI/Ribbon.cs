@@ -13,8 +13,6 @@ public abstract partial class RibbonItemData
     public string Text { get; set; }
 
     public string ToolTip { get; set; }
-
-    public string LongDescription { get; set; }
 }
 
 public abstract partial class ButtonData : RibbonItemData

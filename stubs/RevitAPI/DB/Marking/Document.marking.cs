@@ -3,12 +3,9 @@ namespace Autodesk.Revit.DB;
 
 public partial class Document
 {
-    private readonly Dictionary<ElementTypeGroup, ElementId> _defaultTypes = new();
-
-    /// <summary>The type set as default for the group; else the first type of the group the document holds.</summary>
+    /// <summary>The default type of the group: the first type of the group the document holds.</summary>
     public ElementId GetDefaultElementTypeId(ElementTypeGroup defaultTypeId)
     {
-        if (_defaultTypes.TryGetValue(defaultTypeId, out var id) && GetElement(id) != null) return id;
         Element first = defaultTypeId switch
         {
             ElementTypeGroup.LinearDimensionType => Elements.OfType<DimensionType>().FirstOrDefault(t => t.StyleType == DimensionStyleType.Linear),
@@ -16,11 +13,5 @@ public partial class Document
             _ => null,
         };
         return first?.Id ?? ElementId.InvalidElementId;
-    }
-
-    public void SetDefaultElementTypeId(ElementTypeGroup defaultTypeId, ElementId typeId)
-    {
-        EnsureModifiable();
-        _defaultTypes[defaultTypeId] = typeId;
     }
 }

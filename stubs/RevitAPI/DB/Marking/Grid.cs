@@ -16,8 +16,6 @@ public partial class Grid : Element
 
     public Curve Curve => _curve;
 
-    public bool IsCurved => _curve is not Line;
-
     public static Grid Create(Document document, Line line)
     {
         var grid = document.AddElement(new Grid { _curve = line }, BuiltInCategory.OST_Grids);

@@ -46,9 +46,6 @@ public partial class ViewPlan
 
     /// <summary>The host's default range: top 2300 mm, cut 1200 mm, bottom and depth at the level.</summary>
     public PlanViewRange GetViewRange() => new(_viewRange ??= new PlanViewRange(GenLevel?.Id ?? ElementId.InvalidElementId));
-
-    public void SetViewRange(PlanViewRange newViewRange) =>
-        Change(_viewRange, new PlanViewRange(newViewRange), v => _viewRange = v);
 }
 
 public partial class PlanViewRange
@@ -67,8 +64,4 @@ public partial class PlanViewRange
     public ElementId GetLevelId(PlanViewPlane plane) => _planes[plane].Level;
 
     public double GetOffset(PlanViewPlane plane) => _planes[plane].Offset;
-
-    public void SetLevelId(PlanViewPlane plane, ElementId levelId) => _planes[plane] = (levelId, _planes[plane].Offset);
-
-    public void SetOffset(PlanViewPlane plane, double offset) => _planes[plane] = (_planes[plane].Level, offset);
 }

@@ -23,8 +23,6 @@ namespace Autodesk.Revit.DB
 
         public MEPSystem MEPSystem => Document?.Elements.OfType<MEPSystem>().FirstOrDefault(s => s.GetTypeId() == SystemTypeId);
 
-        public Level ReferenceLevel => Document?.GetElement(LevelId) as Level;
-
         internal abstract Domain Domain { get; }
 
         internal virtual ConnectorProfileType Shape => ConnectorProfileType.Round;

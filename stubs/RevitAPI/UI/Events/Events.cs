@@ -3,5 +3,4 @@ namespace Autodesk.Revit.UI.Events;
 
 public partial class IdlingEventArgs : EventArgs
 {
-    public void SetRaiseWithoutDelay() { }
 }
