@@ -108,15 +108,6 @@ public class ElementMulticategoryFilter : ElementFilter
     internal override bool Test(Element element) => element.Category != null && _ids.Contains(element.Category.Id.Value);
 }
 
-public class ElementClassFilter : ElementFilter
-{
-    private readonly Type _type;
-
-    public ElementClassFilter(Type type, bool inverted = false) : base(inverted) => _type = type;
-
-    internal override bool Test(Element element) => _type.IsInstanceOfType(element);
-}
-
 public class ElementMulticlassFilter : ElementFilter
 {
     private readonly IList<Type> _types;
@@ -124,13 +115,6 @@ public class ElementMulticlassFilter : ElementFilter
     public ElementMulticlassFilter(IList<Type> types, bool inverted = false) : base(inverted) => _types = types;
 
     internal override bool Test(Element element) => _types.Any(t => t.IsInstanceOfType(element));
-}
-
-public class ElementIsElementTypeFilter : ElementFilter
-{
-    public ElementIsElementTypeFilter(bool inverted = false) : base(inverted) { }
-
-    internal override bool Test(Element element) => element is ElementType;
 }
 
 public class ElementWorksetFilter : ElementFilter

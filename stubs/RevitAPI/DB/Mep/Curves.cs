@@ -362,9 +362,4 @@ namespace Autodesk.Revit.DB.Electrical
     {
         internal CableTrayType() { }
     }
-
-    public partial class ConduitType : MEPCurveType
-    {
-        internal ConduitType() { }
-    }
 }
