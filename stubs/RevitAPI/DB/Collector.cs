@@ -37,15 +37,11 @@ public partial class FilteredElementCollector : IEnumerable<Element>
 
     public FilteredElementCollector OfCategory(BuiltInCategory category) => Where(e => e.Category?.BuiltInCategory == category);
 
-    public FilteredElementCollector OfCategoryId(ElementId categoryId) => Where(e => e.Category?.Id == categoryId);
-
     public FilteredElementCollector WhereElementIsElementType() => Where(e => e is ElementType);
 
     public FilteredElementCollector WhereElementIsNotElementType() => Where(e => e is not ElementType);
 
     public FilteredElementCollector WherePasses(ElementFilter filter) => Where(filter.PassesElement);
-
-    public FilteredElementCollector Excluding(ICollection<ElementId> elementIds) => Where(e => !elementIds.Contains(e.Id));
 
     private IEnumerable<Element> Items()
     {
@@ -67,8 +63,6 @@ public partial class FilteredElementCollector : IEnumerable<Element>
     public ICollection<ElementId> ToElementIds() => Items().Select(e => e.Id).ToList();
 
     public Element FirstElement() => Items().FirstOrDefault();
-
-    public ElementId FirstElementId() => FirstElement()?.Id ?? ElementId.InvalidElementId;
 
     public int GetElementCount() => Items().Count();
 
@@ -114,15 +108,6 @@ public class ElementMulticategoryFilter : ElementFilter
     internal override bool Test(Element element) => element.Category != null && _ids.Contains(element.Category.Id.Value);
 }
 
-public class ElementClassFilter : ElementFilter
-{
-    private readonly Type _type;
-
-    public ElementClassFilter(Type type, bool inverted = false) : base(inverted) => _type = type;
-
-    internal override bool Test(Element element) => _type.IsInstanceOfType(element);
-}
-
 public class ElementMulticlassFilter : ElementFilter
 {
     private readonly IList<Type> _types;
@@ -130,13 +115,6 @@ public class ElementMulticlassFilter : ElementFilter
     public ElementMulticlassFilter(IList<Type> types, bool inverted = false) : base(inverted) => _types = types;
 
     internal override bool Test(Element element) => _types.Any(t => t.IsInstanceOfType(element));
-}
-
-public class ElementIsElementTypeFilter : ElementFilter
-{
-    public ElementIsElementTypeFilter(bool inverted = false) : base(inverted) { }
-
-    internal override bool Test(Element element) => element is ElementType;
 }
 
 public class ElementWorksetFilter : ElementFilter

@@ -23,8 +23,6 @@ namespace Autodesk.Revit.DB
 
         public MEPSystem MEPSystem => Document?.Elements.OfType<MEPSystem>().FirstOrDefault(s => s.GetTypeId() == SystemTypeId);
 
-        public Level ReferenceLevel => Document?.GetElement(LevelId) as Level;
-
         internal abstract Domain Domain { get; }
 
         internal virtual ConnectorProfileType Shape => ConnectorProfileType.Round;
@@ -363,10 +361,5 @@ namespace Autodesk.Revit.DB.Electrical
     public partial class CableTrayType : MEPCurveType
     {
         internal CableTrayType() { }
-    }
-
-    public partial class ConduitType : MEPCurveType
-    {
-        internal ConduitType() { }
     }
 }
