@@ -222,10 +222,10 @@ namespace LorroFen.Services.GALVODOR.Specification
                 foreach (var pipe in pipes)
                 {
                     var typeEl = doc.GetElement(pipe.GetTypeId()) as ElementType;
-                    // An empty or missing classification still builds a key, with nothing after
-                    // the colon. It then only finds a formula if one is configured under that
-                    // exact key.
-                    string systemClassification = typeEl?.get_Parameter((BuiltInParameter)(-1001405))?.AsString() ?? "";
+                    // The key is built from the type name, as the window lists the types. An
+                    // empty or missing name still builds a key, with nothing after the colon. It
+                    // then only finds a formula if one is configured under that exact key.
+                    string systemClassification = typeEl?.get_Parameter(BuiltInParameter.ALL_MODEL_TYPE_NAME)?.AsString() ?? "";
                     string keyPipe = $"Трубы: {systemClassification}";
 
                     if (config.PipeSettings.NamingFormulas.TryGetValue(keyPipe, out var fNames))
@@ -360,7 +360,7 @@ namespace LorroFen.Services.GALVODOR.Specification
                 foreach (var duct in ducts)
                 {
                     var typeEl = doc.GetElement(duct.GetTypeId()) as ElementType;
-                    string systemClassification = typeEl?.get_Parameter((BuiltInParameter)(-1001405))?.AsString() ?? "";
+                    string systemClassification = typeEl?.get_Parameter(BuiltInParameter.ALL_MODEL_TYPE_NAME)?.AsString() ?? "";
                     string keyDuct = $"Воздуховоды: {systemClassification}";
 
                     bool isRound = IsRoundDuct(duct);

@@ -2,21 +2,23 @@ using System.Collections.ObjectModel;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
 using LorroFen.Models.GALVODOR.Grouping;
+using LorroFen.Models.GALVODOR.Specification;
 using LorroFen.Models.GALVODOR.Specification2;
+using LorroFen.Services.GALVODOR.Specification;
 using LorroFen.Services.GALVODOR.Specification2;
 
 namespace LorroFen.Tests.Specification;
 
 /// <summary>
-/// The older «Наименование и количество v2» (off the ribbon): its service runs the confirmed config
-/// over stand-in pipes. Host registers no ISpecification2Service, so the test builds the service itself.
+/// The older «Наименование и количество» v1 and v2 (off the ribbon): their services run a config over
+/// stand-in pipes. Host registers neither service, so the tests build them themselves.
 /// </summary>
-public class Specification2Tests : IDisposable
+public class OlderSpecificationTests : IDisposable
 {
     private readonly string _appData = Directory.CreateTempSubdirectory("spec2").FullName;
     private readonly string _oldAppData = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
 
-    public Specification2Tests() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _appData);
+    public OlderSpecificationTests() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _appData);
 
     public void Dispose()
     {
@@ -63,5 +65,31 @@ public class Specification2Tests : IDisposable
         // A system without its own formula keeps its name but still gets a quantity.
         Assert.Null(other.LookupParameter("ADSK_Наименование").AsString());
         Assert.Equal(2.0, other.LookupParameter("ADSK_Количество").AsDouble(), 6);
+    }
+
+    [Fact]
+    public void V1_ProcessPipes_FindsTheFormulaUnderTheTypeNameTheWindowListed()
+    {
+        var doc = new Document();
+        Pipe pipe;
+        using (var tx = new Transaction(doc, "model"))
+        {
+            tx.Start();
+            var type = ElementType.Make<PipeType>(doc, "Сталь Днар х Стенка");
+            type.AddParameter("Имя типа", StorageType.String, "Сталь Днар х Стенка", builtIn: BuiltInParameter.ALL_MODEL_TYPE_NAME);
+            type.AddParameter("Маркировка типа", StorageType.String, "СТ", builtIn: BuiltInParameter.ALL_MODEL_TYPE_MARK);
+            type.AddParameter("Материал", StorageType.String, "сталь");
+            pipe = Pipe.Create(doc, null, type.Id, Level.Create(doc, 0).Id, XYZ.Zero, new XYZ(4 / 0.3048, 0, 0));
+            pipe.AddParameter("ADSK_Наименование", StorageType.String);
+            pipe.AddParameter("ADSK_Количество", StorageType.Double);
+            tx.Commit();
+        }
+        var config = new SpecificationConfig();
+        config.PipeSettings.NamingFormulas["Трубы: Сталь Днар х Стенка"] =
+            new ObservableCollection<NamingFormulaEntry> { new() { Prefix = "Труба ", ParamName = "Материал" } };
+
+        new SpecificationService().ProcessPipes(doc, config);
+
+        Assert.Equal("Труба сталь", pipe.LookupParameter("ADSK_Наименование").AsString());
     }
 }
