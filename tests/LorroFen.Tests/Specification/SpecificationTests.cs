@@ -4,6 +4,9 @@ using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
 using LorroFen.Core.Specification;
 using LorroFen.Models.GALVODOR;
+using LorroFen.Services;
+using LorroFen.Services.GALVODOR;
+using LorroFen.Services.GALVODOR.Nonmodelable;
 using LorroFen.Services.GALVODOR.Specification3;
 using LorroFen.ViewModels.GALVODOR.Specification3;
 
@@ -151,5 +154,79 @@ public class SpecificationTests : IDisposable
         Assert.False(_steel.LookupParameter(Name).HasValue);
         Assert.False(_plastic.LookupParameter(Quantity).HasValue);
         Assert.Equal("Изоляция для Труба сталь", _insulation.LookupParameter(Name).AsString());
+    }
+
+    /// <summary>
+    /// Pipes counted in stock lengths of 3 and 2 m, one name line per length; the dummy family loaded
+    /// and chosen in the non-modelled settings, which the commands load from Host.
+    /// </summary>
+    private (SpecSettings, NonModeledSettingsModel) PieceRules()
+    {
+        var settings = MepRules();
+        settings.Get(SpecCategory.PipeInsulation).Enabled = false;
+        settings.References.Sortaments.Add(new PipeSortament
+        {
+            Id = "test",
+            Diameters = [new SortamentDiameter { NominalDiameter = 100, LengthsMm = [3000, 2000] }]
+        });
+        var pipe = settings.Get(SpecCategory.Pipe);
+        pipe.TypeRules.Clear();
+        pipe.Rule.Name.Rows = [new NameRow("Труба ", "Материал"), new NameRow(" L=", ComputedValues.PieceLength, computed: true)];
+        pipe.Rule.Quantity = new QuantityRule { Method = QuantityMethod.Pieces, SortamentId = "test", PieceMode = PieceMode.LeastWaste };
+
+        var nmService = TestHost.Get<INonModeledSettingsService>();
+        var nm = nmService.LoadSettings(_doc);
+        using (var tx = new Transaction(_doc, "family"))
+        {
+            tx.Start();
+            foreach (var p in new[] { _steel, _plastic }) p.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM).Set(100 / 304.8);
+            TestHost.Get<INonModeledElementsService>().LoadFamilyFromFile(_doc, NmPlacement.BundledFamilyPath(), nm);
+            tx.Commit();
+        }
+        nmService.SaveSettings(_doc, nm, NonModeledSettingsStorage.Project);
+        return (settings, nmService.LoadSettings(_doc));
+    }
+
+    private SpecWriteResult WritePieces(SpecSettings settings, NonModeledSettingsModel nm) =>
+        SpecWriter.Write(_doc, settings, Plan(settings, nm), nm, TestHost.Get<INonModeledElementsService>());
+
+    private List<FamilyInstance> Dummies() =>
+        new FilteredElementCollector(_doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>().ToList();
+
+    [Fact]
+    public void PieceLengths_AddExtraPositions_AsPlacedDummies_AndReadBackAsSame()
+    {
+        var (settings, nm) = PieceRules();
+
+        var result = WritePieces(settings, nm);
+
+        // 10 m = 2 × 3 m + 2 × 2 m, 4.5 m → 3 m + 2 m: the pipe takes the first length, a dummy the second.
+        Assert.Equal((2, 2, 0), (result.Written, result.ExtrasCreated, result.Skipped.Count));
+        Assert.Equal("Труба сталь L=3000", _steel.LookupParameter(Name).AsString());
+        Assert.Equal(2.0, UnitUtils.ConvertFromInternalUnits(_steel.LookupParameter(Quantity).AsDouble(), UnitTypeId.Millimeters), 6);
+        var extra = Assert.Single(PieceExtras.FindAll(_doc, nm)[_steel.UniqueId]);
+        var dummy = Assert.Single(Dummies(), d => d.Id == extra.Id);
+        Assert.Equal(("Труба сталь L=2000", 2.0, "шт"), (dummy.LookupParameter(Name).AsString(),
+            dummy.LookupParameter(Quantity).AsDouble(), dummy.LookupParameter(nm.UnitParameter).AsString()));
+        Assert.Equal(PieceExtras.CategoryIdentifier, dummy.LookupParameter(nm.CategoryIdentifierParameter).AsString());
+        Assert.Equal(2, Dummies().Count);
+        Assert.All(Plan(settings, nm), p => Assert.Equal(PlanStatus.Same, p.Status));
+    }
+
+    [Fact]
+    public void Clear_EmptiesNamesAndQuantities_AndDeletesTheExtras()
+    {
+        var (settings, nm) = PieceRules();
+        WritePieces(settings, nm);
+
+        var dialog = new SpecClearViewModel(SpecCleaner.Count(_doc), 0);
+        foreach (var c in dialog.Categories) c.IsChecked = c.Category == SpecCategory.Pipe;
+        var result = SpecCleaner.Clear(_uidoc, dialog.BuildRequest(), p => settings, nm);
+
+        Assert.Equal((2, 2), (result.Cleared, result.ExtrasDeleted));
+        Assert.Empty(Dummies());
+        Assert.False(_steel.LookupParameter(Name).HasValue);
+        Assert.False(_steel.LookupParameter(Quantity).HasValue);
+        Assert.Empty(PieceExtras.FindAll(_doc, nm));
     }
 }
