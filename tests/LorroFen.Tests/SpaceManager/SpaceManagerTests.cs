@@ -91,6 +91,33 @@ public class SpaceManagerTests
     }
 
     [Fact]
+    public async Task SpacesFromRaisedLink_TopFromTheTransformedUpperLevel()
+    {
+        var link = new Document();
+        Change(link, () =>
+        {
+            var level = Level.Create(link, 0);
+            TwoBays(link, level, 0);
+            link.Create.NewRoom(level, new UV(5, 5));   // upper limit: its own level + 10 ft
+        });
+        var host = new Document();
+        Level raised = null;
+        Change(host, () =>
+        {
+            Level.Create(host, 0);
+            raised = Level.Create(host, 10);
+            RevitLinkInstance.Create(host, link, Transform.CreateTranslation(new XYZ(0, 0, 10)));
+        });
+
+        var vm = ViewModel(host);
+        vm.SelectedSource = vm.SourceModels.Single(m => !m.IsCurrent);
+        await vm.CreateCommand.ExecuteAsync(null);
+
+        var space = new FilteredElementCollector(host).OfCategory(BuiltInCategory.OST_MEPSpaces).Cast<Space>().Single();
+        Assert.Equal((raised.Id, 20.0), (space.LevelId, space.UpperLimit.Elevation + space.LimitOffset));
+    }
+
+    [Fact]
     public async Task Delete_ProblemSpacesOfTheChosenLevels_ThenByCondition()
     {
         var host = new Document();

@@ -107,7 +107,7 @@ namespace LorroFen.Services.HeatLoss.SpaceManager
                         }
 
                         var space = doc.Create.NewSpace(level, new UV(point.X, point.Y));
-                        CopyHeights(doc, source, room, space, linkInstanceId == 0);
+                        CopyHeights(doc, source, room, space, linkInstanceId == 0, transform);
                         Write(space, item, issues);
                         spaces.Add(space);
                         created.Add(space);
@@ -182,9 +182,9 @@ namespace LorroFen.Services.HeatLoss.SpaceManager
 
         /// <summary>
         /// Смещения и верхний предел как у помещения. Id уровня действует только в своём документе,
-        /// поэтому верхний уровень помещения связи ищется в модели по отметке.
+        /// поэтому верхний уровень помещения связи ищется в модели по отметке, пересчитанной преобразованием связи.
         /// </summary>
-        private static void CopyHeights(Document doc, Document source, Room room, Space space, bool sameDocument)
+        private static void CopyHeights(Document doc, Document source, Room room, Space space, bool sameDocument, Transform transform)
         {
             space.get_Parameter(BuiltInParameter.ROOM_HEIGHT_OFFSET_FROM_LEVEL)?.Set(room.BaseOffset);
             var upper = room.UpperLimit;
@@ -193,7 +193,7 @@ namespace LorroFen.Services.HeatLoss.SpaceManager
                 var target = sameDocument
                     ? upper
                     : new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>()
-                        .FirstOrDefault(l => Math.Abs(l.Elevation - upper.Elevation) < LevelTolerance);
+                        .FirstOrDefault(l => Math.Abs(l.Elevation - transform.OfPoint(new XYZ(0, 0, upper.Elevation)).Z) < LevelTolerance);
                 if (target != null) space.get_Parameter(BuiltInParameter.ROOM_UPPER_LEVEL)?.Set(target.Id);
             }
             space.get_Parameter(BuiltInParameter.ROOM_UPPER_OFFSET)?.Set(room.LimitOffset);
