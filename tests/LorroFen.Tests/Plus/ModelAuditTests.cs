@@ -2,8 +2,10 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
 using LorroFen.Core.ModelAudit;
+using LorroFen.Core.Worksets;
 using LorroFen.Services.BIM.ModelAudit;
 using LorroFen.Services.BIM.Standards;
+using LorroFen.Services.BIM.Worksets;
 using LorroFen.ViewModels.BIM.ModelAudit;
 
 namespace LorroFen.Tests.Plus;
@@ -68,7 +70,8 @@ public class ModelAuditTests : IDisposable
         _ = new UIApplication(_doc);
         var profile = ModelAuditSettingsStore.Load(_doc);
         var standards = profile.Settings.Standards.Select(link => StandardStore.Read(link, profile.StandardCopies)).ToList();
-        return new ModelAuditViewModel(_doc, profile, standards, ModelAuditService.Levels(_doc), ModelAuditService.InstanceTextParameters(_doc), 0);
+        return new ModelAuditViewModel(_doc, profile, standards, ModelAuditService.Levels(_doc), ModelAuditService.InstanceTextParameters(_doc), 0,
+            TestHost.Get<IWorksetTemplateStore>());
     }
 
     private static IEnumerable<AuditRow> Of(ModelAuditViewModel vm, AuditKind kind) => vm.Rows.Where(r => r.Issue.Kind == kind);
@@ -239,6 +242,20 @@ public class ModelAuditTests : IDisposable
         Assert.Empty(new FilteredElementCollector(_doc).OfClass(typeof(CADLinkType)));
         // Display-only checks stay until the user acts.
         Assert.Single(Of(vm, AuditKind.UnnamedGroups));
+    }
+
+    [Fact]
+    public async Task LinkWorkset_IsProposedByTheMaskOfTheSavedWorksetsTemplate()
+    {
+        _doc.EnableWorksharing("Общие уровни и сетки", "ОВ");
+        Change(() => RevitLinkInstance.Make(_doc, new Document(), "АР_Корпус1.rvt"));
+        TestHost.Get<IWorksetTemplateStore>().Save(Path.Combine(_dir, "Шаблон.json"),
+            new WorksetTemplate { LinkNaming = new LinkWorksetNamingSettings { Mask = "ZL_{имя}" } });
+
+        var vm = Open();
+        await vm.RunAsync();
+
+        Assert.Equal("ZL_АР_Корпус1", Assert.Single(Of(vm, AuditKind.LinkPinWorkset)).Col3);
     }
 
     [Fact]

@@ -2,6 +2,7 @@ using System.Windows.Interop;
 using LorroFen.Core.ModelAudit;
 using LorroFen.Services.BIM.ModelAudit;
 using LorroFen.Services.BIM.Standards;
+using LorroFen.Services.BIM.Worksets;
 using LorroFen.ViewModels.BIM.ModelAudit;
 using LorroFen.Views.BIM.ModelAudit;
 using LorroFen.Views.Common;
@@ -44,7 +45,7 @@ public class ModelAuditCommand : ExternalCommand
 
         var viewModel = new ModelAuditViewModel(doc, profile, standards,
             ModelAuditService.Levels(doc), ModelAuditService.InstanceTextParameters(doc),
-            uiDoc.Selection.GetElementIds().Count);
+            uiDoc.Selection.GetElementIds().Count, Host.GetService<IWorksetTemplateStore>());
         var window = new ModelAuditWindow(viewModel);
         new WindowInteropHelper(window).Owner = Application.MainWindowHandle;
         window.Closed += (_, _) =>

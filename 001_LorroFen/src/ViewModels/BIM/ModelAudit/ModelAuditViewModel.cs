@@ -15,6 +15,7 @@ using LorroFen.Core.Worksets;
 using AuditSeverity = LorroFen.Core.ModelAudit.AuditSeverity;
 using LorroFen.Services.BIM.ModelAudit;
 using LorroFen.Services.BIM.Standards;
+using LorroFen.Services.BIM.Worksets;
 using LorroFen.Services.Common;
 using LorroFen.ViewModels.BIM.Standards;
 using LorroFen.Views.BIM.Standards;
@@ -39,7 +40,7 @@ public sealed partial class ModelAuditViewModel : ObservableObject
     ModelAuditSettings _settings;
 
     public ModelAuditViewModel(Document doc, ModelAuditModelLink profile, List<LoadedStandard> standards,
-        List<AuditLevel> levels, List<string> parameters, int selectedCount)
+        List<AuditLevel> levels, List<string> parameters, int selectedCount, IWorksetTemplateStore templates)
     {
         _doc = doc;
         _link = profile;
@@ -51,6 +52,10 @@ public sealed partial class ModelAuditViewModel : ObservableObject
         foreach (LoadedStandard s in standards) Standards.Add(s);
         UseSettings(profile.Settings ?? new ModelAuditSettings(), ProfileSource.Model);
         IsDirty = false;
+        string template = templates.LastPath;
+        if (!string.IsNullOrWhiteSpace(template) && File.Exists(template))
+            try { LinkMask = templates.Load(template).LinkNaming?.Mask ?? LinkMask; }
+            catch (Exception) { } // a template that does not open leaves the default mask
     }
 
     public Window Owner { get; set; }
@@ -102,7 +107,7 @@ public sealed partial class ModelAuditViewModel : ObservableObject
         }
     }
 
-    /// <summary>Маска набора связей — из команды «Рабочие наборы» (её шаблон по умолчанию).</summary>
+    /// <summary>Маска набора связей — из последнего шаблона команды «Рабочие наборы», без него — по умолчанию.</summary>
     public string LinkMask { get; set; } = new LinkWorksetNamingSettings().Mask;
 
     void Show(List<AuditIssue> issues, List<string> notes)
