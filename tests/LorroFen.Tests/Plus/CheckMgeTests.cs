@@ -55,4 +55,29 @@ public class CheckMgeTests
         Assert.Equal("Труба стальная", right.LookupParameter("ADSK_Наименование").AsString());
         Assert.Equal("Изменено элементов: 1", vm.Status);
     }
+
+    [Fact]
+    public async Task WrittenCode_RaisesItsChange_SoTheGridShowsIt()
+    {
+        var doc = new Document();
+        using (var tx = new Transaction(doc, "модель"))
+        {
+            tx.Start();
+            var pipeType = ElementType.Make<PipeType>(doc, "Сталь", BuiltInCategory.OST_PipeCurves);
+            Pipe.Create(doc, ElementId.InvalidElementId, pipeType.Id, Level.Create(doc, 0).Id, XYZ.Zero, new XYZ(1, 0, 0))
+                .AddParameter("МГЭ_Код", StorageType.String, "ИОС.ОВ.01");
+            tx.Commit();
+        }
+        var vm = new CheckMgeViewModel(new UIApplication(doc), TestHost.Get<IMgeClassifierService>(), TestHost.Get<IMgeCheckService>());
+        await vm.CheckIdsCommand.ExecuteAsync(null);
+        var row = Assert.Single(vm.IdResults);
+        var changed = new List<string>();
+        row.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+
+        await vm.ApplyMgeCodesCommand.ExecuteAsync(null);
+
+        Assert.Equal(("ИОС.ВК.01", false), (row.CurrentCode, row.HasError));
+        Assert.Contains("CurrentCode", changed);
+        Assert.Contains("HasError", changed);
+    }
 }

@@ -34,7 +34,9 @@ namespace LorroFen.Models.BIM.CheckMge
         public long ElementId { get; set; }
         public string ElementName { get; set; } = "";
         public string Category { get; set; } = "";
-        public string CurrentCode { get; set; } = "";
+        [ObservableProperty]
+        [NotifyPropertyChangedFor(nameof(HasError))]
+        private string _currentCode = "";
         public string ExpectedCode { get; set; } = "";
         public string ExpectedName { get; set; } = "";
         /// <summary>Параметр, в который пишется код.</summary>
@@ -53,9 +55,11 @@ namespace LorroFen.Models.BIM.CheckMge
     {
         public string Name { get; set; } = "";
         public bool Exists { get; set; }
-        public bool IsEmpty { get; set; }
+        [ObservableProperty]
+        private bool _isEmpty;
         public bool IsReadOnly { get; set; }
-        public string Value { get; set; } = "";
+        [ObservableProperty]
+        private string _value = "";
 
         /// <summary>Новое значение, введённое в окне; пустое — не менять.</summary>
         [ObservableProperty]
