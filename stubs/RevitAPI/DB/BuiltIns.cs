@@ -66,6 +66,8 @@ public enum BuiltInCategory
     OST_FireAlarmDevices = -2000158,
     OST_SecurityDevices = -2000159,
     OST_IOSModelGroups = -2000160,
+    OST_Floors = -2000161,
+    OST_Roofs = -2000162,
 }
 
 public enum BuiltInParameter

@@ -66,8 +66,15 @@ namespace LorroFen.ViewModels.HeatLoss
             var walls = new FilteredElementCollector(doc).OfClass(typeof(Wall)).Select(w => doc.GetElement(w.GetTypeId())?.Name ?? w.Name);
             var windows = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_Windows).OfClass(typeof(FamilyInstance))
                 .Select(w => doc.GetElement(w.GetTypeId())?.Name ?? w.Name);
-            return walls.Distinct().Select(n => ("Стены", n)).Concat(windows.Distinct().Select(n => ("Окна", n)));
+            return walls.Distinct().Select(n => ("Стены", n)).Concat(windows.Distinct().Select(n => ("Окна", n)))
+                .Concat(TypeNames(doc, BuiltInCategory.OST_Doors).Select(n => ("Двери", n)))
+                .Concat(TypeNames(doc, BuiltInCategory.OST_Floors).Select(n => ("Полы", n)))
+                .Concat(TypeNames(doc, BuiltInCategory.OST_Roofs).Select(n => ("Крыши", n)));
         }
+
+        private static IEnumerable<string> TypeNames(Document doc, BuiltInCategory category) =>
+            new FilteredElementCollector(doc).OfCategory(category).WhereElementIsNotElementType()
+                .Select(e => doc.GetElement(e.GetTypeId())?.Name ?? e.Name).Distinct();
 
         private double R0(string category, string typeName) =>
             R0Items.FirstOrDefault(r => r.Category == category && r.TypeName == typeName && r.IsIncluded)?.R0Value ?? 0.0;
@@ -94,7 +101,10 @@ namespace LorroFen.ViewModels.HeatLoss
             Status = $"Пространств: {Results.Count}, теплопотери {Results.Sum(r => r.TotalHeatLoss):0} Вт";
         }
 
-        /// <summary>Стена наружная, если за ней нет другого пространства; окна — вставки стены.</summary>
+        /// <summary>
+        /// Стена наружная, если за ней нет другого пространства; окна и двери — вставки стены.
+        /// Пол — если под пространством нет другого, крыша — если над ним нет другого.
+        /// </summary>
         private SpaceData Collect(Document doc, Space space, List<Space> all)
         {
             var heightFt = space.LimitOffset - space.BaseOffset;
@@ -124,22 +134,41 @@ namespace LorroFen.ViewModels.HeatLoss
                     R0 = R0("Стены", typeName), FaceZMin = bottomM, FaceZMax = bottomM + heightFt * FeetToM,
                 };
                 double inserts = 0;
-                foreach (var window in new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_Windows)
+                foreach (var insert in new FilteredElementCollector(doc).WherePasses(new ElementMulticategoryFilter(new[] { BuiltInCategory.OST_Windows, BuiltInCategory.OST_Doors }))
                              .OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>().Where(w => w.Host == wall))
                 {
-                    var windowType = doc.GetElement(window.GetTypeId())?.Name ?? window.Name;
-                    var area = Size(window, "Ширина") * Size(window, "Высота") * FeetToM * FeetToM;
+                    var door = insert.Category.BuiltInCategory == BuiltInCategory.OST_Doors;
+                    var insertType = doc.GetElement(insert.GetTypeId())?.Name ?? insert.Name;
+                    var area = Size(insert, "Ширина") * Size(insert, "Высота") * FeetToM * FeetToM;
                     inserts += area;
                     boundary.Inserts.Add(new BoundaryData
                     {
-                        ElementId = window.Id.Value, Type = BoundaryType.Window, TypeName = windowType, Orientation = orientation,
-                        IsExternal = external, Area = area, R0 = R0("Окна", windowType),
+                        ElementId = insert.Id.Value, Type = door ? BoundaryType.Door : BoundaryType.Window, TypeName = insertType,
+                        Orientation = orientation, IsExternal = external, Area = area, R0 = R0(door ? "Двери" : "Окна", insertType),
                     });
                 }
                 boundary.Area = boundary.Width * boundary.Height - inserts;
                 data.Boundaries.Add(boundary);
             }
+            Slab(BoundaryType.Floor, BuiltInCategory.OST_Floors, "Полы", space.Level.Elevation + space.BaseOffset, -1.0);
+            Slab(BoundaryType.Roof, BuiltInCategory.OST_Roofs, "Крыши", space.Level.Elevation + space.LimitOffset, 1.0);
             return data;
+
+            // Пол или крыша на отметке zFt, если за ней (на probeFt ниже или выше) нет другого пространства;
+            // тип — элемента категории на ближайшем по отметке уровне.
+            void Slab(BoundaryType type, BuiltInCategory category, string r0Category, double zFt, double probeFt)
+            {
+                var point = ((LocationPoint)space.Location).Point;
+                if (all.Any(s => s != space && s.IsPointInSpace(new XYZ(point.X, point.Y, zFt + probeFt)))) return;
+                var slab = new FilteredElementCollector(doc).OfCategory(category).WhereElementIsNotElementType()
+                    .OrderBy(e => Math.Abs(((doc.GetElement(e.LevelId) as Level)?.Elevation ?? double.MaxValue) - zFt)).FirstOrDefault();
+                var typeName = slab == null ? string.Empty : doc.GetElement(slab.GetTypeId())?.Name ?? slab.Name;
+                data.Boundaries.Add(new BoundaryData
+                {
+                    ElementId = slab?.Id.Value ?? 0, Type = type, TypeName = typeName, IsExternal = true,
+                    Area = data.Area, R0 = R0(r0Category, typeName), FaceZMin = zFt * FeetToM, FaceZMax = zFt * FeetToM,
+                });
+            }
         }
 
         private static double Size(FamilyInstance instance, string name) =>
