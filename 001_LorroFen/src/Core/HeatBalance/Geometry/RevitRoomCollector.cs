@@ -13,7 +13,7 @@ namespace LorroFen.Core.HeatBalance.Geometry
 {
     /// <summary>
     /// Сбор помещений из модели (последовательно, в контексте Revit API): наружные стены по
-    /// границе помещения (за стеной нет другого помещения) с ориентацией и окнами в них,
+    /// границе помещения (за стеной нет другого помещения) с ориентацией, окнами и дверями в них,
     /// пол по грунту (уровень не выше отметки земли), покрытие верхнего уровня, углы и периметр.
     /// </summary>
     public class RevitRoomCollector
@@ -78,12 +78,13 @@ namespace LorroFen.Core.HeatBalance.Geometry
                     var azimuth = Math.Atan2(outward.X, outward.Y) * 180.0 / Math.PI;
                     var direction = OrientationCalculator.FromAzimuth(azimuth);
                     double insertsM2 = 0;
-                    foreach (var window in new FilteredElementCollector(_doc).OfCategory(BuiltInCategory.OST_Windows)
+                    foreach (var insert in new FilteredElementCollector(_doc).WherePasses(new ElementMulticategoryFilter(new[] { BuiltInCategory.OST_Windows, BuiltInCategory.OST_Doors }))
                                  .OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>().Where(w => w.Host == wall))
                     {
-                        var areaM2 = Size(window, "Ширина") * Size(window, "Высота") * SqFeetToM2;
+                        var areaM2 = Size(insert, "Ширина") * Size(insert, "Высота") * SqFeetToM2;
                         insertsM2 += areaM2;
-                        room.Surfaces.Add(Surface(window, EnvelopeKind.Window, Adjacency.Outdoor, direction, areaM2, result));
+                        var insertKind = insert.Category.BuiltInCategory == BuiltInCategory.OST_Doors ? EnvelopeKind.Door : EnvelopeKind.Window;
+                        room.Surfaces.Add(Surface(insert, insertKind, Adjacency.Outdoor, direction, areaM2, result));
                     }
                     var wallM2 = lengthFt * heightFt * SqFeetToM2 - insertsM2;
                     var kind = element.Level.Elevation * FeetToM < _settings.GroundElevationM ? EnvelopeKind.GroundWall : EnvelopeKind.Wall;
@@ -136,7 +137,8 @@ namespace LorroFen.Core.HeatBalance.Geometry
                 result.ThermalData[element.Id.Value] = new ThermalData(typeName,
                     Positive(type?.LookupParameter("Сопротивление теплопередаче (R)")),
                     Positive(type?.LookupParameter(HeatBalanceParameterNames.ResistanceParameter)
-                             ?? element.LookupParameter(HeatBalanceParameterNames.ResistanceParameter)));
+                             ?? element.LookupParameter(HeatBalanceParameterNames.ResistanceParameter)),
+                    Layers(type as HostObjAttributes));
                 if (type != null) result.TypeCacheKeys[element.Id.Value] = type.Id.Value.ToString();
             }
             return new EnvelopeSurface
@@ -148,18 +150,34 @@ namespace LorroFen.Core.HeatBalance.Geometry
 
         private static double? Positive(Parameter p) => p != null && p.HasValue && p.AsDouble() > 0 ? p.AsDouble() : null;
 
+        /// <summary>
+        /// Слои типа стены, пола или крыши: толщина и теплопроводность материала (у Revit — кг·фут/(с³·К),
+        /// то есть Вт/(м·К), делённые на 0,3048). Материал без теплового ресурса — λ не задана.
+        /// </summary>
+        private List<MaterialLayer> Layers(HostObjAttributes type) => type?.GetCompoundStructure()?.GetLayers().Select(layer =>
+        {
+            var material = _doc.GetElement(layer.MaterialId) as Material;
+            var asset = (_doc.GetElement(material?.ThermalAssetId) as PropertySetElement)?.GetThermalAsset();
+            return new MaterialLayer
+            {
+                MaterialName = material?.Name ?? string.Empty, ThicknessM = layer.Width * FeetToM,
+                ConductivityWmK = asset?.ThermalConductivity * FeetToM,
+            };
+        }).ToList();
+
         private sealed class ThermalData : IElementThermalData
         {
-            public ThermalData(string typeName, double? explicitR, double? sharedR)
+            public ThermalData(string typeName, double? explicitR, double? sharedR, IReadOnlyList<MaterialLayer> layers)
             {
                 TypeName = typeName;
                 ExplicitResistanceM2KW = explicitR;
                 SharedParameterResistanceM2KW = sharedR;
+                Layers = layers;
             }
 
             public string TypeName { get; }
             public double? ExplicitResistanceM2KW { get; }
-            public IReadOnlyList<MaterialLayer> Layers => null;
+            public IReadOnlyList<MaterialLayer> Layers { get; }
             public double? SharedParameterResistanceM2KW { get; }
         }
     }
