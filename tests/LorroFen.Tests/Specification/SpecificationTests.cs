@@ -139,6 +139,18 @@ public class SpecificationTests : IDisposable
     }
 
     [Fact]
+    public void A_profile_never_saved_loads_from_the_template_after_the_other_profile_is_saved_in_the_project()
+    {
+        SpecSettingsStore.SaveTemplate(MepRules());
+        SpecSettingsStore.Save(_doc, SpecSettingsStore.Load(_doc, SpecProfile.Electrical).Settings, SpecStorage.Project);
+
+        var mep = SpecSettingsStore.Load(_doc, SpecProfile.Mep);
+
+        Assert.Equal(SpecStorage.Project, mep.Storage);
+        Assert.Equal("Труба PP-R, ", mep.Settings.Get(SpecCategory.Pipe).TypeRules["пп"].Name.Rows[0].Prefix);
+    }
+
+    [Fact]
     public void Clear_EmptiesNamesAndQuantities_InTheChosenCategories()
     {
         var settings = MepRules();

@@ -19,6 +19,7 @@ public static class SpecSettingsStore
     private static readonly Guid SchemaGuid = new("6d2b9e41-3c7a-4f58-b0e2-9a1c4d7f3e85");
     private const string SchemaName = "LorroFenSpecification3Settings";
     private const string What = "настройки «Наименования и количества»";
+    private const string LocalMark = "@local";
 
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
 
@@ -47,12 +48,12 @@ public static class SpecSettingsStore
 
     public static SpecLoadResult Load(Document doc, SpecProfile profile)
     {
-        // An empty field marks the project as stored locally (as the non-modelled settings do).
+        // "@local" marks the profile as stored on this computer; a profile never saved reads as empty.
         string stored = ProjectInfoStorage.Read(doc, SchemaGuid, Field(profile));
         if (!string.IsNullOrWhiteSpace(stored) && Parse(stored, profile) is { } inProject)
             return new SpecLoadResult(inProject, SpecStorage.Project, null);
 
-        if (stored is { Length: 0 })
+        if (stored == LocalMark)
         {
             string local = LocalPath(doc, profile);
             SpecSettings settings = File.Exists(local) ? Parse(File.ReadAllText(local), profile) : null;
@@ -83,8 +84,8 @@ public static class SpecSettingsStore
         }
 
         File.WriteAllText(LocalPath(doc, settings.Profile), json);
-        if (ProjectInfoStorage.Read(doc, SchemaGuid, field) is not { Length: 0 })
-            Write(doc, field, string.Empty);
+        if (ProjectInfoStorage.Read(doc, SchemaGuid, field) != LocalMark)
+            Write(doc, field, LocalMark);
     }
 
     public static void SaveTemplate(SpecSettings settings)
