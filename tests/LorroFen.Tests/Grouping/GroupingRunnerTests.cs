@@ -28,7 +28,7 @@ public class GroupingRunnerTests
     public void Grouping_writes_numbered_values_by_category_exceptions_and_nested_rules_and_a_preview_writes_nothing()
     {
         var doc = new Document();
-        FamilyInstance pump = null, valve = null, bend = null, hose = null, nested = null;
+        FamilyInstance pump = null, valve = null, bend = null, hose = null;
         using (var t = new Transaction(doc, "model"))
         {
             t.Start();
@@ -36,8 +36,6 @@ public class GroupingRunnerTests
             valve = Place(doc, "Кран", BuiltInCategory.OST_PipeAccessory);
             bend = Place(doc, "Отвод", BuiltInCategory.OST_PipeFitting);
             hose = Place(doc, "Подводка гибкая", BuiltInCategory.OST_PipeFitting);
-            nested = Place(doc, "Кран встроенный", BuiltInCategory.OST_PipeAccessory);
-            nested.SuperComponent = pump;
             t.Commit();
         }
 
@@ -53,7 +51,6 @@ public class GroupingRunnerTests
         vm.FamilyExceptions.Add(new FamilyException { SearchSubstring = "гибк", AlternativeValue = "Трубопроводы" });
         vm.FamilyExceptions.Add(new FamilyException { SearchSubstring = "", AlternativeValue = "Всё" });
         vm.NestedRules.Clear();
-        vm.NestedRules.Add(new NestedRuleItem { CategoryName = "PipeAccessory", Behavior = NestedBehavior.InheritFromParent, Suffix = " (в составе)" });
         vm.SortItems.Clear();
         vm.SyncSortItems();
         Assert.Equal(new[] { "Оборудование", "Арматура", "Фитинги", "Трубопроводы" }, vm.SortItems.Select(s => s.Value));
@@ -66,7 +63,7 @@ public class GroupingRunnerTests
         Assert.Equal(Parameter, config.TargetParameterName);
 
         var preview = Run(doc, config, preview: true);
-        Assert.Equal(5, preview.Count);
+        Assert.Equal(4, preview.Count);
         Assert.All(preview, r => Assert.Equal(ProcessingStatus.PreviewFilled, r.Status));
         Assert.Null(pump.LookupParameter(Parameter).AsString());
 
@@ -77,13 +74,39 @@ public class GroupingRunnerTests
         Assert.Equal("2. Арматура", Value(valve));
         Assert.Equal("3. Трубопроводы", Value(hose));
         Assert.Equal("4. Фитинги", Value(bend));
-        // The parent had no value yet: the nested valve took its own category.
-        Assert.Equal("2. Арматура", Value(nested));
+    }
 
-        // Second run: the nested valve inherits its parent's group, without the number.
-        results = Run(doc, config, preview: false);
-        Assert.Equal("5. Оборудование (в составе)", Value(nested));
-        Assert.Equal(ProcessingStatus.AlreadySet, results.Single(r => r.ElementId == pump.Id).Status);
+    [Fact]
+    public void A_nested_element_inherits_its_parents_new_group_in_one_run_and_its_preview()
+    {
+        var doc = new Document();
+        FamilyInstance pump, valve, kit;
+        using (var t = new Transaction(doc, "model"))
+        {
+            t.Start();
+            pump = Place(doc, "Насос", BuiltInCategory.OST_MechanicalEquipment);
+            valve = Place(doc, "Кран", BuiltInCategory.OST_PipeAccessory);
+            kit = Place(doc, "Кран встроенный", BuiltInCategory.OST_PipeAccessory);
+            kit.SuperComponent = pump;
+            t.Commit();
+        }
+        var vm = new GroupingSettingsViewModel(TestHost.Get<IConfigurationService>(), Parameter);
+        vm.CategoryMappings.Clear();
+        vm.CategoryMappings.Add(new CategoryMapping { CategoryName = "MechanicalEquipment", Value = "Оборудование" });
+        vm.CategoryMappings.Add(new CategoryMapping { CategoryName = "PipeAccessory", Value = "Арматура" });
+        vm.FamilyExceptions.Clear();
+        vm.NestedRules.Clear();
+        vm.NestedRules.Add(new NestedRuleItem { CategoryName = "PipeAccessory", Behavior = NestedBehavior.InheritFromParent, Suffix = " (комплект)" });
+        vm.SortItems.Clear();
+        var config = vm.ApplyToConfig(false);
+
+        var preview = Run(doc, config, preview: true);
+        var results = Run(doc, config, preview: false);
+
+        Assert.Equal(preview.Select(r => r.NewValue), results.Select(r => r.NewValue));
+        Assert.Equal(("1. Оборудование", "2. Арматура", "3. Оборудование (комплект)"),
+            (pump.LookupParameter(Parameter).AsString(), valve.LookupParameter(Parameter).AsString(), kit.LookupParameter(Parameter).AsString()));
+        Assert.All(Run(doc, config, preview: false), r => Assert.Equal(ProcessingStatus.AlreadySet, r.Status));
     }
 
     [Fact]

@@ -26,6 +26,11 @@ namespace LorroFen.Services.GALVODOR.Grouping
 
             progress("Сбор элементов", 0, 0);
             List<Element> elements = collector.CollectElementsByCategories(doc, categoryLookup.Keys.ToList(), true);
+            // «Наследовать от родителя» читает группу родителя из модели: родители идут раньше вложенных и
+            // получают свою новую группу во временной транзакции, которая затем откатывается.
+            elements = elements.OrderBy(Depth).ToList();
+            using var scratch = new Transaction(doc, "LorroFen: группирование (расчёт)");
+            scratch.Start();
 
             var results = new List<ElementProcessingResult>();
             var found = new List<(Element Element, ElementProcessingResult Result, string Value)>();
@@ -52,6 +57,8 @@ namespace LorroFen.Services.GALVODOR.Grouping
                     string value = engine.DetermineValue(doc, element, result.FamilyName, nested.IsNestedElement(element),
                         categoryLookup, exceptions, config);
                     found.Add((element, result, value ?? string.Empty));
+                    Parameter own = parameters.FindParameterLocation(doc, element, config.TargetParameterName).Parameter;
+                    if (own != null && !parameters.IsParameterLockedByFormula(own) && !string.IsNullOrEmpty(value)) own.Set(value);
                 }
                 catch (Exception ex)
                 {
@@ -59,6 +66,7 @@ namespace LorroFen.Services.GALVODOR.Grouping
                     result.ErrorMessage = ex.Message;
                 }
             }
+            scratch.RollBack();
 
             // Повтор в порядке сортировки сломал бы нумерацию.
             var numbered = engine.CreateNumberedValues(found.Select(f => f.Value).ToList(),
@@ -85,6 +93,9 @@ namespace LorroFen.Services.GALVODOR.Grouping
             progress(preview ? "Проверка" : "Запись", found.Count, found.Count);
             return results;
         }
+
+        private static int Depth(Element element) =>
+            element is FamilyInstance instance && (instance.SuperComponent ?? instance.Host) is { } parent ? Depth(parent) + 1 : 0;
 
         private static void Write(Document doc, Element element, ElementProcessingResult result, string parameterName,
             bool preview, IParameterProcessingService parameters)
