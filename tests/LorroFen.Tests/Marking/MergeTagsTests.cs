@@ -1,4 +1,6 @@
 using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using Autodesk.Revit.UI.Selection;
 using LorroFen.Models.GALVODOR.AutoTag;
 using LorroFen.Services.GALVODOR.AutoTag;
 
@@ -36,6 +38,27 @@ public class MergeTagsTests
         Assert.False(same.IsValidObject);
         Assert.Equal([p1.Id, p2.Id], baseTag.GetTaggedReferences().Select(r => r.ElementId));
         Assert.True(other.IsValidObject);
+    }
+
+    [Fact]
+    public void MultipleMerge_JoinsThePickedTags_AndEscEndsTheLoop()
+    {
+        var m = new MarkingModel();
+        FamilySymbol type = null!;
+        m.Edit(() => type = FamilySymbol.Make(m.Doc, "Марка труб", "Тип", BuiltInCategory.INVALID));
+        var pipes = new[] { m.Pipe(0, 0, 10, 0), m.Pipe(0, 3, 10, 3), m.Pipe(0, 6, 10, 6) };
+        var ui = new UIDocument(m.Doc);
+        for (var i = 0; i < 3; i++) ui.Selection.References.Enqueue(new Reference(Tag(m, type, pipes[i], leader: true, new XYZ(5, 3 * i + 1, 0))));
+        var service = TestHost.Get<TagMergeService>();
+
+        // The command's «несколько» loop: the base tag, then the picked tags merged, until Esc.
+        var baseTag = (IndependentTag)m.Doc.GetElement(ui.Selection.PickObject(ObjectType.Element, "base"));
+        List<IndependentTag> Pick() => ui.Selection.PickObjects(ObjectType.Element, null, "others").Select(r => m.Doc.GetElement(r)).OfType<IndependentTag>().ToList();
+        var others = Pick();
+        m.Edit(() => service.Merge(m.Doc, m.Plan, baseTag, others));
+
+        Assert.Equal(pipes.Select(p => p.Id), baseTag.GetTaggedReferences().Select(r => r.ElementId));
+        Assert.Throws<Autodesk.Revit.Exceptions.OperationCanceledException>(Pick);
     }
 
     [Fact]

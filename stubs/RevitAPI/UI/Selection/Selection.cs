@@ -61,6 +61,7 @@ public partial class Selection
 
     public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt)
     {
+        if (References.Count == 0) throw new Exceptions.OperationCanceledException("The user cancelled the pick.");
         var picked = new List<Reference>();
         while (References.Count > 0)
         {
