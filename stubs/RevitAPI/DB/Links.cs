@@ -10,7 +10,7 @@ public partial class RevitLinkInstance
         if (document.GetElement(revitLinkTypeId) is not RevitLinkType type) throw new Exceptions.ArgumentException("The id is not a link type of the document.");
         var instance = new RevitLinkInstance();
         instance.SetTypeId(revitLinkTypeId);
-        document.AddElement(instance, BuiltInCategory.INVALID);
+        document.AddElement(instance, BuiltInCategory.OST_RvtLinks);
         instance.Name = $"{type.Name} : {document.Elements.OfType<RevitLinkInstance>().Count(i => i.GetTypeId() == revitLinkTypeId)}";
         return instance;
     }

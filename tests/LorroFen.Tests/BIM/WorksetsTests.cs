@@ -71,6 +71,26 @@ public class WorksetsTests
     }
 
     [Fact]
+    public void WorksetsWindow_ListsALinkInstance_AndAuditsItInAModelWorkset()
+    {
+        var (doc, ws, _) = Model(["00_Связи", "КР"], "КР");
+        RevitLinkInstance link;
+        using (var t = new Transaction(doc, "link"))
+        {
+            t.Start();
+            doc.GetWorksetTable().SetActiveWorksetId(ws["КР"].Id);
+            link = RevitLinkInstance.Create(doc, ElementType.Make<RevitLinkType>(doc, "АР.rvt").Id);
+            t.Commit();
+        }
+        var vm = new WorksetsViewModel(new UIApplication(doc), doc, NewService(), RevitTaskQueue.Create("WorksetsQueue"), TestHost.Get<IWorksetTemplateStore>());
+
+        Assert.Equal(2, vm.NodeFor(ws["КР"].Id.IntegerValue)!.Count);
+        var finding = Assert.Single(vm.Findings, f => f.Code == AuditCode.LinksInModelWorkset);
+        Assert.Equal([link.Id.Value], finding.ElementIds);
+        Assert.Equal("00_Связи", finding.SuggestedTarget.Name);
+    }
+
+    [Fact]
     public async Task Worksets_AreCreatedRenamedActivatedAndDeleted_AndTheSetsTabFollows()
     {
         var (doc, ws, columns) = Model(["АР", "КР"], "КР");
