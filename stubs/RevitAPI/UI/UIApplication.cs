@@ -45,8 +45,24 @@ public partial class RevitCommandId
 
     public string Name { get; }
 
-    /// <summary>The id of a command by its name (an add-in button's or the host's own); null for none.</summary>
-    public static RevitCommandId LookupCommandId(string name) => string.IsNullOrWhiteSpace(name) ? null : new RevitCommandId(name);
+    /// <summary>The id of a command by its name (an add-in button's or the host's own, as the host's ribbon
+    /// shows them); null for none.</summary>
+    public static RevitCommandId LookupCommandId(string name) =>
+        !string.IsNullOrWhiteSpace(name) && (Autodesk.Windows.ComponentManager.Ribbon?.Tabs ?? [])
+            .SelectMany(t => t.Panels).Where(p => p.Source != null)
+            .SelectMany(p => Commands(p.Source.Items.Append(p.Source.DialogLauncher)))
+            .Any(c => c.Id == name)
+            ? new RevitCommandId(name) : null;
+
+    /// <summary>The command items among ribbon items, with those inside list buttons and rows.</summary>
+    private static IEnumerable<Autodesk.Windows.RibbonCommandItem> Commands(IEnumerable<Autodesk.Windows.RibbonItem> items) =>
+        items.SelectMany(i => i switch
+        {
+            Autodesk.Windows.RibbonListButton list => Commands(list.Items),
+            Autodesk.Windows.RibbonRowPanel row => Commands(row.Items),
+            Autodesk.Windows.RibbonCommandItem command => [command],
+            _ => [],
+        });
 }
 
 public partial class UIDocument

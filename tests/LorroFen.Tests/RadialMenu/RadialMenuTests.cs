@@ -147,8 +147,9 @@ public sealed class RadialMenuTests : IDisposable
     }
 
     [Fact]
-    public void MenuChoice_IsPostedToTheHostWhenTheEventRuns()
+    public void MenuChoice_IsPostedToTheHostWhenTheEventRuns_AndAnIdTheHostDoesNotKnowIsNot()
     {
+        BuildRibbon();
         var host = new UIApplication();
         var config = new RadialMenuConfig();
         config.Presets[0].Items.Add(new RadialMenuItemConfig { SlotIndex = 0, CommandId = "ID_OBJECTS_WALL", Title = "Стена" });
@@ -164,6 +165,9 @@ public sealed class RadialMenuTests : IDisposable
         handler.SetCommandToExecute(menu.SelectedCommandId);
         externalEvent.Raise();
         // A raise with no new choice posts nothing more.
+        externalEvent.Raise();
+        // A button gone from the ribbon since the choice was saved: the host knows no such command.
+        handler.SetCommandToExecute("ID_GONE");
         externalEvent.Raise();
 
         Assert.Equal(["ID_OBJECTS_DOOR"], host.Posted.Select(c => c.Name));
