@@ -1,4 +1,5 @@
 using Autodesk.Revit.DB;
+using LorroFen.Core.AutoDimension;
 using LorroFen.Models.MEP.AutoDimension;
 using LorroFen.Services.MEP.AutoDimension;
 
@@ -36,5 +37,22 @@ public class AutoDimensionTests
         double ductValue = Values(ductDim).Sum();
         Assert.Contains(Math.Round(ductValue, 3), new[] { Math.Round(8 * MarkingModel.Mm - 200, 3), Math.Round(8 * MarkingModel.Mm + 200, 3) });
         Assert.Equal(2, report.RunsDimensioned);
+    }
+
+    [Fact]
+    public void Run_NearEdgeMeasuresTheDuctEdgeFacingTheGrid_FarEdgeTheOtherOne()
+    {
+        double Measured(EdgeSide edge)
+        {
+            var m = new MarkingModel();
+            m.Grid(m.Doc, -5, 0, 30, 0);
+            m.RectDuct(0, 10, 20, 10, widthMm: 500);
+            var config = new AutoDimensionConfig { GridModel = AutoDimensionConfig.HostModel, Edge = edge };
+            var report = TestHost.Get<IAutoDimensionService>().Run(m.Doc, m.Plan, config, null, null);
+            return Values((Dimension)m.Doc.GetElement(report.Created.Single())).Sum();
+        }
+
+        Assert.Equal(10 * MarkingModel.Mm - 250, Measured(EdgeSide.Near), 3);
+        Assert.Equal(10 * MarkingModel.Mm + 250, Measured(EdgeSide.Far), 3);
     }
 }

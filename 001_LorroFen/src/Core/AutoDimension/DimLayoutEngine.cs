@@ -443,7 +443,7 @@ namespace LorroFen.Core.AutoDimension
         {
             if (r.Mode == MeasureMode.Axis) return r.C;
             int toward = cr >= r.C ? 1 : -1;
-            int outward = s.Edge == EdgeSide.Far ? toward : -toward;
+            int outward = s.Edge == EdgeSide.Near ? toward : -toward;
             return r.C + outward * r.Width / 2.0;
         }
 
