@@ -55,4 +55,17 @@ public class AutoDimensionTests
         Assert.Equal(10 * MarkingModel.Mm - 250, Measured(EdgeSide.Near), 3);
         Assert.Equal(10 * MarkingModel.Mm + 250, Measured(EdgeSide.Far), 3);
     }
+
+    [Fact]
+    public void Run_TiesAPipeToTheNearFaceOfAWall()
+    {
+        var m = new MarkingModel();
+        m.Wall(m.Doc, -5, 0, 30, 0, 200);
+        m.Pipe(0, 1524 / MarkingModel.Mm, 20, 1524 / MarkingModel.Mm);
+        var config = new AutoDimensionConfig { StructureModels = [AutoDimensionConfig.HostModel] };
+
+        var report = TestHost.Get<IAutoDimensionService>().Run(m.Doc, m.Plan, config, null, null);
+
+        Assert.Equal(1424, Values((Dimension)m.Doc.GetElement(report.Created.Single())).Sum(), 3);
+    }
 }

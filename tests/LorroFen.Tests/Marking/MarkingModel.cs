@@ -65,4 +65,15 @@ internal sealed class MarkingModel
         t.Commit();
         return grid;
     }
+
+    /// <summary>A wall 10 ft high on the first level of the document (a new one in another model).</summary>
+    public Wall Wall(Document doc, double x0, double y0, double x1, double y1, double widthMm)
+    {
+        using var t = new Transaction(doc, "wall");
+        t.Start();
+        var level = doc == Doc ? Level : Level.Create(doc, 0);
+        var wall = Autodesk.Revit.DB.Wall.Make(doc, Line.CreateBound(new XYZ(x0, y0, 0), new XYZ(x1, y1, 0)), level, widthMm / Mm, 10);
+        t.Commit();
+        return wall;
+    }
 }
