@@ -18,7 +18,8 @@ public partial class Element
 
     public Document Document { get; internal set; }
 
-    public string UniqueId => $"{Document?.Guid}-{Id}";
+    /// <summary>In the host's form: the model's GUID, a dash and the id as 8 hex digits.</summary>
+    public string UniqueId => $"{Document?.Guid}-{Id.Value:x8}";
 
     public bool IsValidObject => Document != null && Document.GetElement(Id) == this;
 

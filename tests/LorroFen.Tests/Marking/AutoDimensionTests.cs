@@ -68,4 +68,19 @@ public class AutoDimensionTests
 
         Assert.Equal(1424, Values((Dimension)m.Doc.GetElement(report.Created.Single())).Sum(), 3);
     }
+
+    [Fact]
+    public void Run_TiesAPipeToTheFaceOfAWallInALink()
+    {
+        var m = new MarkingModel();
+        var linked = new Document();
+        m.Wall(linked, -15, 0, 20, 0, 200);
+        m.Edit(() => RevitLinkInstance.Make(m.Doc, linked, "AR.rvt", Transform.CreateTranslation(new XYZ(10, 0, 0))));
+        m.Pipe(0, 1524 / MarkingModel.Mm, 20, 1524 / MarkingModel.Mm);
+
+        var report = TestHost.Get<IAutoDimensionService>().Run(m.Doc, m.Plan, new AutoDimensionConfig(), null, null);
+
+        Assert.Empty(report.Errors);
+        Assert.Equal(1424, Values((Dimension)m.Doc.GetElement(report.Created.Single())).Sum(), 3);
+    }
 }
