@@ -159,8 +159,8 @@ public class RoomElevationsTests
             tx.Start();
             var type = FamilySymbol.Make(plan.Doc, "Колонна", "400", BuiltInCategory.OST_Columns);
             type.Activate();
+            type.Extent = new BoundingBoxXYZ { Min = new XYZ(-0.5, -0.5, 0), Max = new XYZ(0.5, 0.5, 10) };
             column = plan.Doc.Create.NewFamilyInstance(new XYZ(5, 0.75, 0), type, plan.Level, StructuralType.NonStructural);
-            column.Extent = new BoundingBoxXYZ { Min = new XYZ(4.5, 0.25, 0), Max = new XYZ(5.5, 1.25, 10) };
             tx.Commit();
         }
         var report = new ElevationReport();
@@ -177,6 +177,29 @@ public class RoomElevationsTests
         Assert.Equal(3, sides.CreatableFaceCount);
         var against = Assert.Single(sides.Faces, f => f.Skip == SkipReason.AdjacentWall);
         Assert.True(against.InwardNormal.IsAlmostEqualTo(-XYZ.BasisY, 1e-9));
+    }
+
+    [Fact]
+    public void Column_TurnedInPlan_GivesItsOwnSidesOnItsFaces()
+    {
+        var plan = new Plan();
+        FamilyInstance column;
+        using (var tx = new Transaction(plan.Doc, "column"))
+        {
+            tx.Start();
+            var type = FamilySymbol.Make(plan.Doc, "Колонна", "600×300", BuiltInCategory.OST_Columns);
+            type.Extent = new BoundingBoxXYZ { Min = new XYZ(-1, -0.5, 0), Max = new XYZ(1, 0.5, 10) };
+            type.Activate();
+            column = plan.Doc.Create.NewFamilyInstance(new XYZ(5, 6, 0), type, plan.Level, StructuralType.NonStructural);
+            ElementTransformUtils.RotateElement(plan.Doc, column.Id, Line.CreateBound(new XYZ(5, 6, 0), new XYZ(5, 6, 1)), Math.PI / 6);
+            tx.Commit();
+        }
+
+        var sides = new ElementElevationCollector(new BoundaryOptions(), new ElevationReport()).CollectColumn(column, null)!;
+
+        Assert.Equal([1.0, 1.0, 2.0, 2.0], sides.Faces.Select(f => Math.Round(f.Length, 9)).Order());
+        // Every side starts at a corner of the column, half its diagonal from the centre.
+        Assert.All(sides.Faces, f => Assert.Equal(Math.Sqrt(1.25), new XYZ(f.P0.X - 5, f.P0.Y - 6, 0).GetLength(), 9));
     }
 
     [Fact]

@@ -126,16 +126,10 @@ namespace LorroFen.Core.RoomElevations.Revit
                 return null;
             }
 
-            // The section in the column's own axes: the plan corners of its box read back in them.
+            // The section in the column's own axes: the points of its own geometry read back in them.
             var own = column.GetTransform();
             var inverse = own.Inverse;
-            var local = new[]
-            {
-                inverse.OfPoint(new XYZ(box.Min.X, box.Min.Y, lp.Point.Z)),
-                inverse.OfPoint(new XYZ(box.Max.X, box.Min.Y, lp.Point.Z)),
-                inverse.OfPoint(new XYZ(box.Max.X, box.Max.Y, lp.Point.Z)),
-                inverse.OfPoint(new XYZ(box.Min.X, box.Max.Y, lp.Point.Z)),
-            };
+            var local = Points(column.get_Geometry(new Options())).Select(inverse.OfPoint).ToList();
             var min = new Vec2(local.Min(p => p.X), local.Min(p => p.Y));
             var max = new Vec2(local.Max(p => p.X), local.Max(p => p.Y));
 
@@ -208,6 +202,15 @@ namespace LorroFen.Core.RoomElevations.Revit
         public static string WallTitle(Wall wall) => $"{wall.Name} ({wall.Id.Value})";
 
         public static string ColumnTitle(FamilyInstance column) => $"{column.Name} ({column.Id.Value})";
+
+        /// <summary>Вершины тел геометрии; экземпляры семейств — размещенные в модели.</summary>
+        private static IEnumerable<XYZ> Points(GeometryElement geometry) =>
+            geometry.SelectMany(o => o switch
+            {
+                Solid solid => solid.Edges.Cast<Edge>().SelectMany(e => e.Tessellate()),
+                GeometryInstance instance => Points(instance.GetInstanceGeometry()),
+                _ => Enumerable.Empty<XYZ>(),
+            });
 
         /// <summary>Низ и верх стены по ее габариту, в координатах хоста.</summary>
         private static (double Bottom, double Top) Heights(Wall wall, RevitLinkInstance link)
