@@ -186,7 +186,7 @@ public partial class RevitLinkInstance
     /// <summary>Places a loaded link of the other model, moved by the transform.</summary>
     internal static RevitLinkInstance Create(Document host, Document linked, Transform transform)
     {
-        var link = host.AddElement(new RevitLinkInstance { _linked = linked, _transform = transform });
+        var link = host.AddElement(new RevitLinkInstance { _linked = linked, _transform = transform }, BuiltInCategory.OST_RvtLinks);
         link.Name = linked.Title;
         return link;
     }
