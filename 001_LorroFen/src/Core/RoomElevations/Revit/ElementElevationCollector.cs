@@ -113,7 +113,7 @@ namespace LorroFen.Core.RoomElevations.Revit
         public RoomElevationData? CollectColumn(FamilyInstance column, RevitLinkInstance link)
         {
             var title = ColumnTitle(column);
-            if (column.Location is not LocationPoint lp)
+            if (column.Location is not LocationPoint)
             {
                 _report.AddSkip(title, SkipReason.NotARoom, "У колонны нет точки вставки");
                 return null;
