@@ -1,6 +1,6 @@
 // Stand-in for the Revit API (RevitAPIUI.dll): the running host session as an add-in sees it. It
-// holds what the host would hand in: the active document, the host's window handle, the commands an
-// add-in posts.
+// holds what the host would hand in: the active document, the host's window handle, its ribbon, the
+// commands an add-in posts.
 using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.UI;
@@ -12,6 +12,7 @@ public partial class UIApplication
     public UIApplication(Document activeDocument = null)
     {
         if (activeDocument != null) ActiveUIDocument = new UIDocument(activeDocument);
+        Autodesk.Windows.ComponentManager.Ribbon ??= Autodesk.Windows.ComponentManager.HostRibbon();
         _session = this;
     }
 

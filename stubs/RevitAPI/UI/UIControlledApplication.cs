@@ -31,7 +31,7 @@ public partial class UIControlledApplication
     {
         if (_tabs.Contains(tabName)) throw new Exceptions.ArgumentException($"The tab '{tabName}' already exists.");
         _tabs.Add(tabName);
-        (Autodesk.Windows.ComponentManager.Ribbon ??= new Autodesk.Windows.RibbonControl()).Tabs.Add(
+        (Autodesk.Windows.ComponentManager.Ribbon ??= Autodesk.Windows.ComponentManager.HostRibbon()).Tabs.Add(
             new Autodesk.Windows.RibbonTab { Id = tabName, Title = tabName });
     }
 

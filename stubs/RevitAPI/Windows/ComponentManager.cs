@@ -72,6 +72,17 @@ namespace Autodesk.Windows
         /// <summary>The host's ribbon; null until the host has built it.</summary>
         public static RibbonControl Ribbon { get; internal set; }
 
+        /// <summary>The ribbon as the host builds it: its own tab with the one host command the add-in posts.</summary>
+        internal static RibbonControl HostRibbon()
+        {
+            var source = new RibbonPanelSource { Title = "Координация" };
+            source.Items.Add(new RibbonButton { Id = "ID_COPY_WATCH_LINK", Text = "Копирование/Мониторинг" });
+            var ribbon = new RibbonControl();
+            ribbon.Tabs.Add(new RibbonTab { Id = "Collaborate", Title = "Совместная работа" });
+            ribbon.Tabs[0].Panels.Add(new RibbonPanel { Source = source });
+            return ribbon;
+        }
+
         public static event EventHandler<Autodesk.Internal.Windows.RibbonItemExecutedEventArgs> ItemExecuted;
 
         /// <summary>What the host does when the user runs a ribbon item.</summary>
