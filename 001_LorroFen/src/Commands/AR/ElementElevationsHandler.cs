@@ -144,7 +144,7 @@ public static class ElementElevationsHandler
             // A wall found in no chain gets index -1 and is described as straight-only, with no
             // preview and zero views.
             int chain = chains.FindIndex(c => c.Faces.Any(f => f.BoundingElementId == pick.Wall.Id
-                && f.BoundingDoc == pick.Wall.Document));
+                && pick.Wall.Document.Equals(f.BoundingDoc)));
             RoomElevationData? own = chain >= 0 ? chains[chain] : null;
             RevitDb.Level? level = pick.Wall.Document.GetElement(pick.Wall.LevelId) as RevitDb.Level;
             string sub = level?.Name ?? "";
