@@ -163,8 +163,8 @@ namespace LorroFen.Core.AutoDimension
                 // both ends.
                 if (n == 1)
                 {
-                    if (dts[0].Kind == TargetKind.Curve) high = -1;
-                    else low = -1;
+                    if (dts[0].Kind == TargetKind.Curve) low = -1;
+                    else high = -1;
                 }
 
                 // A moved end text goes out past its end, clear of the edge.
