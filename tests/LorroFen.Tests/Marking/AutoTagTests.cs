@@ -1,3 +1,4 @@
+using LorroFen.Core.AutoTag;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using LorroFen.Models.GALVODOR.AutoTag;
@@ -101,9 +102,11 @@ public class AutoTagTests
         // Ø50 a-b-c is one run (longest b); Ø80 d and e join through the elbow (longest d).
         Assert.Equal([b.Id, d.Id], grouping.GetElementsToTag(m.Doc, pipes, 1000 / 304.8, network: network).OrderBy(i => i.Value));
         Assert.Equal([1, 1], grouping.LastBoundaries.Values);
-        // Steps of at most 5 ft: the 16 ft run gets three steps, one element each; d+e (16 ft) too.
+        // Steps of at most 5 ft: the 16 ft run gets four steps of 4 ft, one element each at most; d+e (16 ft) too.
         Assert.Equal([a.Id, b.Id, c.Id, d.Id, e.Id],
             grouping.GetElementsToTag(m.Doc, pipes, 1000 / 304.8, branchMode: true, spacingFeet: 5, network: network).OrderBy(i => i.Value));
+        // 25 with spacing 10 takes three steps, not two longer than the spacing.
+        Assert.Equal([0, 2, 3], BranchPicker.Pick([5, 5, 5, 5, 5], 0, 10));
     }
 
     [Fact]

@@ -24,9 +24,9 @@ namespace LorroFen.Core.AutoTag
             {
                 total += l;
             }
-            // Example: total 25 with spacing 10 gives floor(2.5) = 2 steps of 12.5. A spacing of
+            // Example: total 25 with spacing 10 gives ceil(2.5) = 3 steps of about 8.33. A spacing of
             // zero or less gives a single step.
-            int byStep = spacing > 0 ? System.Math.Max(1, (int)System.Math.Floor(total / spacing)) : 1;
+            int byStep = spacing > 0 ? System.Math.Max(1, (int)System.Math.Ceiling(total / spacing)) : 1;
             double step = total / byStep;
 
             double covered = 0;
