@@ -114,7 +114,7 @@ namespace LorroFen.Core.AutoTag
                     axisAngle = 0;
                 }
                 else if (t.CanVertical
-                         && System.Math.Abs(axisAngle - System.Math.PI / 2) <= 0.5 * Deg)
+                         && System.Math.Abs(System.Math.Abs(axisAngle) - System.Math.PI / 2) <= 0.5 * Deg)
                 {
                     axisAngle = System.Math.PI / 2;
                 }
