@@ -774,8 +774,10 @@ namespace LorroFen.Core.AutoTag
                                        + w.StackPreference * bundle.Count;
                     // A stack is accepted only if it does not add leader crossings and is not
                     // drop-level expensive. It may cost more than the current layout by at most
-                    // the allowance.
-                    accept = stackCrossings <= currentCrossings && stackCost < DropCost && stackCost <= currentCost + allowance;
+                    // the allowance. A member that never had candidates is reported unplaced, so
+                    // its bundle keeps the current layout.
+                    accept = stackCrossings <= currentCrossings && stackCost < DropCost && stackCost <= currentCost + allowance
+                             && bundle.All(m => entries[m] != null);
                 }
                 foreach (int m in bundle)
                 {
