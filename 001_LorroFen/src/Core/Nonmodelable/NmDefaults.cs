@@ -849,7 +849,7 @@ namespace LorroFen.Core.Nonmodelable
                 new NmBasis(Maker, "ТР 12184-ТИ.2026, узел А1.30, разд. 9.2 — по пряжке на бандаж покрытия.")));
             // Крепление кожуха винтами — вариант, выключен.
             var tecScrew = Ins("bz-techno80-out-screw", "bz-techno80-out", false, "Винт самонарезающий 4×12.04.019 ГОСТ 10621", "шт", 1, "ГОСТ 10621-80", "", "", new double[0],
-                new[] { Pipes(NmBase.Area, 72), Pipes(NmBase.Length, 6.7) },
+                new[] { Pipes(NmBase.Area, 23.1), Pipes(NmBase.Length, 6.7) },
                 new NmBasis(Maker, "ТР 12184-ТИ.2026, узел А1.30, разд. 6.1.12, 9.8 — крепление покрытия винтами: по поперечному нахлёсту через 40–50 мм по окружности, по продольному шву через 150 мм."),
                 new NmBasis(Src, "Количество — расчёт по шагам узла: 1,04 нахлёста на 1 м × окружность / 0,045 + 1 / 0,15. Выключено: вариант «крепление винтами», по умолчанию кожух на бандажах."));
             // The length term 6.7 ≈ 1 / 0.15 m gives the screws along the longitudinal seam. This
