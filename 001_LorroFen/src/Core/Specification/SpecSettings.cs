@@ -107,7 +107,7 @@ namespace LorroFen.Core.Specification
 
         public SpecRule DetachType(string typeKey)
         {
-            if (!TypeRules.TryGetValue(typeKey, out var rule))
+            if (!TypeRules.TryGetValue(typeKey, out var rule) || rule == null)
             {
                 // A new override starts as a copy of the category rule, so later edits do not
                 // reach the category.
@@ -126,7 +126,7 @@ namespace LorroFen.Core.Specification
                 Category = Category,
                 Enabled = Enabled,
                 Rule = Rule.Clone(),
-                TypeRules = TypeRules.ToDictionary(p => p.Key, p => p.Value.Clone(), StringComparer.OrdinalIgnoreCase)
+                TypeRules = TypeRules.ToDictionary(p => p.Key, p => p.Value?.Clone(), StringComparer.OrdinalIgnoreCase)
             };
         }
     }
