@@ -102,6 +102,19 @@ public class StandardsTests : IDisposable
     }
 
     [Fact]
+    public void RenamePlan_AFailedRenameKeepsItsName_SoNoOtherItemIsGivenIt()
+    {
+        var plan = RenamePlanner.Plan(
+            [new RenameRequest { Id = 2, Scope = "views", Current = "B", Target = "A" },
+             new RenameRequest { Id = 1, Scope = "views", Current = "A", Target = "C" }],
+            new Dictionary<string, IEnumerable<string>> { ["views"] = ["A", "B", "C"] });
+
+        // C is taken, so A stays, and B cannot have it.
+        Assert.All(plan.Outcomes, o => Assert.Null(o.Final));
+        Assert.Empty(plan.Steps);
+    }
+
+    [Fact]
     public async Task AiAnswer_DraftsAStandardFromTheEir_AndTheEditorTakesItIn()
     {
         using var server = new AiServer();

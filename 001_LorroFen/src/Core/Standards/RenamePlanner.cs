@@ -48,7 +48,19 @@ namespace LorroFen.Core.Standards
             // Explicit targets claim names first, so generated numbers never take a name a request
             // asked for.
             var order = work.OrderBy(r => r.Target == null ? 1 : 0).ToList();
-            var done = new List<(RenameRequest req, string final)>();
+            var done = new List<(RenameRequest req, string final, RenameOutcome outcome)>();
+            // A failed item keeps its current name. A request that already claimed that name loses it.
+            void Keep(RenameRequest req)
+            {
+                TakenOf(req.Scope).Add(req.Current);
+                int i = done.FindIndex(d => d.req.Scope == req.Scope && cmp.Equals(d.final, req.Current));
+                if (i < 0) return;
+                var lost = done[i];
+                done.RemoveAt(i);
+                lost.outcome.Final = null;
+                lost.outcome.Note = $"конфликт: «{lost.final}» уже занято";
+                Keep(lost.req);
+            }
             foreach (var r in order)
             {
                 var set = TakenOf(r.Scope);
@@ -90,12 +102,13 @@ namespace LorroFen.Core.Standards
                 if (final == null)
                 {
                     if (outcome.Note.Length == 0) outcome.Note = "свободное имя не найдено";
+                    Keep(r);
                     continue;
                 }
                 outcome.Final = final;
                 // A claimed name blocks later requests in the same scope.
                 set.Add(final);
-                done.Add((r, final));
+                done.Add((r, final, outcome));
             }
 
             var wanted = done.GroupBy(d => d.req.Scope)
