@@ -65,7 +65,7 @@ namespace LorroFen.Core.Worksets
             }
 
             // Модельные категории — даже если в наборе есть и другие элементы.
-            if (tally.Model >= tally.External)
+            if (tally.Model > 0)
             {
                 return WorksetRole.Model;
             }
