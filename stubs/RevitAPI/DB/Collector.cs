@@ -126,13 +126,13 @@ public class ElementWorksetFilter : ElementFilter
     internal override bool Test(Element element) => element.WorksetId == _worksetId;
 }
 
-public class FamilySymbolFilter : ElementFilter
+public class ElementIdSetFilter : ElementFilter
 {
-    private readonly ElementId _familyId;
+    private readonly HashSet<ElementId> _ids;
 
-    public FamilySymbolFilter(ElementId familyId) => _familyId = familyId;
+    public ElementIdSetFilter(ICollection<ElementId> ids) => _ids = ids.ToHashSet();
 
-    internal override bool Test(Element element) => element is FamilySymbol s && s.Family?.Id == _familyId;
+    internal override bool Test(Element element) => _ids.Contains(element.Id);
 }
 
 public class ExtensibleStorageFilter : ElementFilter

@@ -1064,8 +1064,8 @@ namespace LorroFen.Services.BIM.Standards
                 }
                 // A placed instance, if any, tells an instance parameter apart from a missing one;
                 // without one, a missing name is always reported as absent from the type.
-                Element probe = new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance))
-                    .WherePasses(new FamilySymbolFilter(sym.Id)).FirstElement();
+                Element probe = new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>()
+                    .FirstOrDefault(fi => fi.Symbol != null && fi.Symbol.Family != null && fi.Symbol.Family.Id == f.Id);
                 List<(string what, string why)> problems = new List<(string what, string why)>();
                 foreach (string rule in c.RequiredTypeParameters)
                 {
@@ -1240,7 +1240,8 @@ namespace LorroFen.Services.BIM.Standards
                 case AuditScope.ActiveView:
                     // With no active view known, ActiveView scope falls back to the whole model
                     // instead of reporting nothing.
-                    return ctx.ViewId == ElementId.InvalidElementId || !e.IsHidden(ctx.Doc.GetElement(ctx.ViewId) as View);
+                    return ctx.ViewId == ElementId.InvalidElementId || new FilteredElementCollector(ctx.Doc, ctx.ViewId)
+                        .WherePasses(new ElementIdSetFilter(new List<ElementId> { e.Id })).Any();
                 case AuditScope.Selection:
                     return ctx.Selection.Contains(e.Id);
                 default:
