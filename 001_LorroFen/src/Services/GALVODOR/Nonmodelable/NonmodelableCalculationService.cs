@@ -299,7 +299,7 @@ namespace LorroFen.Services.GALVODOR.Nonmodelable
                 // Match by system: check the insulation element itself, then the host element
                 if (!MatchSystemOnInsulation(doc, ins, sysParam, sysName)) continue;
 
-                var sym = doc.GetElement(ins.GetTypeId()) as FamilySymbol;
+                var sym = doc.GetElement(ins.GetTypeId()) as ElementType;
                 if (sym == null) continue;
 
                 if (!string.IsNullOrWhiteSpace(familyName) && sym.FamilyName != familyName) continue;
