@@ -36,10 +36,11 @@ public class OlderSpecificationTests : IDisposable
             tx.Start();
             var level = Level.Create(doc, 0);
             var steel = ElementType.Make<PipeType>(doc, "Сталь");
-            steel.AddParameter("Система", StorageType.String, "В1", builtIn: BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM);
             steel.AddParameter("Материал", StorageType.String, "сталь");
             var plastic = ElementType.Make<PipeType>(doc, "ПП");
             heating = Pipe.Create(doc, null, steel.Id, level.Id, XYZ.Zero, new XYZ(10.004 / 0.3048, 0, 0));
+            heating.AddParameter("Тип системы", StorageType.ElementId, ElementType.Make<PipingSystemType>(doc, "В1").Id,
+                builtIn: BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM);
             other = Pipe.Create(doc, null, plastic.Id, level.Id, new XYZ(0, 5, 0), new XYZ(2 / 0.3048, 5, 0));
             foreach (var pipe in new[] { heating, other })
             {

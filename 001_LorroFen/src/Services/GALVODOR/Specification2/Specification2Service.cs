@@ -148,7 +148,7 @@ namespace LorroFen.Services.GALVODOR.Specification2
                         res.TypeName = type?.Name ?? "";
                         res.FamilyName = type?.FamilyName ?? "";
 
-                        string sysType = type?.get_Parameter(BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM)?.AsString() ?? "";
+                        string sysType = pipe.get_Parameter(BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM)?.AsValueString() ?? "";
                         // The key has the form "Трубы: <system type>". A system without its own
                         // entry gets no new name but still gets a quantity.
                         string fullSysName = "Трубы: " + sysType;
@@ -194,7 +194,7 @@ namespace LorroFen.Services.GALVODOR.Specification2
                         res.TypeName = type?.Name ?? "";
                         res.FamilyName = type?.FamilyName ?? "";
 
-                        string sysType = type?.get_Parameter(BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM)?.AsString() ?? "";
+                        string sysType = el.get_Parameter(BuiltInParameter.RBS_DUCT_SYSTEM_TYPE_PARAM)?.AsValueString() ?? "";
                         // The naming formula is keyed by a category prefix plus the system type
                         // name, so each system can have its own formula.
                         string fullSysName = "Воздуховоды: " + sysType;
