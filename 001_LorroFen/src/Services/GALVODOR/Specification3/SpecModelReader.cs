@@ -564,8 +564,10 @@ namespace LorroFen.Services.GALVODOR.Specification3
                         double width = Feet(host, BuiltInParameter.RBS_CURVE_WIDTH_PARAM) ?? 0;
                         double height = Feet(host, BuiltInParameter.RBS_CURVE_HEIGHT_PARAM) ?? 0;
 
-                        // Развёртка: [2(W+H) ∓ 8t] × длина.
-                        double surface = lining
+                        // Развёртка: [2(W+H) ∓ 8t] × длина; овал — [π(W+H)/2 ∓ 2πt] × длина.
+                        double surface = Shape(duct.DuctType?.Shape) == DuctShape.Oval
+                            ? Math.PI * (width + height) / 2 + (lining ? -2 : 2) * Math.PI * thickness
+                            : lining
                             ? 2 * (width + height) - 8 * thickness
                             : 2 * (width + height) + 8 * thickness;
                         // Each side moves by 2t, so the perimeter changes by 8t. For example,
