@@ -56,13 +56,16 @@ public class AutoDimensionTests
         Assert.Equal(10 * MarkingModel.Mm + 250, Measured(EdgeSide.Far), 3);
     }
 
-    [Fact]
-    public void Run_TiesAPipeToTheNearFaceOfAWall()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void Run_TiesAPipeToTheNearFaceOfAWall(bool hostListed)
     {
         var m = new MarkingModel();
         m.Wall(m.Doc, -5, 0, 30, 0, 200);
         m.Pipe(0, 1524 / MarkingModel.Mm, 20, 1524 / MarkingModel.Mm);
-        var config = new AutoDimensionConfig { StructureModels = [AutoDimensionConfig.HostModel] };
+        // No model list, as in a config never saved, restricts nothing: the host's walls count too.
+        var config = new AutoDimensionConfig { StructureModels = hostListed ? [AutoDimensionConfig.HostModel] : null };
 
         var report = TestHost.Get<IAutoDimensionService>().Run(m.Doc, m.Plan, config, null, null);
 

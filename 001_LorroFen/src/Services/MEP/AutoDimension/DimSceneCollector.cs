@@ -196,9 +196,11 @@ namespace LorroFen.Services.MEP.AutoDimension
                 var linkDoc = link.GetLinkDocument();
                 if (linkDoc == null) continue;
                 var t = link.GetTotalTransform();
+                bool hasGrids = false;
                 foreach (var grid in new FilteredElementCollector(linkDoc).OfClass(typeof(Grid)).Cast<Grid>())
                 {
                     if (!(grid.Curve is Line l)) continue;
+                    hasGrids = true;
                     AddRef(result, "lg:" + IdValue(link.Id) + ":" + IdValue(grid.Id), RefKind.Grid, name, grid.Name,
                         map.ToPlan(t.OfPoint(l.GetEndPoint(0))), map.ToPlan(t.OfPoint(l.GetEndPoint(1))),
                         new RefSource
@@ -206,7 +208,7 @@ namespace LorroFen.Services.MEP.AutoDimension
                             Stable = link.UniqueId + ":0:RVTLINK:" + IdValue(grid.Id) + ":0:SURFACE"
                         });
                 }
-                if (sel == null) return;
+                if (sel == null && hasGrids) return;
             }
         }
 
@@ -232,7 +234,7 @@ namespace LorroFen.Services.MEP.AutoDimension
             if (categories.Count == 0) return;
             var filter = new ElementMulticategoryFilter(categories);
             var models = config.StructureModels;
-            if (models != null && models.Contains(""))
+            if (models == null || models.Contains(""))
                 foreach (var e in new FilteredElementCollector(doc, view.Id)
                     .WherePasses(filter).WhereElementIsNotElementType())
                     AddFaces(result, e, doc, null, null, "Текущая модель", zRange, area);
