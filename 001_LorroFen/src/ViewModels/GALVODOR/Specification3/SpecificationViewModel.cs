@@ -289,6 +289,8 @@ public sealed partial class SpecificationViewModel : ObservableObject
         }
 
         OnPropertyChanged(nameof(TotalText));
+        Preview.Show([]);
+        OnPropertyChanged(nameof(WriteText));
 
         // The editor is rebuilt so it reflects the toggled category state.
         if (Editor != null && SelectedItem != null)
@@ -308,11 +310,15 @@ public sealed partial class SpecificationViewModel : ObservableObject
 
         // Rules changed after the last write, so the old write summary no longer applies.
         Preview.ResultText = string.Empty;
+        Preview.Show([]);
+        OnPropertyChanged(nameof(WriteText));
     }
 
     private void OnReferencesChanged()
     {
         _dirty = true;
+        Preview.Show([]);
+        OnPropertyChanged(nameof(WriteText));
         Editor?.RefreshExamples();
     }
 
@@ -523,6 +529,11 @@ public sealed partial class SpecificationViewModel : ObservableObject
         References = new SpecReferencesViewModel(Settings.References, OnReferencesChanged);
         OnPropertyChanged(nameof(References));
 
+        // Plans computed for the replaced rules are dropped.
+        Preview.ResultText = string.Empty;
+        Preview.Show([]);
+        OnPropertyChanged(nameof(WriteText));
+
         _dirty = true;
 
         BuildTree();
@@ -668,7 +679,16 @@ public sealed partial class SpecificationViewModel : ObservableObject
         }
 
         _overview = await RunAsync("Чтение модели…", app =>
-            SpecModelReader.ReadOverview(app.ActiveUIDocument, Settings));
+        {
+            var uidoc = app.ActiveUIDocument;
+
+            if (uidoc == null || !IsFor(uidoc.Document))
+            {
+                throw new InvalidOperationException("Модель окна сейчас не активна. Перейдите в неё и повторите.");
+            }
+
+            return SpecModelReader.ReadOverview(uidoc, Settings);
+        });
 
         // Подпись с числом выбранных обновляется.
         Scopes[2] = new SpecOption<SpecScope>(
