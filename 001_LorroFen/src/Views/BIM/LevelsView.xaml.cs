@@ -109,7 +109,7 @@ namespace LorroFen.Views.BIM
 
         private void CreateGrid_PreviewKeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Key != Key.Delete)
+            if (e.Key != Key.Delete || e.OriginalSource is TextBox)
             {
                 return;
             }
