@@ -92,7 +92,7 @@ public sealed partial class ModelAuditViewModel : ObservableObject
             var notes = new List<string>();
             await _queue.RunAsync(app =>
             {
-                UIDocument ui = app?.ActiveUIDocument?.Document == _doc ? app.ActiveUIDocument : null;
+                UIDocument ui = _doc.Equals(app?.ActiveUIDocument?.Document) ? app.ActiveUIDocument : null;
                 ElementId viewId = ui?.ActiveView?.Id ?? _doc.ActiveView?.Id ?? ElementId.InvalidElementId;
                 ICollection<ElementId> selection = ui?.Selection.GetElementIds() ?? new List<ElementId>();
                 ModelAuditService.Run(_doc, _settings, _levels, Scope, viewId, selection, LinkMask, issues, notes);
