@@ -92,12 +92,11 @@ namespace LorroFen.Core.Specification
             {
                 return QuantityResult.Fail("Не удалось определить длину", Pieces);
             }
-            // This value is half the outer-minus-inner difference, so it is a wall thickness,
-            // though it is passed in the inner position.
-            var innerMm = e.OuterDiameterMm.HasValue && e.InnerDiameterMm.HasValue
+            // This value is half the outer-minus-inner difference, so it is a wall thickness.
+            var wallMm = e.OuterDiameterMm.HasValue && e.InnerDiameterMm.HasValue
                 ? (double?)((e.OuterDiameterMm.Value - e.InnerDiameterMm.Value) / 2)
                 : null;
-            var diameter = sortament.Find(e.OuterDiameterMm, innerMm, e.NominalDiameterMm);
+            var diameter = sortament.Find(e.OuterDiameterMm, wallMm, e.NominalDiameterMm);
             if (diameter == null)
             {
                 return QuantityResult.Fail(
