@@ -16,7 +16,7 @@ namespace LorroFen.Core.Standards
             var plan = new RenamePlan();
             // Requests whose target already equals the current name are dropped. A null target
             // still needs a generated name.
-            var work = requests.ToList().Where(r => r.Target == null
+            var work = requests.Where(r => r.Target == null
                 || !string.Equals(r.Target, r.Current, StringComparison.Ordinal)).ToList();
 
             var renaming = work.GroupBy(r => r.Scope)
