@@ -1,7 +1,7 @@
 // Stand-in for the Revit API (RevitAPI.dll): what the model audit reads and fixes beside the base
 // elements: materials, group types and placed groups, imported CAD, fitting part types, level parameters of
 // MEP curves and family instances (set through the parameter, the element stays in place), monitoring
-// of copied levels and grids, and whether a view shows an element.
+// of copied levels and grids.
 namespace Autodesk.Revit.DB
 {
     public partial class Material : Element
@@ -44,17 +44,6 @@ namespace Autodesk.Revit.DB
     public partial class MechanicalFitting
     {
         public PartType PartType { get; internal set; } = PartType.Normal;
-    }
-
-    public partial class Element
-    {
-        /// <summary>True when the view does not show the element: a view-specific element of another
-        /// view, a category hidden in it, or a plan of another level.</summary>
-        public bool IsHidden(View view)
-        {
-            if (view == null || Document == null) return false;
-            return !new FilteredElementCollector(Document, view.Id).ToElementIds().Contains(Id);
-        }
     }
 
     public abstract partial class MEPCurve
