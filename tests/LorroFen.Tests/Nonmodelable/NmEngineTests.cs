@@ -219,4 +219,18 @@ public class NmEngineTests
         Assert.Null(NmMigration.FromLegacyJson(System.Text.Json.JsonSerializer.Serialize(NmDefaults.Create())));
         Assert.Null(NmMigration.FromLegacyJson("not json"));
     }
+
+    [Fact]
+    public void An_imported_catalog_whose_paint_type_keeps_a_rule_with_null_conditions_still_lists_the_insulation_parameters()
+    {
+        var catalog = NmDefaults.Create().Normalize();
+        catalog.Types.First(t => t.Method == NmMethod.Paint).OwnRule = new NmRule { Conditions = null };
+        string path = Path.GetTempFileName();
+        File.WriteAllText(path, NmStore.Serialize(catalog));
+
+        var imported = NmStore.Import(path, out _);
+
+        Assert.Equal(NmDefaults.Create().Normalize().InsulationParameters(), imported.InsulationParameters());
+        File.Delete(path);
+    }
 }

@@ -296,10 +296,10 @@ namespace LorroFen.Core.Nonmodelable
                     {
                         if (type.OwnRule == null) type.OwnRule = new NmRule();
                     }
-                    // A rule read from an older file can have null Conditions.
-                    // InsulationParameters would then fail on SelectMany.
-                    if (type.OwnRule != null && type.OwnRule.Conditions == null) type.OwnRule.Conditions = new List<NmCondition>();
                 }
+                // A rule read from an older file can have null Conditions, whatever the type's method.
+                // InsulationParameters would then fail on SelectMany.
+                if (type.OwnRule != null && type.OwnRule.Conditions == null) type.OwnRule.Conditions = new List<NmCondition>();
             }
             // The default content is added once, only when upgrading from a version below 2.
             // Version is then stamped so that a second Normalize call does not add it again.
